@@ -1,0 +1,16 @@
+namespace SelriVo.Core.Bazaar
+{
+    /// <summary>
+    /// Seven members, matching BazaarRules.TierCount; keep both in step.
+    /// </summary>
+    public enum BazaarTier
+    {
+        White,
+        Green,
+        Red,
+        Boss,
+        Lunar,
+        Equipment,
+        LunarEquipment,
+    }
+}

@@ -1,0 +1,20 @@
+namespace SelriVo.Core.Eligibility
+{
+    /// <summary>
+    /// Order sets the underlying values; append new kinds at the end.
+    /// </summary>
+    public enum ItemKind
+    {
+        White,
+        Green,
+        Red,
+        Boss,
+        Lunar,
+        Void,
+        Temporary,
+        Scrap,
+        Equipment,
+        Other,
+        Special,
+    }
+}
