@@ -12,5 +12,8 @@ namespace SelriVo.Core.Bazaar
         Lunar,
         Equipment,
         LunarEquipment,
+        Common = White,
+        Uncommon = Green,
+        Legendary = Red,
     }
 }

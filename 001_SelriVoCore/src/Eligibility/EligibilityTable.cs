@@ -2,19 +2,6 @@ using SelriVo.Core.Pipeline;
 
 namespace SelriVo.Core.Eligibility
 {
-    /// <summary>Categoria de um item</summary>
-    public enum ItemKind
-    {
-        White,
-        Green,
-        Red,
-        Boss,
-        Lunar,
-        Void,
-        Equipment,
-        Other,
-    }
-
     /// <summary>
     /// Decisão por categoria: White, Green, Red e Boss são multiplicados; lunares e de vazio só
     /// quando as regras os incluem; equipamentos e itens sem categoria nunca.
@@ -44,12 +31,13 @@ namespace SelriVo.Core.Eligibility
             }
         }
 
-        /// <summary>Categorias que o compartilhamento propaga: todas menos equipamento e sem categoria</summary>
+        /// <summary>Categorias que o compartilhamento propaga: todas menos equipamento, sem categoria, únicos e inelegíveis</summary>
         public static bool IsShareable(ItemKind kind)
         {
             // Sharing does not depend on the rules, so lunar and void pickups can be shared even
             // when they are not multiplied.
-            return kind != ItemKind.Equipment && kind != ItemKind.Other;
+            return kind != ItemKind.Equipment && kind != ItemKind.Other && kind != ItemKind.Unique &&
+                   kind != ItemKind.Forbidden && kind != ItemKind.Ineligible;
         }
     }
 }

@@ -16,5 +16,16 @@ namespace SelriVo.Core.Eligibility
         Equipment,
         Other,
         Special,
+        Unique,
+        InteractableRelated,
+        Forbidden,
+        Ineligible,
+        // Nomes do classificador do plugin para as mesmas categorias.
+        Common = White,
+        Uncommon = Green,
+        Legendary = Red,
+        TemporaryPickup = Temporary,
+        NoTier = Other,
+        PreEquip = Equipment,
     }
 }

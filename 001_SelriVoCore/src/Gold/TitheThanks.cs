@@ -22,13 +22,32 @@ namespace SelriVo.Core.Gold
         /// <summary>
         /// {0} is the credit and {1} is the gold, matching the argument order in Format.
         /// </summary>
-        private static readonly string[] Lines = new[]
+        public static readonly string[] LinesPt = new[]
         {
             "Obrigado pelo dízimo! R$ {1} de vocês já viraram {0} de crédito em monstro.",
             "Sua generosidade foi notada: R$ {1} viraram +{0} de crédito de spawn.",
             "R$ {1} recolhidos, {0} de crédito investido em companhia para vocês.",
             "O diretor agradece a contribuição de R$ {1}. Os monstros também ({0} de crédito).",
         };
+
+        /// <summary>As mesmas frases em inglês, na mesma ordem e com os mesmos argumentos.</summary>
+        public static readonly string[] LinesEn = new[]
+        {
+            "Thanks for the tithe! Your $ {1} already became {0} monster credit.",
+            "Your generosity was noticed: $ {1} became +{0} spawn credit.",
+            "$ {1} collected, {0} credit invested in company for you.",
+            "The director thanks you for the $ {1}. So do the monsters ({0} credit).",
+        };
+
+        /// <summary>Índice da frase, em ciclo (o mesmo de Format).</summary>
+        public static int Line(int index) => (int)((uint)index % LinesPt.Length);
+
+        /// <summary>Argumentos das frases: {0} crédito e {1} ouro, com milhares separados por ponto.</summary>
+        public static string[] Args(double credit, ulong gold)
+        {
+            CultureInfo cult = CultureInfo.InvariantCulture;
+            return new[] { Thousands(Math.Floor(credit).ToString("N0", cult)), Thousands(gold.ToString("N0", cult)) };
+        }
 
         /// <summary>
         /// Texto pronto para o chat; o índice escolhe a frase, em ciclo.
@@ -39,9 +58,7 @@ namespace SelriVo.Core.Gold
             // Casting to uint before the modulo keeps negative indices in range, because they wrap
             // to large positive values.
             string tail = "<color=#c792ea>Diretor:</color> " +
-                          string.Format(cult, Lines[(uint)index % Lines.Length],
-                              Thousands(Math.Floor(credit).ToString("N0", cult)),
-                              Thousands(gold.ToString("N0", cult)));
+                          string.Format(cult, LinesPt[Line(index)], Args(credit, gold));
             return tail;
         }
 

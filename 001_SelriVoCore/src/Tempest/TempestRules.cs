@@ -4,6 +4,8 @@ using System.Globalization;
 
 namespace SelriVo.Core.Tempest
 {
+    public enum OverloadState { Normal, Reduced, Recovering }
+
     /// <summary>Feedback control for synthetic Tempest spawns without changing timers or stage difficulty.</summary>
     public sealed class OverloadGovernor
     {
