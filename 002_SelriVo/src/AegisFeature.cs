@@ -97,6 +97,62 @@ namespace SelriVo
             }
         }
 
+        public static void Register(ManualLogSource log)
+        {
+            string P(float f, System.Globalization.CultureInfo c) => (f * 100f).ToString("0.##", c) + "%";
+            string M(float f, System.Globalization.CultureInfo c) => f.ToString("0.#", c) + " m";
+            var en = Loc.EnCulture;
+            var pt = Loc.PtCulture;
+            // The numbers in the texts come from AegisRules, the same values the block uses.
+            _def = ModItem.Register(ItemName, Token, ItemTier.Tier2,
+                new[] { ItemTag.Utility, ItemTag.Healing },
+                "egide_vampirica.png", new Color32(170, 30, 40, 255),
+                ("Vampiric Aegis",
+                    "Chance to block a hit and steal health from the attacker.",
+                    "<style=cIsHealing>" + P(AegisRules.BlockChancePercent / 100f, en) + "</style> chance to <style=cIsUtility>block</style> an incoming hit. " +
+                    "On a block, drain <style=cIsHealing>" + P(AegisRules.StealPerStack, en) + "</style> <style=cStack>(+" + P(AegisRules.StealPerStack, en) + " per stack, up to " + P(AegisRules.StealCap, en) + ")</style> " +
+                    "of the attacker's current health and <style=cIsHealing>heal</style> for the amount drained.",
+                    "It does not stop the blade. It drinks from it."),
+                ("Égide Vampírica",
+                    "Chance de bloquear um golpe e roubar vida do agressor.",
+                    "<style=cIsHealing>" + P(AegisRules.BlockChancePercent / 100f, pt) + "</style> de chance de <style=cIsUtility>bloquear</style> um golpe. " +
+                    "Ao bloquear, drena <style=cIsHealing>" + P(AegisRules.StealPerStack, pt) + "</style> <style=cStack>(+" + P(AegisRules.StealPerStack, pt) + " por acúmulo, até " + P(AegisRules.StealCap, pt) + ")</style> " +
+                    "da vida atual do agressor e <style=cIsHealing>cura</style> você pelo que drenou.",
+                    "Ela não para a lâmina. Ela bebe dela."),
+                log);
+            _voidDef = ModItem.Register(VoidName, VoidToken, ItemTier.VoidTier2,
+                new[] { ItemTag.Utility, ItemTag.Healing },
+                "egide_devorador.png", new Color32(120, 40, 170, 255),
+                ("Devourer Aegis",
+                    "Chance to block a hit and drain every enemy nearby. <style=cIsVoid>Corrupts all Vampiric Aegises.</style>",
+                    "<style=cIsHealing>" + P(AegisRules.BlockChancePercent / 100f, en) + "</style> chance to <style=cIsUtility>block</style> an incoming hit. " +
+                    "On a block, drain <style=cIsHealing>" + P(AegisRules.VoidPerStack, en) + "</style> <style=cStack>(+" + P(AegisRules.VoidPerStack, en) + " per stack, up to " + P(AegisRules.VoidCap, en) + ")</style> " +
+                    "of the current health of every enemy within <style=cIsUtility>" + M(AegisRules.VoidBaseRadius, en) + "</style> <style=cStack>(+" + M(AegisRules.VoidRadiusPerStack, en) + " per stack, up to " + M(AegisRules.VoidRadiusCap, en) + ")</style> " +
+                    "and <style=cIsHealing>heal</style> for the total drained. <style=cIsVoid>Corrupts all Vampiric Aegises.</style>",
+                    "It blocks one blow and makes everyone around pay for it."),
+                ("Égide do Devorador",
+                    "Chance de bloquear um golpe e drenar todos os inimigos próximos. <style=cIsVoid>Corrompe todas as Égides Vampíricas.</style>",
+                    "<style=cIsHealing>" + P(AegisRules.BlockChancePercent / 100f, pt) + "</style> de chance de <style=cIsUtility>bloquear</style> um golpe. " +
+                    "Ao bloquear, drena <style=cIsHealing>" + P(AegisRules.VoidPerStack, pt) + "</style> <style=cStack>(+" + P(AegisRules.VoidPerStack, pt) + " por acúmulo, até " + P(AegisRules.VoidCap, pt) + ")</style> " +
+                    "da vida atual de cada inimigo a até <style=cIsUtility>" + M(AegisRules.VoidBaseRadius, pt) + "</style> <style=cStack>(+" + M(AegisRules.VoidRadiusPerStack, pt) + " por acúmulo, até " + M(AegisRules.VoidRadiusCap, pt) + ")</style> " +
+                    "e <style=cIsHealing>cura</style> você pelo total drenado. <style=cIsVoid>Corrompe todas as Égides Vampíricas.</style>",
+                    "Bloqueia um golpe e faz todos em volta pagarem por ele."),
+                log);
+            ModItem.Corrupt(_def, _voidDef, log);
+
+            // The turned shield replaces the placeholder model when it can be built.
+            try
+            {
+                if (_def) _def.pickupModelPrefab = ShieldModel(ItemName, new Color32(150, 25, 35, 255), new Color32(200, 170, 90, 255), new Color(0.6f, 0.05f, 0.08f), log) ?? _def.pickupModelPrefab;
+                if (_voidDef) _voidDef.pickupModelPrefab = ShieldModel(VoidName, new Color32(90, 30, 140, 255), new Color32(60, 60, 80, 255), new Color(0.4f, 0.1f, 0.6f), log) ?? _voidDef.pickupModelPrefab;
+            }
+            catch (Exception e) { log.LogWarning("Aegis: modelo do escudo indisponível (" + e.GetType().Name + "); fica o placeholder."); }
+
+            // Effects are optional: with a null effect the block and the drain still happen, unseen.
+            _blockFx = Load("RoR2/Base/Common/VFX/OmniExplosionVFXQuick.prefab", log);
+            _waveFx = Load("RoR2/DLC1/ExplodeOnDeathVoid/ExplodeOnDeathVoidExplosionEffect.prefab", log);
+        }
+
         public AegisFeature(Cfg cfg, ManualLogSource log)
             : base("Aegis", cfg, log,
                    "Itens Égide Vampírica (verde) e Égide do Devorador (void): 5% de chance de bloquear; " +

@@ -10,8 +10,6 @@ namespace SelriVo
     /// </summary>
     internal static class BodyHooks
     {
-        internal static bool RawDamage;
-
         internal static HeavyHeartFeature Heart;
         internal static BastionFeature Bastion;
         internal static CervoFeature Cervo;

@@ -15,7 +15,7 @@ internal static class BodyHooks
     /// <summary>
     /// Ligado enquanto <see cref="Charge"/> aplica o dano: o hook de dano repassa direto ao original, sem reaplicar os efeitos.
     /// </summary>
-    private static bool _raw;
+    internal static bool RawDamage;
 
     internal static HeavyHeartFeature? Heart;
 
@@ -53,7 +53,7 @@ internal static class BodyHooks
 
         // While set, OnTakeDamage calls the original directly. Without it, Heart, Aegis and
         // Tempest would modify this damage again.
-        _raw = true;
+        RawDamage = true;
         try
         {
             hc.TakeDamage(new DamageInfo
@@ -67,7 +67,7 @@ internal static class BodyHooks
         }
         finally
         {
-            _raw = false;
+            RawDamage = false;
             // The component may be gone after a lethal hit, so the pools are only restored while
             // it still exists.
             if (hc)
@@ -232,7 +232,7 @@ internal static class BodyHooks
 
     private static void OnTakeDamage(On.RoR2.HealthComponent.orig_TakeDamageProcess orig, HealthComponent self, DamageInfo damageInfo)
     {
-        if (_raw)
+        if (RawDamage)
         {
             orig(self, damageInfo);
             return;

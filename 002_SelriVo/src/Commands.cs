@@ -236,7 +236,7 @@ internal static class Commands
     internal static string BuildStatus(Plugin plugin)
     {
         var sb = new StringBuilder();
-        sb.Append($"SelriVo v0.12.1 | jogo {Plugin.GameVersion}\n");
+        sb.Append($"SelriVo v{ModInfo.Version} | jogo {Plugin.GameVersion}\n");
         var features = plugin.Features;
         if (features.Count == 0)
         {

@@ -17,8 +17,11 @@ public abstract class Feature
     private bool _shutdownByFailures;
 
     protected Feature(string name, Cfg cfg, ManualLogSource log, string summaryEn, string summaryPt,
-        bool enabledByDefault = false)
-        : this(name, cfg, log, cfg.BindEnabled(name, summaryEn, summaryPt, enabledByDefault)) { }
+        bool defaultEnabled = false)
+        : this(name, cfg, log, cfg.BindEnabled(name, summaryEn, summaryPt, defaultEnabled)) { }
+
+    protected Feature(string name, Cfg cfg, ManualLogSource log, string summary, bool defaultEnabled)
+        : this(name, cfg, log, cfg.BindEnabled(name, summary, defaultEnabled)) { }
 
     protected Feature(string name, Cfg cfg, ManualLogSource log, ConfigEntry<bool> enabledEntry)
     {

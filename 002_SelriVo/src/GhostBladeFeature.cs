@@ -1,5 +1,4 @@
 using RoR2;
-using static SelriVo.Core.Helluva.GhostBladeRules;
 
 namespace SelriVo
 {

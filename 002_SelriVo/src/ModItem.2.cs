@@ -16,58 +16,6 @@ namespace SelriVo;
 internal static class ModItem
 {
     /// <summary>
-    /// Declara um item de uma tacada: os quatro tokens derivados por convenção
-    /// (<c>TOKEN_NAME/…/_LORE</c>) e a falha contida da API (loga e segue sem o item).
-    /// Sempre sobre <c>ScriptableObject.CreateInstance</c>. <paramref name="modelKey"/>
-    /// escolhe o modelo 3D do pickup, com o placeholder Mystery como fallback.
-    /// </summary>
-    public static ItemDef Register(string name, string token, ItemTier tier, ItemTag[] tags, string iconResource,
-                                    Color32 iconFallback, string displayName, string pickup, string description,
-                                    string lore, ManualLogSource log, string? modelKey = null)
-    {
-        try
-        {
-            var item = ScriptableObject.CreateInstance<ItemDef>();
-            item.name = name;
-            item.nameToken = token + "_NAME";
-            item.pickupToken = token + "_PICKUP";
-            item.descriptionToken = token + "_DESC";
-            item.loreToken = token + "_LORE";
-            item.canRemove = true;
-            item.hidden = false;
-            item.tags = tags;
-            // The tier is written into the non-public deprecatedTier field through reflection; if
-            // that field is missing, the ?. skips the write and the item keeps its default tier.
-            typeof(ItemDef).GetField("deprecatedTier", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(item, tier);
-            item.pickupIconSprite = TitheArtifact.LoadIcon(iconResource, iconFallback);
-            item.pickupModelPrefab = Model(modelKey, name, log);
-            // The language tokens must match the four token fields set above, or the game shows
-            // raw token names.
-            LanguageAPI.Add(token + "_NAME", displayName);
-            LanguageAPI.Add(token + "_PICKUP", pickup);
-            LanguageAPI.Add(token + "_DESC", description);
-            LanguageAPI.Add(token + "_LORE", lore);
-
-            // With no display rules, the item never shows on the character's body.
-            if (!ItemAPI.Add(new CustomItem(item, Array.Empty<ItemDisplayRule>())))
-            {
-                log.LogError(name + ": ItemAPI.Add recusou o item.");
-                // A null return means the item does not exist, and callers must handle it; Corrupt
-                // already skips a null pair.
-                return null;
-            }
-
-            log.LogInfo(name + ": item registrado.");
-            return item;
-        }
-        catch (Exception ex)
-        {
-            log.LogError($"{name}: falha ao registrar o item (o plugin segue sem ele): {ex}");
-            return null;
-        }
-    }
-
-    /// <summary>
     /// Registra a corrupção de <paramref name="normal"/> em <paramref name="voidItem"/>
     /// pelo tipo vanilla ContagiousItem, carregado via Addressables. Sem esse tipo, não
     /// corrompe.

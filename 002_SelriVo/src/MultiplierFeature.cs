@@ -26,6 +26,12 @@ namespace SelriVo
         /// not multiplied again.
         /// </summary>
         private bool _granting;
+
+        /// <summary>
+        /// Multiplicador em vigor para quem lê de fora (Tormenta): o Value enquanto a feature está ligada, 1 com ela
+        /// desligada.
+        /// </summary>
+        internal static int ActiveValue { get; private set; } = 1;
         /// <summary>
         /// Never cleared, not even by ResetRunState, so each skipped item is logged once per
         /// session.
@@ -66,6 +72,7 @@ namespace SelriVo
                 return;
             }
             _rules = new MultiplierRules(_value.Value, _includeLunar.Value, _includeVoid.Value, _stackCap.Value);
+            if (Enabled) ActiveValue = _rules.Multiplier;
             Log.LogInfo($"[Multiplier] Value={_rules.Multiplier}, IncludeLunar={_rules.IncludeLunar}, " +
                         $"IncludeVoid={_rules.IncludeVoid}, StackCap={_rules.StackCap}");
         }
@@ -79,12 +86,15 @@ namespace SelriVo
         protected override void OnEnable()
         {
             Track("ItemDef.AttemptGrant", () => On.RoR2.ItemDef.AttemptGrant += OnAttemptGrant);
+            // Enabled only turns true after OnEnable returns, so the value is set here.
+            ActiveValue = _rules.Multiplier;
         }
 
         protected override void OnDisable()
         {
             On.RoR2.ItemDef.AttemptGrant -= OnAttemptGrant;
             _granting = false;
+            ActiveValue = 1;
         }
 
         // Dispara o original 1x e concede o resto depois.

@@ -142,7 +142,7 @@ namespace SelriVo
                     // Sent and local-only spawns use separate windows, so transmitting does not
                     // use up the display budget.
                     var window = transmit ? _sentWin : _shownWin;
-                    if (!ProjectileBudget.Decide(ref window[i], Time.unscaledTime, _cap[i], 0f, ref delay))
+                    if (!ProjectileBudget.Decide(ref window[i], Time.unscaledTime, _cap[i], 0f, out delay))
                     {
                         _cut++;
                         // Returning without orig means the effect is neither shown nor sent. If an

@@ -131,7 +131,7 @@ namespace SelriVo
             _features.Add(new ReviveFeature(_cfg, Logger));
             _features.Add(new DropFeature(_cfg, Logger));
             _features.Add(new GhostBladeFeature(_cfg, Logger));
-            _features.Add(new CleanupFeature(_cfg, Logger));
+            _features.Add(new QoLFeature(_cfg, Logger));
             _features.Add(new SelfHealFeature(_cfg, Logger));
             _features.Add(new AegisFeature(_cfg, Logger));
             _features.Add(new HeavyHeartFeature(_cfg, Logger));

@@ -94,6 +94,30 @@ public sealed class PortalBatteryFeature : Feature
     /// </summary>
     private readonly HashSet<GameObject> _holders = new(); // corpos cujo inventário tem o item
 
+    public static void Register(ManualLogSource log)
+    {
+        string en = (PortalBattery.ChargePerStack * 100f).ToString("0.##", Loc.EnCulture) + "%";
+        string pt = (PortalBattery.ChargePerStack * 100f).ToString("0.##", Loc.PtCulture) + "%";
+        _def = ModItem.Register(ItemName, Token, ItemTier.Tier2,
+            new[] { ItemTag.Utility, ItemTag.HoldoutZoneRelated },
+            "bateria_portal.png", new Color32(80, 230, 255, 255),
+            ("Portal Battery",
+                "Charge the teleporter faster.",
+                "Holdout zones (teleporter and the like) charge <style=cIsUtility>" + en + " faster</style> <style=cStack>(+" + en + " per stack, counting the whole team)</style>.",
+                "Someone always forgets to bring the batteries."),
+            ("Bateria do Portal",
+                "Carrega o teleportador mais rápido.",
+                "Zonas de carga (teleportador etc.) carregam <style=cIsUtility>" + pt + " mais rápido</style> <style=cStack>(+" + pt + " por acúmulo, somando o time todo)</style>.",
+                "Alguém sempre esquece de trazer as pilhas."),
+            log);
+        // The procedural battery replaces the placeholder model when it can be built.
+        try
+        {
+            if (_def) _def.pickupModelPrefab = BatteryModel(log) ?? _def.pickupModelPrefab;
+        }
+        catch (Exception e) { log.LogWarning("PortalBattery: modelo da bateria indisponível (" + e.GetType().Name + "); fica o placeholder."); }
+    }
+
     public PortalBatteryFeature(Cfg cfg, ManualLogSource log)
         : base("PortalBattery", cfg, log, "Item Bateria do Portal (verde): zonas de carga (teleportador etc.) carregam +10% mais rápido por cópia do time. Desligado: o item existe mas não faz nada.", defaultEnabled: true)
     {

@@ -21,7 +21,7 @@ namespace SelriVo
         /// around the forward (Z) axis, in the transform's local space.
         /// </summary>
         public static void AddLathe(Vector2[] profile, float[] v, int sides,
-            Matrix4x4 m, List<Vector3> verts, List<Vector2> uvs, List<int> tris)
+            Matrix4x4 transform, List<Vector3> verts, List<Vector2> uvs, List<int> tris)
         {
             // Each consecutive pair of profile points makes one band, so a profile with fewer than
             // two points adds nothing. v needs one entry per profile point.
@@ -38,9 +38,9 @@ namespace SelriVo
                     float t = i * 2f * Mathf.PI / sides;
                     float cs = Mathf.Cos(t);
                     float sn = Mathf.Sin(t);
-                    // The radius x lies in the XZ plane and the height is y, before m is applied.
-                    verts.Add(m.MultiplyPoint3x4(new Vector3(a.x * cs, a.y, a.x * sn)));
-                    verts.Add(m.MultiplyPoint3x4(new Vector3(b.x * cs, b.y, b.x * sn)));
+                    // The radius x lies in the XZ plane and the height is y, before transform is applied.
+                    verts.Add(transform.MultiplyPoint3x4(new Vector3(a.x * cs, a.y, a.x * sn)));
+                    verts.Add(transform.MultiplyPoint3x4(new Vector3(b.x * cs, b.y, b.x * sn)));
                     uvs.Add(new Vector2((float)i / sides, v[p]));
                     uvs.Add(new Vector2((float)i / sides, v[p + 1]));
                 }

@@ -5,6 +5,7 @@ using BepInEx.Logging;
 using R2API;
 using RoR2;
 using SelriVo.Core;
+using SelriVo.Core.Eligibility;
 using SelriVo.Core.Pipeline;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -121,7 +122,7 @@ namespace SelriVo
             // Leitura antes do grant.
             CharacterBody body = null;
             ItemDef def = null;
-            Eligibility.ItemKind kind = Eligibility.ItemKind.Ineligible;
+            ItemKind kind = ItemKind.Ineligible;
             bool rent = false;
             float decay = 0f;
             try

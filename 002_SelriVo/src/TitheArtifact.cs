@@ -61,7 +61,7 @@ namespace SelriVo
         }
 
         // Icon embedded in the DLL. No resource (should not happen): solid colour.
-        internal static Sprite LoadIcon(string resource, Color32 fallback)
+        internal static Sprite LoadIcon(string resource, Color32 fallback = default)
         {
             try
             {
