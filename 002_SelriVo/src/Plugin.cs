@@ -19,6 +19,7 @@ namespace SelriVo
     [BepInDependency("com.bepis.r2api.language", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.bepis.r2api.content_management", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.bepis.r2api.elites", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency("com.bepis.r2api.difficulty", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.bepis.r2api.networking", BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
     public class Plugin : BaseUnityPlugin
@@ -105,12 +106,14 @@ namespace SelriVo
             Step("BastionFeature", () => BastionFeature.Register(Logger));
             Step("RustyNailFeature", () => RustyNailFeature.Register(Logger));
             Step("ElitesFeature", () => ElitesFeature.Register(Logger));
+            Step("TempestHealthItem", () => TempestHealthItem.Register(Logger));
             registerMs = sw.ElapsedMilliseconds - registerMs;
 
             var constructMs = sw.ElapsedMilliseconds;
             // Cfg must exist before any feature is built, since every constructor binds its
             // entries through it.
             _cfg = new Cfg(Config, Logger);
+            TempestDifficulty.Register(Logger, _cfg);
             // Probe is kept in a property as well as the list so other code can reach it; being
             // first, it is enabled before the rest.
             Probe = new Probe(_cfg, Logger);
@@ -144,6 +147,7 @@ namespace SelriVo
             _features.Add(new GameFixesFeature(_cfg, Logger));
             _features.Add(new BazaarFeature(_cfg, Logger));
             _features.Add(new ElitesFeature(_cfg, Logger));
+            _features.Add(new TempestFeature(_cfg, Logger));
             constructMs = sw.ElapsedMilliseconds - constructMs;
             if (constructMs >= 5)
             {
