@@ -155,6 +155,7 @@ namespace SelriVo
 
         public AegisFeature(Cfg cfg, ManualLogSource log)
             : base("Aegis", cfg, log,
+                   "Vampiric Aegis (green) and Devourer Aegis (void) items: 5% chance to block; on a block they steal health from the attacker (green) or from every nearby enemy (void). Off: the items exist but do nothing.",
                    "Itens Égide Vampírica (verde) e Égide do Devorador (void): 5% de chance de bloquear; " +
                    "ao bloquear, roubam vida do agressor (verde) ou de todos os inimigos próximos (void). " +
                    "Desligado: os itens existem mas não fazem nada.", true)

@@ -67,6 +67,7 @@ namespace SelriVo
 
         public BastionFeature(Cfg cfg, ManualLogSource log)
             : base("Bastion", cfg, log,
+                   "Bastion item (red): shield of 40% of max health per stack, and the shield recharges 2 s after the last hit (game: 7 s). Off: the item exists but does nothing.",
                    "Item Bastião (vermelho): escudo de 40% da vida máxima por cópia e recarga do escudo 2 s depois do " +
                    "último golpe (jogo: 7 s). Desligado: o item existe mas não faz nada.", true)
         { }

@@ -39,6 +39,7 @@ internal static class ItemClassifier
             case ItemTier.VoidTier2:
             case ItemTier.VoidTier3:
             case ItemTier.VoidBoss:       return ItemKind.Void;
+            case ItemTier.NoTier:         return ItemKind.NoTier;
             // Any tier not listed here is Forbidden.
             default:                      return ItemKind.Forbidden;
         }

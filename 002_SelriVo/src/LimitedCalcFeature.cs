@@ -32,6 +32,7 @@ namespace SelriVo
 
         public LimitedCalcFeature(Cfg cfg, ManualLogSource log) : base(
             "LimitedCalc", cfg, log,
+            "Limited calculation: lowers the FPS cost of items with many stacks (Bustling Fungus, Bundle of Fireworks and Ghor's Tome) without removing the effect. Pick each item's mode in the LimitedCalc.* sections.",
             "Cálculo limitado: reduz o peso no FPS de itens com muitas cópias (Bustling Fungus, Bundle of Fireworks" +
             " e Ghor's Tome) sem tirar o efeito. Escolha o modo de cada item nas seções LimitedCalc.*.", true)
         {
@@ -58,11 +59,13 @@ namespace SelriVo
                 Register = register,
                 Unregister = unregister,
                 Mode = Cfg.Bind(section, "Mode", defaultMode,
+                    "Off = as in the game. Clamp = the item works as if it had at most Limit stacks. Aggregate = Fireworks: fewer missiles, each stronger, same total damage; Ghor's Tome: fewer gold packs, each worth more, same expected gold; for the Fungus it is the same as Clamp.",
                     "Off = como no jogo. Clamp = o item funciona como se tivesse no máximo Limit cópias. " +
                     "Aggregate = Fireworks: menos mísseis, cada um mais forte, mesmo dano total; " +
                     "Ghor's Tome: menos pacotes de ouro, cada um vale mais, mesmo ouro esperado; " +
                     "no Fungus é igual a Clamp."),
                 Limit = Cfg.Bind(section, "Limit", defaultLimit,
+                    "Maximum stacks counted in the Clamp and Aggregate modes (minimum 1).",
                     "Máximo de cópias consideradas nos modos Clamp e Aggregate (mínimo 1)."),
             };
             // Config changes rebuild the policy at once. Hooks only follow the change while the

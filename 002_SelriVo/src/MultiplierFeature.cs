@@ -40,16 +40,21 @@ namespace SelriVo
 
         public MultiplierFeature(Cfg cfg, ManualLogSource log) : base(
             "Multiplier", cfg, log,
+            "Item multiplier: each item a player picks up yields several copies (see Value). Starting items, items from monsters, scrap and temporary items are not multiplied. Only the host needs to turn it on.",
             "Multiplicador de itens: cada item que um jogador pega rende várias cópias (veja Value). " +
             "Itens iniciais, de monstros, scrap e temporários não multiplicam. Só o host precisa ligar.", true)
         {
             _value = cfg.Bind("Multiplier", "Value", 10,
+                $"How many copies in total each collected item yields (1 = normal, 2 = double, 10 = ten copies). Below 1 falls back to {10}.",
                 $"Quantas cópias no total cada item coletado rende (1 = normal, 2 = dobra, 10 = dez cópias). Menor que 1 volta para {10}.");
             _includeLunar = cfg.Bind("Multiplier", "IncludeLunar", true,
+                "Also multiplies lunar (blue) items. Off: lunar items come as 1 copy.",
                 "Também multiplica itens lunares (azuis). Desligado: lunares vêm em 1 cópia.");
             _includeVoid = cfg.Bind("Multiplier", "IncludeVoid", true,
+                "Also multiplies void (purple) items. Off: void items come as 1 copy.",
                 "Também multiplica itens void (roxos). Desligado: void vêm em 1 cópia.");
             _stackCap = cfg.Bind("Multiplier", "StackCap", 150,
+                "Cap of copies of one item per player (any item). Multiplying and sharing stop at the cap; an item picked up with the stack already at the cap vanishes (chat notice). Printer, cauldron and give_item do not pass through here. 0 = no limit.",
                 "Teto de cópias de um mesmo item por jogador (qualquer item). A multiplicação e o compartilhamento " +
                 "param no teto; item pego com o stack já no teto some (aviso no chat). Impressora, caldeirão e " +
                 "give_item não passam por aqui. 0 = sem limite.");

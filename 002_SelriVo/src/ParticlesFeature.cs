@@ -34,21 +34,27 @@ namespace SelriVo
 
         public ParticlesFeature(Cfg cfg, ManualLogSource log) : base(
             "Particles", cfg, log,
+            "Particle cap: limits how many times per second each kind of effect appears (all but those in the Exempt list). Applies to what you show and to what you send to others (host and clients with the mod). Does not change damage.",
             "Teto de partículas: limita quantas vezes por segundo cada tipo de efeito aparece (todos, menos os da lista Exempt). " +
             "Vale para o que você mostra e para o que você envia aos outros (host e clientes com o mod). Não muda dano.", true)
         {
             _list = cfg.Bind("Particles", "Exempt", "BladeComboSwingEffect",
+                "Effects that are NEVER limited, comma-separated (default: Mercenary's swings). All the others follow MaxPerSecond (or RaisedMaxPerSecond, if they are in Raised). To find the names, turn on CountSpawns and use the selrivo_effects command.",
                 "Efeitos que NUNCA são limitados, separados por vírgula (padrão: golpes do Mercenary). Todos os outros seguem MaxPerSecond " +
                 "(ou RaisedMaxPerSecond, se estiverem em Raised). Para descobrir os nomes, ligue CountSpawns e use o " +
                 "comando selrivo_effects.");
             _max = cfg.Bind("Particles", "MaxPerSecond", 10,
+                "Maximum times per second each kind of effect appears/is sent (each kind has its own count); the excess is neither shown nor sent. 0 = no cap.",
                 "Máximo de vezes por segundo que cada tipo de efeito aparece/é enviado (cada tipo tem a sua conta); o excesso não é mostrado nem enviado. 0 = sem teto.");
             _raisedList = cfg.Bind("Particles", "Raised", "OmniExplosionVFXQuick",
+                "Effects with their own, higher cap (RaisedMaxPerSecond), comma-separated (default: explosions). If the same name is in Exempt, Exempt wins.",
                 "Efeitos com teto próprio, maior (RaisedMaxPerSecond), separados por vírgula (padrão: explosões). " +
                 "Se o mesmo nome estiver em Exempt, vale Exempt.");
             _raisedMax = cfg.Bind("Particles", "RaisedMaxPerSecond", 60,
+                "Maximum per second for each effect in the Raised list. 0 = no cap for them.",
                 "Máximo por segundo para cada efeito da lista Raised. 0 = sem teto para eles.");
             _count = cfg.Bind("Particles", "CountSpawns", false,
+                "Counts how many times each effect appears, to find which weigh the most (selrivo_effects command; the list also goes to the console/log at each new phase). Small cost; turn it off after choosing.",
                 "Conta quantas vezes cada efeito aparece, para descobrir quais mais pesam (comando selrivo_effects; " +
                 "a lista também sai no console/log a cada fase nova). Custo pequeno; desligue depois de escolher.");
             // Only Exempt, MaxPerSecond and CountSpawns trigger SyncHook. The Raised settings just

@@ -77,9 +77,9 @@ namespace SelriVo
             {
                 Overlay.Install(gameObject);
                 DropMenu.Install(gameObject, Config.Bind("Drop", "MenuKey", "F7",
-                    "Tecla (UnityEngine.KeyCode, ex.: F7, G, Insert) que abre o menu na tela para soltar itens."));
+                    "Key (UnityEngine.KeyCode, e.g. F7, G, Insert) that opens the on-screen menu for dropping items."));
                 StatsPanel.Install(gameObject, Config.Bind("Stats", "MenuKey", "F8",
-                    "Tecla (UnityEngine.KeyCode) que abre/fecha a tela de status: atributos atuais e totais da run (dano, cura, dano recebido)."));
+                    "Key (UnityEngine.KeyCode) that cycles the stats screen: your bar above the skills, the table of every player's current stats (health, speed, damage, regen, armor, level, attack speed), then closed."));
             });
             // Outside Step, so its time counts toward the total only and never appears in the slow
             // list.

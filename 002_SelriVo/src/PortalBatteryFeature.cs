@@ -119,7 +119,7 @@ public sealed class PortalBatteryFeature : Feature
     }
 
     public PortalBatteryFeature(Cfg cfg, ManualLogSource log)
-        : base("PortalBattery", cfg, log, "Item Bateria do Portal (verde): zonas de carga (teleportador etc.) carregam +10% mais rápido por cópia do time. Desligado: o item existe mas não faz nada.", defaultEnabled: true)
+        : base("PortalBattery", cfg, log, "Portal Battery item (green): charge zones (teleporter etc.) charge 10% faster per stack on the team. Off: the item exists but does nothing.", "Item Bateria do Portal (verde): zonas de carga (teleportador etc.) carregam +10% mais rápido por cópia do time. Desligado: o item existe mas não faz nada.", defaultEnabled: true)
     {
         _applyRate = ApplyRate;
     }

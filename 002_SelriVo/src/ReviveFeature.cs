@@ -207,10 +207,11 @@ public sealed class ReviveFeature : Feature
 
     public ReviveFeature(Cfg cfg, ManualLogSource log)
         : base("Revive", cfg, log,
+            "Resurrection artifact: with the artifact enabled in the lobby, whoever dies leaves a tombstone; an ally standing near it for a few seconds revives the player (half health), paying half of their own health. Only makes sense in multiplayer.",
             "Artefato da Ressurreição: com o artefato ativado no lobby, quem morre deixa uma lápide; um aliado perto dela por alguns segundos revive o jogador (metade da vida), pagando metade da própria vida. Só faz sentido em multiplayer.", true)
     {
-        _radius = cfg.Bind("Revive", "Radius", 4f, "Distância (metros) da lápide em que o aliado precisa ficar.");
-        _seconds = cfg.Bind("Revive", "RequiredSeconds", 3f, "Segundos seguidos perto da lápide para reviver. Sair de perto zera o tempo.");
+        _radius = cfg.Bind("Revive", "Radius", 4f, "Distance (meters) from the tombstone within which the ally has to stay.", "Distância (metros) da lápide em que o aliado precisa ficar.");
+        _seconds = cfg.Bind("Revive", "RequiredSeconds", 3f, "Seconds in a row near the tombstone to revive. Walking away resets the time.", "Segundos seguidos perto da lápide para reviver. Sair de perto zera o tempo.");
         Refresh();
         _radius.SettingChanged += (_, _) => Refresh();
         _seconds.SettingChanged += (_, _) => Refresh();

@@ -96,9 +96,10 @@ namespace SelriVo
         }
 
         public VoidBountyFeature(Cfg cfg, ManualLogSource log)
-            : base("VoidBounty", cfg, log, "Artefato do Vazio: com ele ativado no lobby, +ExtraChests baús do Vazio por estágio, todos sorteando entre todos os itens do Vazio; inimigos com +50% de vida.", true)
+            : base("VoidBounty", cfg, log, "Void artifact: with it enabled in the lobby, +ExtraChests Void chests per stage, each rolling among all Void items; enemies get +50% health.", "Artefato do Vazio: com ele ativado no lobby, +ExtraChests baús do Vazio por estágio, todos sorteando entre todos os itens do Vazio; inimigos com +50% de vida.", true)
         {
             _extra = cfg.Bind("VoidBounty", "ExtraChests", 5,
+                "Extra Void chests in each stage while the artifact is active.",
                 "Baús do Vazio a mais em cada estágio com o artefato ativo.");
         }
 

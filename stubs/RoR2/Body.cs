@@ -227,6 +227,8 @@ namespace RoR2
                 if (want) AddBuff(want);
             }
             UpdateItemBehavior<Items.MushroomBodyBehavior>(RoR2Content.Items.Mushroom);
+            Items.GhostBladesBehavior blades = UpdateItemBehavior<Items.GhostBladesBehavior>(GameContent.GhostBlades);
+            if (blades) blades.bladePrefab = GameContent.GhostBladeProjectile;
             Keep<TeleportOnLowHealthBehavior>(RoR2Content.Items.UnstableTransmitter, t => t.itemDef = RoR2Content.Items.UnstableTransmitter);
             Keep<BarrageOnBossBehaviour>(RoR2Content.Items.WarBonds, null);
             Keep<MeteorAttackOnHighDamageBodyBehavior>(RoR2Content.Items.RunicLens, null);

@@ -382,6 +382,7 @@ namespace RoR2
             GameObject chest = card.DoSpawn(at, Quaternion.identity, new DirectorSpawnRequest(card, new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Direct, position = at }, new Xoroshiro128Plus((ulong)Time.frameCount))).spawnedInstance;
             PurchaseInteraction pi = chest.GetComponent<PurchaseInteraction>();
             pi.Networkcost = cost;
+            Frame.Run(); // the chest stands for a frame before it is opened: its Start rolls the item inside
             uint before = m.money;
             Interactor interactor = b.GetComponent<Interactor>();
             if (pi.GetInteractability(interactor) != Interactability.Available)
@@ -391,6 +392,45 @@ namespace RoR2
             }
             interactor.AttemptInteraction(chest);
             Debug.Log($"{Util.GetBestMasterName(m)} opened {chest.name} for {cost} gold: {before} -> {m.money}.");
+        }
+
+        [ConCommand(commandName = "give_coins", flags = ConVarFlags.ExecuteOnServer, helpText = "A player picks up lunar coins: give_coins N [player]")]
+        private static void CcGiveCoins(ConCommandArgs args)
+        {
+            RequireRun();
+            args.CheckArgumentCount(1);
+            if (!uint.TryParse(args[0], out uint n)) throw new ConCommandException("N must be a whole number >= 0.");
+            PlayerCharacterMasterController pc = Player(args.Count > 1 ? args[1] : null).playerCharacterMasterController;
+            pc.lunarCoins += n;
+            Debug.Log($"{pc.GetDisplayName()} picked up {n} lunar coin(s): now {pc.lunarCoins}.");
+        }
+
+        [ConCommand(commandName = "interact", flags = ConVarFlags.ExecuteOnServer, helpText = "A player walks up to a purchasable of the stage and uses it: interact OBJECT[#n] [player] (e.g. Chest1#2, LunarChest)")]
+        private static void CcInteract(ConCommandArgs args)
+        {
+            RequireRun();
+            args.CheckArgumentCount(1);
+            CharacterMaster m = Player(args.Count > 1 ? args[1] : null);
+            CharacterBody b = LivingBody(m);
+            string name = args[0];
+            int nth = 1, hash = name.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), out int k)) { name = name.Substring(0, hash); nth = k; }
+            PurchaseInteraction[] all = UnityEngine.Object.FindObjectsOfType<PurchaseInteraction>();
+            var found = all.Where(p => string.Equals(p.name.Replace("(Clone)", ""), name, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (nth < 1 || nth > found.Count) throw new ConCommandException($"No '{args[0]}' here. Purchasables: {string.Join(", ", all.Select(p => p.name.Replace("(Clone)", "")).Distinct())}");
+            PurchaseInteraction pi = found[nth - 1];
+            TeleportHelper.TeleportBody(b, pi.transform.position + pi.transform.forward * 2f);
+            PlayerCharacterMasterController pc = m.playerCharacterMasterController;
+            uint gold = m.money, coins = pc ? pc.lunarCoins : 0u;
+            Interactor interactor = b.GetComponent<Interactor>();
+            Interactability can = pi.GetInteractability(interactor);
+            if (can != Interactability.Available)
+            {
+                Debug.Log($"{Util.GetBestMasterName(m)} cannot use {pi.name} ({can}; cost {pi.cost} {pi.costType}).");
+                return;
+            }
+            interactor.AttemptInteraction(pi.gameObject);
+            Debug.Log($"{Util.GetBestMasterName(m)} uses {pi.name} for {pi.cost} {pi.costType}: gold {gold} -> {m.money}, lunar coins {coins} -> {(pc ? pc.lunarCoins : 0u)}.");
         }
 
         [ConCommand(commandName = "spawn", flags = ConVarFlags.ExecuteOnServer, helpText = "The monster director spawns monsters: spawn BODY [elite] [n]")]
@@ -456,7 +496,8 @@ namespace RoR2
             CharacterBody b = LivingBody(m);
             Vector3 aim = b.inputBank ? b.inputBank.aimDirection : b.transform.forward;
             ProjectileManager.instance.FireProjectile(prefab, b.corePosition, Util.QuaternionSafeLookRotation(aim), b.gameObject, b.damage, 0f, Util.CheckRoll(b.crit, m));
-            Debug.Log($"{Util.GetBestMasterName(m)} fires {prefab.name}.");
+            ProjectileDamage shot = ProjectileManager.instance.lastFired ? ProjectileManager.instance.lastFired.GetComponent<ProjectileDamage>() : null;
+            Debug.Log($"{Util.GetBestMasterName(m)} fires {prefab.name}: " + (shot ? $"damage {shot.damage:0.##}." : "no projectile came out."));
         }
 
         [ConCommand(commandName = "teleporter", flags = ConVarFlags.ExecuteOnServer, helpText = "The players go to the teleporter, start its event and hold the zone until it is charged.")]
@@ -474,7 +515,7 @@ namespace RoR2
                 first = first ? first : b;
             }
             if (!first) throw new ConCommandException("No living player.");
-            if (tp.isIdle) first.GetComponent<Interactor>().AttemptInteraction(tp.gameObject);
+            if (tp.isIdle) tp.OnInteractionBegin(first.GetComponent<Interactor>()); // the teleporter itself, not the Primordial one's toggle
             float start = Run.instance.GetRunStopwatch();
             int frames = RunFrames(1800f, () => !tp || tp.isCharged || !Run.instance || Run.instance.isGameOverServer);
             if (!tp) { Debug.Log("The teleporter is gone."); return; }

@@ -81,13 +81,14 @@ namespace RoR2
     public class CharacterDeathBehavior : MonoBehaviour
     {
         public EntityStateMachine deathStateMachine;
-        public Func<EntityStates.EntityState> deathState;
+        /// <summary>The death state's type (assembly-qualified name): a type, not a delegate, so clones keep it.</summary>
+        public string deathState;
         public bool OnDeath()
         {
-            if (deathState == null) return false;
+            if (string.IsNullOrEmpty(deathState)) return false;
             EntityStateMachine esm = deathStateMachine ? deathStateMachine : GetComponent<EntityStateMachine>();
             if (!esm) return false;
-            esm.SetState(deathState());
+            esm.SetState((EntityStates.EntityState)Activator.CreateInstance(Type.GetType(deathState, true)));
             return true;
         }
     }
@@ -124,6 +125,9 @@ namespace RoR2
         public static GameEndingDef MainEnding { get; private set; }
         public static GameEndingDef StandardLoss { get; private set; }
         public static GameEndingDef ObliterationEnding { get; private set; }
+        /// <summary>The ghost blades item (a later expansion's) and its blade projectile.</summary>
+        public static ItemDef GhostBlades { get; private set; }
+        public static GameObject GhostBladeProjectile { get; private set; }
         public static ContentPack pack => s_pack;
 
         public static void EnsureBuilt()
@@ -274,7 +278,7 @@ namespace RoR2
             Child(model, "Muzzle"); Child(model, "Center");
             go.AddComponent<ModelLocator>().modelTransform = model.transform;
             CharacterDeathBehavior death = go.AddComponent<CharacterDeathBehavior>();
-            death.deathStateMachine = esm; death.deathState = deathState;
+            death.deathStateMachine = esm; death.deathState = deathState?.Invoke().GetType().AssemblyQualifiedName;
             s_pack.bodyPrefabs.Add(go);
             return go;
         }
@@ -431,6 +435,7 @@ namespace RoR2
             DLC1Content.Items.MushroomVoid = Item("MushroomVoid", ItemTier.VoidTier1, "Weeping Fungus", ItemTag.Healing);
             DLC1Content.Items.BleedOnHitVoid = Item("BleedOnHitVoid", ItemTier.VoidTier1, "Needletick", ItemTag.Damage);
             DLC1Content.Items.ExtraLifeVoid = Item("ExtraLifeVoid", ItemTier.VoidTier3, "Pluripotent Larva", ItemTag.Utility);
+            GhostBlades = Item("GhostBlades", ItemTier.NoTier, "Ghost Blades", ItemTag.Damage);
             ContagiousItem = ScriptableObject.CreateInstance<ItemRelationshipType>();
             ContagiousItem.name = "ContagiousItem";
             Addressables.Register("RoR2/DLC1/Common/ContagiousItem.asset", ContagiousItem);
@@ -512,6 +517,7 @@ namespace RoR2
             // projectiles
             ProjectilePrefab("MissileProjectile", true, 25f, "RoR2/Base/Common/MissileProjectile.prefab");
             ProjectilePrefab("FireworkProjectile", true, 30f);
+            GhostBladeProjectile = ProjectilePrefab("GhostBladeProjectile", true, 30f);
             foreach (string n in new[] { "StickyBomb", "FireMeatBall", "LightningStake", "DaggerProjectile", "EngiGrenadeProjectile", "ShurikenProjectile" })
                 ProjectilePrefab(n, n == "DaggerProjectile" || n == "ShurikenProjectile", 40f);
             GameObject echoProjectile = ProjectilePrefab("EchoHunterProjectile", true, 20f, "RoR2/Junk/EchoHunterProjectile.prefab");

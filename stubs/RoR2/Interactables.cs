@@ -24,8 +24,8 @@ namespace RoR2
         }
     }
 
-    public class PurchaseEvent : UnityEvent<Interactor> { }
-    public class DetailedPurchaseEvent : UnityEvent<CostTypeDef.PayCostContext, CostTypeDef.PayCostResults> { }
+    [Serializable] public class PurchaseEvent : UnityEvent<Interactor> { }
+    [Serializable] public class DetailedPurchaseEvent : UnityEvent<CostTypeDef.PayCostContext, CostTypeDef.PayCostResults> { }
 
     public class CostTypeDef
     {
@@ -177,9 +177,6 @@ namespace RoR2
             onDetailedPurchaseServer?.Invoke(ctx, results);
             onPurchase?.Invoke(activator);
             if (GlobalEventManager.instance) GlobalEventManager.instance.OnInteractionBegin(activator, gameObject);
-            if (!disableSpawnOnInteraction) available = false;
-            ChestBehavior chest = GetComponent<ChestBehavior>();
-            if (chest) chest.Open();
         }
     }
 
@@ -229,6 +226,8 @@ namespace RoR2
 
         private void OnEnable() => InstanceTracker.Add(this);
         private void OnDisable() => InstanceTracker.Remove(this);
+        // The prefab's purchase event opens the chest (a listener on onPurchase: replacing the event cuts it).
+        private void Awake() { PurchaseInteraction pi = GetComponent<PurchaseInteraction>(); if (pi) pi.onPurchase.AddListener(_ => Open()); }
         private void Start() { if (NetworkServer.active && !currentPickup.isValid) Roll(); }
 
         /// <summary>Draws the chest's item from its drop table.</summary>
@@ -243,6 +242,8 @@ namespace RoR2
         {
             if (isChestOpened) return;
             isChestOpened = true;
+            PurchaseInteraction pi = GetComponent<PurchaseInteraction>();
+            if (pi) pi.SetAvailable(false); // an opened chest is not bought again
             if (!currentPickup.isValid) Roll();
             ItemDrop();
         }

@@ -384,10 +384,13 @@ namespace RoR2.Projectile
         }
 
         /// <summary>Creates the projectile (hooked: On.RoR2.Projectile.ProjectileManager.FireProjectile_FireProjectileInfo).</summary>
-        public void FireProjectile(FireProjectileInfo fireProjectileInfo) => On.RoR2.Projectile.ProjectileManager.W_FireProjectile((s, i) => s.FireServer(i))(this, fireProjectileInfo);
+        public void FireProjectile(FireProjectileInfo fireProjectileInfo)
+        {
+            lastFired = null; // a call that the hooks stop creates nothing
+            On.RoR2.Projectile.ProjectileManager.W_FireProjectile((s, i) => s.FireServer(i))(this, fireProjectileInfo);
+        }
         private void FireServer(FireProjectileInfo info)
         {
-            lastFired = null;
             if (!info.projectilePrefab) return;
             GameObject go = Instantiate(info.projectilePrefab, info.position, info.rotation);
             ProjectileController pc = go.GetComponent<ProjectileController>() ?? go.AddComponent<ProjectileController>();

@@ -135,11 +135,12 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
-    public abstract class UnityEventBase { }
+    // Serializable: an instantiated copy gets its own event; runtime listeners are not copied.
+    [Serializable] public abstract class UnityEventBase { }
 
-    public class UnityEvent<T0> : UnityEventBase
+    [Serializable] public class UnityEvent<T0> : UnityEventBase
     {
-        private readonly List<UnityAction<T0>> _calls = new();
+        [NonSerialized] private readonly List<UnityAction<T0>> _calls = new();
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
         public void Invoke(T0 a) { foreach (UnityAction<T0> c in _calls.ToArray()) c(a); }
     }

@@ -6,9 +6,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Events
 {
-    public class UnityEvent<T0, T1> : UnityEventBase
+    [Serializable] public class UnityEvent<T0, T1> : UnityEventBase
     {
-        private readonly List<UnityAction<T0, T1>> _calls = new();
+        [NonSerialized] private readonly List<UnityAction<T0, T1>> _calls = new();
         public void AddListener(UnityAction<T0, T1> call) => _calls.Add(call);
         public void RemoveListener(UnityAction<T0, T1> call) => _calls.Remove(call);
         public void RemoveAllListeners() => _calls.Clear();
