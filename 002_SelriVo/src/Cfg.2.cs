@@ -57,6 +57,25 @@ namespace SelriVo
             Refresh();
         }
 
+        // Feature recém-chegada nasce DESLIGADA. A descrição avisa que mudar aqui
+        // vale a partir do próximo evento ou estágio.
+        public ConfigEntry<bool> BindEnabled(string section, string summary = null, bool defaultValue = false)
+        {
+            return Bind(section, "Enabled", defaultValue,
+                (summary ?? "Liga esta feature.") +
+                " Liga/desliga na hora; o efeito vale a partir do próximo evento ou estágio.");
+        }
+
+        // Idempotente: a mesma entrada não é registrada duas vezes.
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
+        {
+            var entry = _file.Bind(section, key, defaultValue, description);
+            // The entry is recorded only once, so Entries has no duplicates when Bind is called
+            // again with the same key.
+            if (!_entries.Contains(entry)) _entries.Add(entry);
+            return entry;
+        }
+
         private void Refresh()
         {
             VerboseLogging = _verboseLogging.Value;

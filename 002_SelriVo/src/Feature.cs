@@ -20,9 +20,6 @@ public abstract class Feature
         bool defaultEnabled = false)
         : this(name, cfg, log, cfg.BindEnabled(name, summaryEn, summaryPt, defaultEnabled)) { }
 
-    protected Feature(string name, Cfg cfg, ManualLogSource log, string summary, bool defaultEnabled)
-        : this(name, cfg, log, cfg.BindEnabled(name, summary, defaultEnabled)) { }
-
     protected Feature(string name, Cfg cfg, ManualLogSource log, ConfigEntry<bool> enabledEntry)
     {
         Name = name;

@@ -56,8 +56,6 @@ namespace RoR2
         private readonly Dictionary<string, (MethodInfo method, ConCommandAttribute attr)> _commands = new(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<Assembly> _scanned = new();
 
-        public IEnumerable<string> commandNames { get { Scan(); return _commands.Keys.OrderBy(k => k); } }
-        public string GetHelpText(string name) { Scan(); return _commands.TryGetValue(name, out var c) ? c.attr.helpText : null; }
 
         private void Scan()
         {
@@ -216,14 +214,6 @@ namespace RoR2
             return n;
         }
 
-        [ConCommand(commandName = "help", helpText = "Lists the console commands.")]
-        private static void CcHelp(ConCommandArgs args)
-        {
-            var sb = new StringBuilder("Commands:\n");
-            foreach (string n in Console.instance.commandNames) sb.Append("  ").Append(n).Append(" - ").Append(Console.instance.GetHelpText(n)).Append('\n');
-            Debug.Log(sb.ToString().TrimEnd('\n'));
-        }
-
         [ConCommand(commandName = "run_begin", flags = ConVarFlags.ExecuteOnServer, helpText = "Starts a run on stage 1: run_begin [difficulty] [artifact ...] [players=N] [seed=N]")]
         private static void CcRunBegin(ConCommandArgs args)
         {
@@ -297,21 +287,6 @@ namespace RoR2
             CharacterMaster m = Player(who);
             m.inventory.GiveItemPermanent(item, n);
             Debug.Log($"Gave {n} {ItemCatalog.GetItemDef(item).name} to {Util.GetBestMasterName(m)} (now {m.inventory.GetItemCountPermanent(item)}).");
-        }
-
-        [ConCommand(commandName = "remove_item", flags = ConVarFlags.ExecuteOnServer, helpText = "Removes items from a player's inventory: remove_item ITEM [n] [player]")]
-        private static void CcRemoveItem(ConCommandArgs args)
-        {
-            RequireRun();
-            args.CheckArgumentCount(1);
-            ItemIndex item = Item(args[0]);
-            int n = 1;
-            string who = null;
-            if (args.Count > 1 && !int.TryParse(args[1], out n)) { n = 1; who = args[1]; }
-            if (args.Count > 2) who = args[2];
-            CharacterMaster m = Player(who);
-            m.inventory.RemoveItemPermanent(item, n);
-            Debug.Log($"Removed {n} {ItemCatalog.GetItemDef(item).name} from {Util.GetBestMasterName(m)} (now {m.inventory.GetItemCountPermanent(item)}).");
         }
 
         [ConCommand(commandName = "pickup", flags = ConVarFlags.ExecuteOnServer, helpText = "A player walks over a pickup of the item or equipment: pickup ITEM [player]")]
@@ -531,25 +506,6 @@ namespace RoR2
             float s = args.GetArgFloat(0);
             int n = RunFrames(Math.Max(0f, s));
             Debug.Log($"Waited {s:0.##} s ({n} frames).");
-        }
-
-        [ConCommand(commandName = "status", helpText = "Shows the run: stage, time, difficulty, players and monsters.")]
-        private static void CcStatus(ConCommandArgs args)
-        {
-            Run run = Run.instance;
-            if (!run) { Debug.Log("No run."); return; }
-            var sb = new StringBuilder();
-            sb.Append($"Stage {run.stageClearCount + 1} ({(SceneCatalog.mostRecentSceneDef ? SceneCatalog.mostRecentSceneDef.cachedName : "?")}), {run.GetRunStopwatch():0} s, difficulty x{run.difficultyCoefficient:0.00}, monsters {TeamComponent.GetTeamMembers(TeamIndex.Monster).Count}\n");
-            foreach (PlayerCharacterMasterController pc in PlayerCharacterMasterController.instances)
-            {
-                CharacterMaster m = pc.master;
-                CharacterBody b = m.GetBody();
-                sb.Append($"  {pc.GetDisplayName()}: gold {m.money}, " + (b ? $"HP {b.healthComponent.health:0}/{b.maxHealth:0}, shield {b.healthComponent.shield:0}/{b.maxShield:0}, level {b.level:0}" : "dead"));
-                var items = m.inventory.itemAcquisitionOrder.Select(i => $"{ItemCatalog.GetItemDef(i).name}x{m.inventory.GetItemCountEffective(i)}").ToList();
-                EquipmentDef eq = EquipmentCatalog.GetEquipmentDef(m.inventory.currentEquipmentIndex);
-                sb.Append($", items [{string.Join(", ", items)}]{(eq ? ", equipment " + eq.name : "")}\n");
-            }
-            Debug.Log(sb.ToString().TrimEnd('\n'));
         }
     }
 }

@@ -141,7 +141,8 @@ public class ItemTests(Game game) : IDisposable
         Assert.InRange(beetle.healthComponent.health, before[beetle] * 0.92f - 0.1f, before[beetle] * 0.92f + 0.1f);
         Assert.Equal(before[Player()] + before[beetle] * 0.08f, Player().healthComponent.health, 0);
 
-        game.Run("remove_item SelriVoVampiricAegis 1", "give_item SelriVoDevourerAegis 1", "spawn LemurianBody");
+        Player().inventory.RemoveItemPermanent(ItemCatalog.FindItemIndex("SelriVoVampiricAegis"), 1);
+        game.Run("give_item SelriVoDevourerAegis 1", "spawn LemurianBody");
         TeleportHelper.TeleportBody(Monster("BeetleBody"), Player().footPosition + new Vector3(5f, 0f, 0f));
         TeleportHelper.TeleportBody(Monster("LemurianBody"), Player().footPosition + new Vector3(0f, 0f, -8f));
         before = UntilBlocked("hit BeetleBody 1 0.01");
@@ -166,7 +167,8 @@ public class ItemTests(Game game) : IDisposable
         h0 = hc.health;
         game.Run("wait 2");
         Assert.InRange(hc.health - h0 - regen, 10f - 1.3f, 10f + 1.3f); // 5/s at level 1, 1.25 every 0.25 s
-        game.Run("remove_item SelriVoSelfishFungus 1", "give_item SelriVoSelfishFungusVoid 1");
+        Player().inventory.RemoveItemPermanent(ItemCatalog.FindItemIndex("SelriVoSelfishFungus"), 1);
+        game.Run("give_item SelriVoSelfishFungusVoid 1");
         h0 = hc.health;
         game.Run("wait 2");
         Assert.InRange(hc.health - h0 - regen, 30f - 3.8f, 30f + 3.8f); // 15/s
@@ -206,7 +208,8 @@ public class ItemTests(Game game) : IDisposable
         Assert.InRange(before - nailed.health, 10f + damage * (0.1f + 0.001f * 980) - 0.05f, 10f + damage * (0.1f + 0.001f * 980) + 0.05f);
         Assert.True(nailed.GetComponent<DotController>().HasDotActive(DotController.DotIndex.Bleed));
 
-        game.Run("remove_item SelriVoRustyNailStack 981", "give_item SelriVoVoidSpikeStack 197", "spawn BeetleBody");
+        Player().inventory.RemoveItemPermanent(ItemCatalog.FindItemIndex("SelriVoRustyNailStack"), 981);
+        game.Run("give_item SelriVoVoidSpikeStack 197", "spawn BeetleBody");
         var beetles = Monsters("BeetleBody");
         var spiked = beetles[^1].healthComponent;
         before = spiked.health;
