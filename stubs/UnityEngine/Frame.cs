@@ -91,6 +91,7 @@ namespace UnityEngine
 
                 s_screen = new StringBuilder();
                 GUI.BeginFrame();
+                StartNew(); // a screen enabled by this frame's Update draws in this frame
                 ForEachBehaviour(b => Send(b, "OnGUI"));
                 DrawUIText();
 
