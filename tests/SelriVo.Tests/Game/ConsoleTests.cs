@@ -194,12 +194,18 @@ public class ConsoleTests(Game game)
             enabled.BoxedValue = true;
             var log = game.Run("selrivo_probe_label win,a", "run_begin", "wait 31", "selrivo_probe_begin manual1", "wait 2", "selrivo_probe_end");
             Assert.Contains("Janelas automáticas rotuladas como 'win;a'.", log);
-            var auto = Regex.Match(log, @"\[Probe\] Fase '(win;a-\d+)': 30\.0s, 1501 frames, média 20\.00 ms").Groups[1].Value;
+            // The automatic window is closed on a background thread: its CSV row, then its log line,
+            // land when that finishes, maybe after these commands' output was taken. The loader's
+            // log file keeps the line whenever it comes.
+            string Auto()
+            {
+                using var r = new StreamReader(new FileStream(Logger.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                return Regex.Match(log + r.ReadToEnd(), @"\[Probe\] Fase '(win;a-\d+)': 30\.0s, 1501 frames, média 20\.00 ms").Groups[1].Value;
+            }
+            var auto = Auto();
+            for (int i = 0; i < 200 && auto.Length == 0; i++) { Thread.Sleep(50); auto = Auto(); }
             Assert.NotEmpty(auto);
             Assert.Matches(@"Fase 'manual1': 2\.\ds, 10\d frames, média 20\.00 ms, p95 20\.00 ms .* -> .*selrivo-probe\.csv", log);
-            // The automatic window is written from a background thread.
-            for (int i = 0; i < 100 && !File.ReadAllText(csv).Contains("," + auto + ","); i++)
-                Thread.Sleep(50);
             var lines = File.ReadAllLines(csv);
             Assert.StartsWith("utc,game_version,mod_version,phase,duration_s,frames,mean_ms,p95_ms,", lines[0]);
             Assert.Contains(lines, l => l.Contains($",{ModInfo.Version},{auto},30.0,1501,20.000,20.000,"));
@@ -219,10 +225,18 @@ public class ConsoleTests(Game game)
         var dir = NewFolder();
         var beat = Path.Combine(dir, "BepInEx", "selrivo-heartbeat.txt");
         File.WriteAllText(beat, "2020-01-01 00:00:00 | estágio velho");
-        string during = null;
+        string during = "";
 
-        // No line is typed for 7 s during the stage: the game stops updating.
-        var output = HostProcess(dir, "run_begin", 7000, (Action)(() => during = File.ReadAllText(beat)), "next_stage", "quit");
+        // No line is typed during the stage: the game stops updating until the watchdog's heartbeat
+        // (every 5 s from its own thread, just before its stall check) shows a gap of 3 s or more.
+        var output = HostProcess(dir, "run_begin", (Action)(() =>
+        {
+            for (int i = 0; i < 300 && !Regex.IsMatch(during, @"\| estágio \w+ \| último frame há ([3-9]|\d\d)"); i++)
+            {
+                Thread.Sleep(100);
+                try { during = File.ReadAllText(beat); } catch (IOException) { }
+            }
+        }), "next_stage", "quit");
 
         Assert.Contains("[Vigia] a sessão anterior não fechou normalmente (travou ou foi encerrada à força). Último sinal: 2020-01-01 00:00:00 | estágio velho", output);
         var stage = Regex.Match(output, @"\[Estágio\] (\w+) concluído: \d+ s \| pior frame \d+ ms \| abates 0 \| monstros pico \d+ \|").Groups[1].Value;

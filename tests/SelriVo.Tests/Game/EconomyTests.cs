@@ -78,7 +78,8 @@ public class EconomyTests(Game game)
             "buy 25", "buy 30 2", "buy 10", "selrivo_spend", "run_end");
         Assert.Contains("Player 1 | 2 | 35\nPlayer 2 | 1 | 30\nTotal | | 65", log.Replace("\r", ""));
         string[] rows = [];
-        for (int i = 0; i < 100 && rows.Length < 2; i++)
+        // Written from the background; a row of an earlier run's write may land here first.
+        for (int i = 0; i < 100 && !(rows.Any(r => r.EndsWith(",Player 1,2,35")) && rows.Any(r => r.EndsWith(",Player 2,1,30"))); i++)
         {
             System.Threading.Thread.Sleep(50);
             rows = File.Exists(csv) ? File.ReadAllLines(csv).Skip(Math.Max(1, before)).ToArray() : [];
@@ -90,7 +91,8 @@ public class EconomyTests(Game game)
     [Fact]
     public void BazaarKeepsGoldPricesByThePreviousStageSellsItsItemsAndTheLunarPodTradesWithinItsLimit()
     {
-        game.Run("run_begin", "next_stage");
+        // A fixed seed fixes the shop: its first chest sells temporary items, and no other chest shows its item.
+        game.Run("run_begin seed=22", "next_stage");
         float coef = Run.instance.difficultyCoefficient; // stage 2's, read as it starts
         var log = game.Run("give_money 1000", "give_coins 5", "wait 30", "next_stage bazaar", "wait 4");
         Assert.Contains("[Bazaar] portal do bazar: ouro de 1 jogador(es) guardado", log);
@@ -113,11 +115,12 @@ public class EconomyTests(Game game)
         Assert.InRange(chest.cost, Low(25, mult), High(25, mult));
         // Captain's hacking beacon (no command reaches it) is refused at a gold chest of the shop.
         Assert.False(EntityStates.CaptainSupplyDrop.HackingMainState.PurchaseInteractionIsValidTarget(chest));
+        int Shown() => UnityEngine.Object.FindObjectsOfType<GenericPickupController>().Count(g => g.pickup.pickupIndex == shown);
+        int before = Shown();
         log = game.Run("interact Chest1", "wait 2");
         Assert.Contains($"gold 1000 -> {1000 - chest.cost}", log);
-        // One copy, or TemporaryAmount copies from a temporary chest; the display stays, the chest stays for sale.
-        int dropped = UnityEngine.Object.FindObjectsOfType<GenericPickupController>().Count(g => g.pickup.pickupIndex == shown) - 1;
-        Assert.Contains(dropped, new[] { 1, 5 });
+        // TemporaryAmount (5) copies from the temporary chest; the display stays, the chest stays for sale.
+        Assert.Equal(5, Shown() - before);
         Assert.True(chest.available);
 
         log = game.Run("interact LunarChest", "interact LunarChest", "interact LunarChest", "interact LunarChest");

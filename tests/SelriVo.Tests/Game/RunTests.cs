@@ -56,6 +56,7 @@ public class RunTests(Game game)
     public void ProgressionScoresRunsMovesTheLevelAndScalesTheNextDirector()
     {
         string state = Path.Combine(Paths.ConfigPath, "selrivo-progress.txt"), csv = Path.Combine(Paths.BepInExRootPath, "selrivo-runs.csv");
+        File.Delete(state); // the reset writes it again from the background: a level=0 left by an earlier session proves nothing
         game.Run("selrivo_progress_reset");
         Until(_ => File.Exists(state) && File.ReadAllText(state).Contains("level=0"));
 
