@@ -139,7 +139,8 @@ public class ItemTests(Game game) : IDisposable
         var beetle = Monster("BeetleBody");
         var before = UntilBlocked("hit BeetleBody 1 0.01");
         Assert.InRange(beetle.healthComponent.health, before[beetle] * 0.92f - 0.1f, before[beetle] * 0.92f + 0.1f);
-        Assert.Equal(before[Player()] + before[beetle] * 0.08f, Player().healthComponent.health, 0);
+        float healed = before[Player()] + before[beetle] * 0.08f; // plus a frame of regen
+        Assert.InRange(Player().healthComponent.health, healed - 0.3f, healed + 0.3f);
 
         Player().inventory.RemoveItemPermanent(ItemCatalog.FindItemIndex("SelriVoVampiricAegis"), 1);
         game.Run("give_item SelriVoDevourerAegis 1", "spawn LemurianBody");
