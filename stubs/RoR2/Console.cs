@@ -227,7 +227,7 @@ namespace RoR2
                 if (a.StartsWith("seed=", StringComparison.OrdinalIgnoreCase)) { if (!ulong.TryParse(a.Substring(5), out ulong s)) throw new ConCommandException("seed=N needs a whole number."); seed = s; continue; }
                 if (a.StartsWith("players=", StringComparison.OrdinalIgnoreCase)) { if (!int.TryParse(a.Substring(8), out players) || players < 1) throw new ConCommandException("players=N needs N >= 1."); continue; }
                 if (i == 0 && DifficultyCatalog.FindDifficultyIndex(a) is DifficultyIndex d && d != DifficultyIndex.Invalid) { diff = d; continue; }
-                ArtifactDef art = ArtifactCatalog.FindArtifactDef(a) ?? ArtifactCatalog.FindArtifactDef("SelriVo" + a);
+                ArtifactDef art = ArtifactCatalog.FindArtifactDef(a);
                 if (!art) throw new ConCommandException($"No difficulty or artifact '{a}'.");
                 artifacts.Add(art);
             }

@@ -17,7 +17,7 @@ public class EconomyTests(Game game)
     [Fact]
     public void TitheTurnsGoldIntoDirectorCreditCappedPerSecondAndThanksAtStageEnd()
     {
-        var log = game.Run("run_begin Tithe", "give_money 100", "give_money 3000", "next_stage", "run_end");
+        var log = game.Run("run_begin SelriVoTithe", "give_money 100", "give_money 3000", "next_stage", "run_end");
         // 10% of 100; then 10% of 3000 trimmed to what is left of the 150 per second.
         var first = Regex.Match(log, @"\[Gold\] \+100 ouro de Player 1 => \+10\.0 crédito em (\d+) diretor");
         Assert.True(first.Success, log);
@@ -33,7 +33,7 @@ public class EconomyTests(Game game)
         string log = "";
         for (int seed = 12; seed < 112 && !log.Contains("baú trocado"); seed++)
         {
-            log = game.Run($"run_begin Tax seed={seed}", "give_item SelriVoTaxReliefWhite", "buy 0");
+            log = game.Run($"run_begin SelriVoTax seed={seed}", "give_item SelriVoTaxReliefWhite", "buy 0");
             if (!log.Contains("baú trocado")) game.Run("run_end");
         }
         var swap = Regex.Match(log, @"já tem SelriVoTaxReliefWhite: baú trocado por ItemIndex\.(\w+)");
@@ -57,7 +57,7 @@ public class EconomyTests(Game game)
     [Fact]
     public void CapitalismItemsCapAtOneCutTheTaxAndRaiseGold()
     {
-        var log = game.Run("run_begin Tax", "give_item SelriVoTaxReliefWhite 3", "give_item SelriVoTaxReliefGreen",
+        var log = game.Run("run_begin SelriVoTax", "give_item SelriVoTaxReliefWhite 3", "give_item SelriVoTaxReliefGreen",
             "pickup SelriVoTaxReliefRed", "pickup SelriVoTaxReliefRed", "give_money 100", "buy 10");
         Assert.Contains("Gave 3 SelriVoTaxReliefWhite to Player 1 (now 1).", log);
         Assert.Contains("picked up ItemIndex.SelriVoTaxReliefRed (now 1).", log);
@@ -141,7 +141,7 @@ public class EconomyTests(Game game)
         try
         {
             foreach (var (section, key, value) in set) cfg[section, key].BoxedValue = value;
-            var log = game.Run("run_begin Tithe Tax", "spawn BeetleBody 3", "give_money 100", "buy 0", "buy 0", "buy 0", "buy 0");
+            var log = game.Run("run_begin SelriVoTithe SelriVoTax", "spawn BeetleBody 3", "give_money 100", "buy 0", "buy 0", "buy 0", "buy 0");
             // Three monsters alive: the Tithe holds its credit back.
             Assert.DoesNotContain("[Gold] +100", log);
             // 110 - 3 x 33 leaves 11: the fourth tax kills.

@@ -60,7 +60,7 @@ public class ItemTests(Game game) : IDisposable
     [Fact]
     public void CommunismGivesTheOtherLivingPlayerTheMultipliedCopies()
     {
-        game.Run("run_begin Communism players=2", "pickup Hoof");
+        game.Run("run_begin SelriVoCommunism players=2", "pickup Hoof");
         Assert.Equal(10, Count("Hoof", 2));
         game.Run("kill 2", "pickup Syringe");
         Assert.Equal(10, Count("Syringe", 1));
@@ -70,7 +70,7 @@ public class ItemTests(Game game) : IDisposable
     [Fact]
     public void DropHandsBackHeldCopiesThatComeBackUnmultipliedAndUnshared()
     {
-        game.Run("run_begin Communism players=2", "give_item Hoof 12");
+        game.Run("run_begin SelriVoCommunism players=2", "give_item Hoof 12");
         var log = game.Run("selrivo_drop Hoof 20");
         Assert.Contains("Dropped: 10x Paul's Goat Hoof.", log);
         Assert.Equal(2, Count("Hoof"));
@@ -147,7 +147,7 @@ public class ItemTests(Game game) : IDisposable
         TeleportHelper.TeleportBody(Monster("BeetleBody"), Player().footPosition + new Vector3(5f, 0f, 0f));
         TeleportHelper.TeleportBody(Monster("LemurianBody"), Player().footPosition + new Vector3(0f, 0f, -8f));
         before = UntilBlocked("hit BeetleBody 1 0.01");
-        var monsters = TeamComponent.GetTeamMembers(TeamIndex.Monster).Select(t => t.body).ToList();
+        var monsters = TeamComponent.GetTeamMembers(TeamIndex.Monster).Select(t => t.body).Where(before.ContainsKey).ToList(); // not one the director spawned in that frame
         Assert.Contains(Monster("LemurianBody"), monsters);
         foreach (var b in monsters) // 3% of everyone within 13 m, nothing from the others
         {
@@ -190,7 +190,7 @@ public class ItemTests(Game game) : IDisposable
     {
         game.Run("run_begin", "spawn BeetleBody");
         int plainBoost = Monster("BeetleBody").inventory.GetItemCountPermanent(RoR2Content.Items.BoostHp);
-        var log = game.Run("run_end", "run_begin VoidBounty", "spawn BeetleBody");
+        var log = game.Run("run_end", "run_begin SelriVoVoidBounty", "spawn BeetleBody");
         var m = Regex.Match(log, @"\[VoidBounty\] estágio: \+5 baús do Vazio; (\d+) baú\(s\) sorteando entre todos os itens do Vazio\.");
         var tables = InstanceTracker.GetInstancesList<ChestBehavior>().Where(c => c.dropTable).Select(c => c.dropTable.name).ToList();
         Assert.InRange(int.Parse(m.Groups[1].Value), 5, 99); // the 5 added and any void chest the stage had

@@ -219,7 +219,7 @@ public class RunTests(Game game)
     [Fact]
     public void ReviveTombstoneRevivesAPlayerWhenAnAllyStaysNear()
     {
-        game.Run("run_begin Revive players=2");
+        game.Run("run_begin SelriVoRevive players=2");
         try
         {
             string log = game.Run("kill 1", "wait 1", "screen");
