@@ -25,10 +25,13 @@ public sealed class Game
     {
         var old = Console.Out;
         var w = new StringWriter();
-        Console.SetOut(w);
+        // Background work (the plugin's file writes, the watchdog) logs too: the synchronized
+        // writer locks on itself, so the text is read under the same lock.
+        var sync = TextWriter.Synchronized(w);
+        Console.SetOut(sync);
         try { action(); }
         finally { Console.SetOut(old); }
-        return w.ToString();
+        lock (sync) return w.ToString();
     }
 }
 
