@@ -16,7 +16,7 @@ internal static class ItemClassifier
 
     /// <summary>
     /// Order matters. A temporary pickup beats every other class. Unique comes next, then the
-    /// InteractableRelated tag, and the tier is checked only after those.
+    /// InteractableRelated and Scrap tags, and the tier is checked only after those.
     /// </summary>
     public static ItemKind Classify(ItemDef def, bool temporaryPickup)
     {
@@ -26,6 +26,8 @@ internal static class ItemClassifier
             return ItemKind.Unique;
         if (def.ContainsTag(ItemTag.InteractableRelated))
             return ItemKind.InteractableRelated;
+        if (def.ContainsTag(ItemTag.Scrap))
+            return ItemKind.Scrap;
 
         switch (def.tier)
         {

@@ -250,19 +250,14 @@ namespace BepInEx.Configuration
                 foreach (var pair in read)
                     if (!_entries.ContainsKey(pair.Key)) _orphans[pair.Key] = pair.Value;
             }
-            // Outside the lock: SettingChanged handlers may bind or read other entries.
-            bool save = SaveOnConfigSet;
-            SaveOnConfigSet = false;
-            try
+            // Outside the lock: SettingChanged handlers may bind or read other entries. A value that
+            // changes (read, or corrected by a handler) is saved as at start.
+            foreach (var pair in read)
             {
-                foreach (var pair in read)
-                {
-                    ConfigEntryBase entry;
-                    lock (_sync) _entries.TryGetValue(pair.Key, out entry);
-                    entry?.SetSerializedValue(pair.Value);
-                }
+                ConfigEntryBase entry;
+                lock (_sync) _entries.TryGetValue(pair.Key, out entry);
+                entry?.SetSerializedValue(pair.Value);
             }
-            finally { SaveOnConfigSet = save; }
         }
 
         /// <summary>Writes every bound setting (with its description) and every unbound value read from the file.</summary>

@@ -289,7 +289,7 @@ namespace RoR2
             Debug.Log($"Gave {n} {ItemCatalog.GetItemDef(item).name} to {Util.GetBestMasterName(m)} (now {m.inventory.GetItemCountPermanent(item)}).");
         }
 
-        [ConCommand(commandName = "pickup", flags = ConVarFlags.ExecuteOnServer, helpText = "A player walks over a pickup of the item or equipment: pickup ITEM [player]")]
+        [ConCommand(commandName = "pickup", flags = ConVarFlags.ExecuteOnServer, helpText = "A player walks over a pickup of the item or equipment (one lying on the stage, else a new one): pickup ITEM [player]")]
         private static void CcPickup(ConCommandArgs args)
         {
             RequireRun();
@@ -299,9 +299,16 @@ namespace RoR2
             PickupIndex p;
             try { p = PickupCatalog.FindPickupIndex(Item(args[0])); }
             catch (ConCommandException) { p = PickupCatalog.FindPickupIndex(Equipment(args[0])); }
-            var info = new GenericPickupController.CreatePickupInfo { position = b.footPosition, rotation = Quaternion.identity, pickup = new UniquePickup(p) };
-            GenericPickupController gpc = GenericPickupController.CreatePickup(ref info);
-            gpc.SkipWait();
+            // The player walks over the nearest takeable pickup of it lying on the stage; only when there is none is one made at their feet.
+            GenericPickupController gpc = InstanceTracker.GetInstancesList<GenericPickupController>().Where(g => g.pickupIndex == p && g.takeable)
+                .OrderBy(g => (g.transform.position - b.footPosition).sqrMagnitude).FirstOrDefault();
+            if (gpc) TeleportHelper.TeleportBody(b, gpc.transform.position);
+            else
+            {
+                var info = new GenericPickupController.CreatePickupInfo { position = b.footPosition, rotation = Quaternion.identity, pickup = new UniquePickup(p) };
+                gpc = GenericPickupController.CreatePickup(ref info);
+                gpc.SkipWait();
+            }
             gpc.AttemptGrant(b);
             PickupDef pd = PickupCatalog.GetPickupDef(p);
             bool taken = !gpc.pickup.isValid;

@@ -23,7 +23,7 @@ namespace RoR2
         {
             static Items() { GameContent.EnsureBuilt(); }
             public static ItemDef BoostHp, BoostDamage, ExtraLife, ExtraLifeConsumed, Mushroom, Firework, BonusGoldPackOnKill;
-            public static ItemDef Syringe, Hoof, Bear, Crowbar, BleedOnHit, PersonalShield, HealWhileSafe, CritGlasses, Missile, Feather, Infusion, Behemoth, Knurl, LunarDagger, Pearl;
+            public static ItemDef Syringe, Hoof, Bear, Crowbar, BleedOnHit, PersonalShield, HealWhileSafe, CritGlasses, ScrapWhite, Missile, Feather, Infusion, Behemoth, Knurl, LunarDagger, Pearl;
             public static ItemDef UnstableTransmitter, WarBonds, RunicLens;
         }
         public static class Equipment
@@ -419,6 +419,7 @@ namespace RoR2
             RoR2Content.Items.PersonalShield = Item("PersonalShield", ItemTier.Tier1, "Personal Shield Generator", ItemTag.Utility);
             RoR2Content.Items.HealWhileSafe = Item("HealWhileSafe", ItemTier.Tier1, "Cautious Slug", ItemTag.Healing);
             RoR2Content.Items.CritGlasses = Item("CritGlasses", ItemTier.Tier1, "Lens-Maker's Glasses", ItemTag.Damage);
+            RoR2Content.Items.ScrapWhite = Item("ScrapWhite", ItemTier.Tier1, "Item Scrap, White", ItemTag.Scrap);
             RoR2Content.Items.BonusGoldPackOnKill = Item("BonusGoldPackOnKill", ItemTier.Tier2, "Ghor's Tome", ItemTag.Utility, ItemTag.OnKillEffect);
             RoR2Content.Items.Missile = Item("Missile", ItemTier.Tier2, "AtG Missile Mk. 1", ItemTag.Damage);
             RoR2Content.Items.Feather = Item("Feather", ItemTier.Tier2, "Hopoo Feather", ItemTag.Utility);

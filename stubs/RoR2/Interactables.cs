@@ -287,9 +287,14 @@ namespace RoR2
             Vector3 flat = new Vector3(_velocity.x, 0f, _velocity.z);
             transform.position += flat * dt;
             if (_age < 1f || !NetworkServer.active) return;
+            // It lands on the world floor below where it flew (where it flew when the stage has no floor under it).
             Vector3 p = transform.position;
-            var info = new GenericPickupController.CreatePickupInfo { position = new Vector3(p.x, 0f, p.z), rotation = Quaternion.identity, pickup = pickup, recycled = isRecycled };
+            if (Physics.Raycast(p, Vector3.down, out RaycastHit hit, 1000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) p = hit.point;
+            var info = new GenericPickupController.CreatePickupInfo { position = p, rotation = Quaternion.identity, pickup = pickup, recycled = isRecycled };
             GenericPickupController.CreatePickup(ref info);
+            PickupDef def = PickupCatalog.GetPickupDef(pickup.pickupIndex);
+            string name = def == null ? "?" : def.itemIndex != ItemIndex.None ? ItemCatalog.GetItemDef(def.itemIndex).name : EquipmentCatalog.GetEquipmentDef(def.equipmentIndex).name;
+            Debug.Log($"{name} landed at ({p.x:0.0}, {p.y:0.0}, {p.z:0.0}).");
             Destroy(gameObject);
         }
     }
@@ -356,6 +361,8 @@ namespace RoR2
                 Chat.AddMessage(Util.GetBestBodyName(body.gameObject) + " picked up " + Language.GetString(def.nameToken));
             if (ctx.shouldDestroy) { pickup = UniquePickup.none; Destroy(gameObject); }
         }
+        /// <summary>Its wait is over: a body touching it takes it.</summary>
+        public bool takeable => _age >= waitDuration;
         /// <summary>Makes the pickup takeable at once (a body standing on it).</summary>
         public void SkipWait() => _age = Mathf.Max(_age, waitDuration);
     }

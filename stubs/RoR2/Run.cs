@@ -131,7 +131,8 @@ namespace RoR2
             foreach (var l in new[] { availableTier1DropList, availableTier2DropList, availableTier3DropList, availableBossDropList, availableLunarItemDropList, availableLunarEquipmentDropList, availableEquipmentDropList, availableVoidTier1DropList, availableVoidTier2DropList, availableVoidTier3DropList, availableVoidBossDropList }) l.Clear();
             foreach (ItemDef d in ItemCatalog.allItemDefs)
             {
-                if (!d || d.hidden) continue;
+                // Scrap is no drop: it comes only from scrapping.
+                if (!d || d.hidden || d.ContainsTag(ItemTag.Scrap)) continue;
                 PickupIndex p = PickupCatalog.FindPickupIndex(d.itemIndex);
                 switch (d.tier)
                 {

@@ -130,9 +130,10 @@ public class ConsoleTests(Game game)
         var original = File.ReadAllText(CfgPath);
         try
         {
-            File.WriteAllText(CfgPath, Set(Set(original, "Multiplier", "Value", "3"), "Spend", "Enabled", "false"));
+            File.WriteAllText(CfgPath, Set(Set(Set(original, "Multiplier", "Value", "3"), "Spend", "Enabled", "false"), "General", "MaxFailures", "10"));
             var log = game.Run("selrivo_reload", "selrivo_status", "selrivo_spend", "run_begin", "pickup Hoof");
             Assert.Contains("[Multiplier] Value=3,", log);
+            Assert.Equal("50", Regex.Match(File.ReadAllText(CfgPath), @"\nMaxFailures = (\d+)").Groups[1].Value); // the corrected value is written back
             Assert.Contains("Spend: desligada em jogo", log);
             Assert.Contains("- Spend: desligada por config | falhas 0", log);
             Assert.Contains("Spend desligada (Spend.Enabled=false).", log);

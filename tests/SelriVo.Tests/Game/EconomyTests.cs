@@ -119,8 +119,10 @@ public class EconomyTests(Game game)
         int before = Shown();
         log = game.Run("interact Chest1", "wait 2");
         Assert.Contains($"gold 1000 -> {1000 - chest.cost}", log);
-        // TemporaryAmount (5) copies from the temporary chest; the display stays, the chest stays for sale.
-        Assert.Equal(5, Shown() - before);
+        // TemporaryAmount (5) copies from the temporary chest: the one that lands at the buyer's feet is taken,
+        // not multiplied (a temporary item); the display stays, the chest stays for sale.
+        Assert.Equal(4, Shown() - before);
+        Assert.Equal(1, Player(1).inventory.GetItemCountTemp(PickupCatalog.GetPickupDef(shown).itemIndex));
         Assert.True(chest.available);
 
         log = game.Run("interact LunarChest", "interact LunarChest", "interact LunarChest", "interact LunarChest");

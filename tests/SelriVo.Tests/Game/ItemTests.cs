@@ -43,14 +43,15 @@ public class ItemTests(Game game) : IDisposable
     }
 
     [Fact]
-    public void PickupMultipliesEligibleItemsButNotUniqueTierlessOrCapped()
+    public void PickupMultipliesEligibleItemsButNotUniqueTierlessScrapOrCapped()
     {
-        var log = game.Run("run_begin", "pickup Hoof", "pickup LunarDagger", "pickup CritGlassesVoid", "pickup SelriVoHorde", "pickup BoostHp", "pickup BoostHp");
+        var log = game.Run("run_begin", "pickup Hoof", "pickup LunarDagger", "pickup CritGlassesVoid", "pickup SelriVoHorde", "pickup BoostHp", "pickup BoostHp", "pickup ScrapWhite");
         Assert.Equal(10, Count("Hoof"));
         Assert.Equal(10, Count("LunarDagger")); // IncludeLunar and IncludeVoid are on by default
         Assert.Equal(10, Count("CritGlassesVoid"));
         Assert.Equal(1, Count("SelriVoHorde"));
         Assert.Equal(2, Count("BoostHp"));
+        Assert.Equal(1, Count("ScrapWhite"));
         Assert.Single(Regex.Matches(log, @"\[Multiplier\] BoostHp NÃO multiplicado: tipo NoTier")); // once per session
         log = game.Run("give_item Hoof 140", "pickup Hoof", "run_end");
         Assert.Contains("já está no teto (150); o item sumiu.", log);

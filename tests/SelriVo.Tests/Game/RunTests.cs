@@ -211,7 +211,11 @@ public class RunTests(Game game)
             Assert.Contains($"cumprido em 1 s: +{gold} ouro, item verde", log);
             Assert.Contains("contract fulfilled!", log);
             PickupDropletController drop = UnityEngine.Object.FindObjectsOfType<PickupDropletController>().Single();
-            Assert.Equal(ItemTier.Tier2, ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(drop.pickup.pickupIndex).itemIndex).tier);
+            ItemDef reward = ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(drop.pickup.pickupIndex).itemIndex);
+            Assert.Equal(ItemTier.Tier2, reward.tier);
+            // It lands at the target's place, and the player walks there to take it.
+            log = game.Run("wait 2", $"pickup {reward.name}");
+            Assert.Matches($@"{reward.name} landed at \([^)]*\)\.[\s\S]*picked up ItemIndex\.{reward.name}", log);
         }
         finally { game.Run("run_end"); }
     }
