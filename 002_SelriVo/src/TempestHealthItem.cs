@@ -1,6 +1,4 @@
-using System.Reflection;
 using BepInEx.Logging;
-using R2API;
 using RoR2;
 using UnityEngine;
 
@@ -31,37 +29,17 @@ public static class TempestHealthItem
 
     public static void Register(ManualLogSource log)
     {
-        try
-        {
-            // Built by hand like HordeItem: ModItem.Register always makes a visible, removable item.
-            _def = ScriptableObject.CreateInstance<ItemDef>();
-            _def.name = Name;
-            _def.nameToken = Token + "_NAME";
-            _def.pickupToken = Token + "_PICKUP";
-            _def.descriptionToken = Token + "_DESC";
-            _def.loreToken = Token + "_LORE";
-            _def.canRemove = false;
-            _def.hidden = true;
-            _def.tags = [];
-            typeof(ItemDef).GetField("deprecatedTier", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(_def, ItemTier.NoTier);
-            _def.pickupIconSprite = TitheArtifact.LoadIcon("vigor_tormenta.png", new Color32(60, 90, 150, 255));
-            Loc.Add(Token + "_NAME", "Tempest Vigor", "Vigor da Tormenta");
-            Loc.Add(Token + "_PICKUP", "More maximum health.", "Mais vida máxima.");
-            Loc.Add(Token + "_DESC", "Increases <style=cIsHealing>maximum health by 1%</style> <style=cStack>(+1% per stack)</style>.",
-                "Aumenta a <style=cIsHealing>vida máxima em 1%</style> <style=cStack>(+1% por acúmulo)</style>.");
-            Loc.Add(Token + "_LORE", "The storm feeds those who serve it.", "A tormenta alimenta quem a serve.");
-            if (!ItemAPI.Add(new CustomItem(_def, [])))
-            {
-                log.LogError("TempestHealth: ItemAPI.Add recusou o item.");
-                _def = null;
-                return;
-            }
-            log.LogInfo($"TempestHealth: item '{Name}' registrado.");
-        }
-        catch (System.Exception e)
-        {
-            log.LogError("TempestHealth: falha ao registrar o item (a Tormenta segue sem a vida extra): " + e);
-            _def = null;
-        }
+        // ModItem.Register makes a visible, removable item; this one is then hidden and kept.
+        _def = ModItem.Register(Name, Token, ItemTier.NoTier, [], "vigor_tormenta.png", new Color32(60, 90, 150, 255),
+            ("Tempest Vigor", "More maximum health.",
+                "Increases <style=cIsHealing>maximum health by 1%</style> <style=cStack>(+1% per stack)</style>.",
+                "The storm feeds those who serve it."),
+            ("Vigor da Tormenta", "Mais vida máxima.",
+                "Aumenta a <style=cIsHealing>vida máxima em 1%</style> <style=cStack>(+1% por acúmulo)</style>.",
+                "A tormenta alimenta quem a serve."),
+            log);
+        if (!_def) return;
+        _def.hidden = true;
+        _def.canRemove = false;
     }
 }
