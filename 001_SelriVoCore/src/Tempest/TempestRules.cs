@@ -39,17 +39,17 @@ namespace SelriVo.Core.Tempest
         {
             var old = State;
             // Any frame outside the band resets its timer, so only an unbroken run of slow or fast
-            // frames counts.
+            // frames counts. A timer at zero has seen no such frame, so a wait of 0 s still needs one.
             _above = frameMs > EnterMs ? _above + dt : 0f;
             _below = frameMs < ExitMs ? _below + dt : 0f;
             switch (State)
             {
-                case OverloadState.Normal: if (_above >= EnterSeconds) Enter(); break;
-                case OverloadState.Reduced: if (_below >= ExitSeconds) { State = OverloadState.Recovering; Level = 0f; } break;
+                case OverloadState.Normal: if (_above > 0f && _above >= EnterSeconds) Enter(); break;
+                case OverloadState.Reduced: if (_below > 0f && _below >= ExitSeconds) { State = OverloadState.Recovering; Level = 0f; } break;
                 case OverloadState.Recovering:
                     // A sustained slowdown during recovery drops straight back to Reduced instead
                     // of finishing the ramp.
-                    if (_above >= EnterSeconds) Enter();
+                    if (_above > 0f && _above >= EnterSeconds) Enter();
                     else { Level = Math.Min(1f, Level + dt / RecoverySeconds); if (Level >= 1f) State = OverloadState.Normal; }
                     break;
             }
