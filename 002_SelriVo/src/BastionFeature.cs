@@ -53,7 +53,7 @@ namespace SelriVo
             string pct = 40f.ToString("0.##", pt) + "%";
             string sec = 2f.ToString("0.#", pt);
             _def = ModItem.Register(ItemName, Token, ItemTier.Tier3,
-                new[] { ItemTag.Utility, ItemTag.OnKillEffect },
+                new[] { ItemTag.Utility },
                 "bastiao.png",
                 new Color32(90, 170, 240, 255),
                 "Bastião",

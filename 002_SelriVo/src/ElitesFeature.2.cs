@@ -386,6 +386,8 @@ public sealed class ElitesFeature : Feature
         _missiles.Clear();
         _volatileByObject.Clear();
         _blinkers.Clear();
+        // Living Blighted elites lose the two affixes they were given.
+        foreach (var body in new List<CharacterBody>(_blightedAffixes.Keys)) if (body) RemoveBlightedAffixes(body);
         _blightedAffixes.Clear();
     }
 

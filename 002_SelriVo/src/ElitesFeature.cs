@@ -391,7 +391,7 @@ namespace SelriVo
             RoR2Application.onFixedUpdate -= OnFixedUpdate;
             CharacterBody.onBodyDestroyGlobal -= Forget;
             // Removes the elites from the tiers before the state is cleared. Bodies already alive
-            // keep their aspect, but their missiles, blinks and wards stop.
+            // keep their aspect, but their missiles, blinks, wards and Blighted affixes stop.
             Sync(false);
             ClearState();
         }
@@ -405,6 +405,8 @@ namespace SelriVo
             _missiles.Clear();
             _volatileByObject.Clear();
             _blinkers.Clear();
+            // Living Blighted elites lose the two affixes they were given.
+            foreach (var body in new List<CharacterBody>(_blightedAffixes.Keys)) if (body) RemoveBlightedAffixes(body);
             _blightedAffixes.Clear();
         }
 

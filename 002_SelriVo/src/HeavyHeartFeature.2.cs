@@ -40,7 +40,7 @@ public sealed class HeavyHeartFeature : Feature, IHolderSet
             ItemName,
             Token,
             ItemTier.Lunar,
-            [ItemTag.Healing, ItemTag.OnKillEffect],
+            [ItemTag.Healing],
             "coracao_pesado.png",
             new Color32(0x5A, 0x8C, 0xDC, 0xFF),
             "Coração Pesado",

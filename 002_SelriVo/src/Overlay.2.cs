@@ -140,9 +140,9 @@ internal sealed class Overlay : MonoBehaviour
         for (var i = Markers.Count - 1; i >= 0; i--)
         {
             var m = Markers[i];
-            // A destroyed Unity object is non-null in C# but false in Unity's bool check, so this
-            // catches a followed target that was destroyed.
-            if (m.Follow != null && !m.Follow)
+            // A destroyed Unity object is not a true null but compares equal to null and is false
+            // in Unity's bool check, so only a reference check catches a followed target that was destroyed.
+            if (!ReferenceEquals(m.Follow, null) && !m.Follow)
             {
                 Markers.RemoveAt(i);
                 continue;
@@ -152,12 +152,17 @@ internal sealed class Overlay : MonoBehaviour
             var target = (m.Follow != null ? m.Follow.position : m.Position) + Vector3.up * 2f;
             var p = cam.WorldToScreenPoint(target);
             // A negative z means the point is behind the camera, and its projected screen position
-            // is mirrored. Flipping x and y makes the edge arrow point the right way.
+            // is mirrored. Flipping x and y makes the edge arrow point the right way; pushing it
+            // out from the centre (straight down when dead behind) puts it on the edge.
             var behind = p.z < 0f;
             if (behind)
             {
                 p.x = Screen.width - p.x;
                 p.y = Screen.height - p.y;
+                float dx = p.x - Screen.width / 2f, dy = p.y - Screen.height / 2f, len = Mathf.Sqrt(dx * dx + dy * dy);
+                if (len < 1f) { dx = 0f; dy = -1f; len = 1f; }
+                p.x = Screen.width / 2f + dx / len * Screen.width;
+                p.y = Screen.height / 2f + dy / len * Screen.width;
             }
 
             // There is a 60 px margin. On a 1920-wide screen, x must be between 60 and 1860 to

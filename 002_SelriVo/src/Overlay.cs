@@ -86,8 +86,15 @@ internal sealed class Overlay : MonoBehaviour
             Vector3 world = (m.Follow ? m.Follow.position : m.Position) + Vector3.up * 2f;
             Vector3 sp = cam.WorldToScreenPoint(world);
             // Behind the camera the projection is mirrored, so both axes are flipped. On a
-            // 1920-wide screen, x 100 becomes 1820.
-            if (sp.z < 0) { sp.x = Screen.width - sp.x; sp.y = Screen.height - sp.y; }
+            // 1920-wide screen, x 100 becomes 1820. The point is then pushed out from the centre
+            // (straight down when it is dead behind), so the clamp puts it on the edge.
+            if (sp.z < 0)
+            {
+                sp.x = Screen.width - sp.x; sp.y = Screen.height - sp.y;
+                float dx = sp.x - Screen.width / 2f, dy = sp.y - Screen.height / 2f, len = Mathf.Sqrt(dx * dx + dy * dy);
+                if (len < 1f) { dx = 0f; dy = -1f; len = 1f; }
+                sp.x = Screen.width / 2f + dx / len * Screen.width; sp.y = Screen.height / 2f + dy / len * Screen.width;
+            }
             // Keeps a 60 px margin. Inside it the arrow is shown; clamped to the edge, the diamond
             // is shown.
             bool onScreen = sp.z >= 0 && sp.x > 60 && sp.x < Screen.width - 60 && sp.y > 60 && sp.y < Screen.height - 60;

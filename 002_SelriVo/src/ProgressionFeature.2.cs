@@ -215,12 +215,13 @@ public sealed class ProgressionFeature : Feature
                 oldLevel = Volatile.Read(ref _level);
                 newLevel = ProgressionLadder.Next(oldLevel, score.Total, stats.Won, rules);
                 int runs = Volatile.Read(ref _runs) + 1;
-                // The file is written before the in-memory fields change, so if the write throws,
-                // level and runs keep their old values.
+                // The state file is written before the in-memory fields change, so if that write
+                // throws, level and runs keep their old values; a CSV that can't be written loses only its row.
                 WriteState(newLevel, runs);
-                AppendCsv(stats, score, oldLevel, newLevel);
                 Volatile.Write(ref _level, newLevel);
                 Volatile.Write(ref _runs, runs);
+                try { AppendCsv(stats, score, oldLevel, newLevel); }
+                catch (Exception ex) { Log.LogError("Progression: falha ao gravar o CSV: " + ex.Message); }
             }
             string summary = ProgressionLadder.Summary(stats, score, oldLevel, newLevel, ProgressionLadder.Multiplier(newLevel, rules));
             Log.LogInfo("[Progression] " + summary.Replace('\n', ' '));

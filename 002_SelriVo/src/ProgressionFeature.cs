@@ -257,8 +257,8 @@ namespace SelriVo
             {
                 var score = RunScore.Compute(stats, pars);
                 int old, now, runs;
-                // Both files are written before the in-memory values. If either write throws,
-                // Level and Runs keep their old values.
+                // The state file is written before the in-memory values. If that write throws,
+                // Level and Runs keep their old values; a CSV that can't be written loses only its row.
                 lock (FileLock)
                 {
                     old = Volatile.Read(ref _level);
@@ -266,9 +266,10 @@ namespace SelriVo
                     // Every scored run counts, won or lost.
                     runs = Volatile.Read(ref _runs) + 1;
                     WriteState(now, runs);
-                    AppendCsv(stats, score, old, now);
                     Volatile.Write(ref _level, now);
                     Volatile.Write(ref _runs, runs);
+                    try { AppendCsv(stats, score, old, now); }
+                    catch (Exception e) { Log.LogError("Progression: falha ao gravar o CSV: " + e.Message); }
                 }
                 var args = ProgressionLadder.SummaryArgs(stats, score, old, now, ProgressionLadder.Multiplier(now, rules));
                 // Invariant culture, with newlines turned into spaces, keeps the summary on one

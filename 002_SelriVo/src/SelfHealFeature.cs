@@ -97,7 +97,7 @@ namespace SelriVo
 
             _def = ModItem.Register(
                 ItemName, Token, ItemTier.Tier2,
-                new[] { ItemTag.Healing, ItemTag.OnKillEffect },
+                new[] { ItemTag.Healing },
                 "fungo_egoista.png",
                 new Color32(120, 200, 90, 255),
                 ("Selfish Fungus", $"Regenerates {greenFlat.ToString("0.#", en)} health/s, always, for you and your drones and turrets. Only you.", DescEn(greenFlat, 0.0001f), "Sharing is for the weak."),
@@ -107,7 +107,7 @@ namespace SelriVo
             // Void: corrompe e é corrompido pelo Fungo Egoísta original.
             _voidDef = ModItem.Register(
                 VoidName, VoidToken, ItemTier.VoidTier2,
-                new[] { ItemTag.Healing, ItemTag.OnKillEffect },
+                new[] { ItemTag.Healing },
                 "fungo_egoista_vazio.png",
                 new Color32(170, 70, 200, 255),
                 ("Selfish Void Fungus", $"Regenerates {voidFlat.ToString("0.#", en)} health/s, always, for you and your drones and turrets. <style=cIsVoid>Corrupts all Selfish Fungi.</style>", DescEn(voidFlat, 0.005f) + " <style=cIsVoid>Corrupts all Selfish Fungi.</style>", "Everything that is yours stays yours. Except now it belongs to the Void too."),

@@ -131,12 +131,12 @@ namespace SelriVo
         {
             totals = default;
             if (!master) return false;
-            // The local player's own master also tries its local StatSheet first; if there is
-            // none, false leads to "aguardando o host".
+            // The local player's own master also tries its local StatSheet first; on a client
+            // without one it falls back to what the host sent.
             if (NetworkServer.active || own)
             {
                 StatSheet sheet = PlayerStatsComponent.FindMasterStatSheet(master);
-                if (sheet == null) return false;
+                if (sheet == null) return !NetworkServer.active && StatsSyncMessage.Remote.TryGetValue(master.netId.Value, out totals);
                 totals = RunTotals.From(sheet);
                 return true;
             }

@@ -67,14 +67,18 @@ public class RunTests(Game game)
         Assert.Matches(@",true,1,.*,1,0\.\d\d,.*,0,1$", row); // won, 1 player, 1 kill, level 0 -> 1
         Assert.Contains("level 1", game.Run("selrivo_progress"));
 
+        // Another program holds the CSV open: the state file, the level in memory and the summary still move.
+        using var held = File.Open(csv, FileMode.Open, FileAccess.Read, FileShare.None);
         game.Run("run_begin");
         try
         {
             CombatDirector main = CombatDirector.instancesList.First(d => d.teamIndex == TeamIndex.Monster && !d.isBossDirector);
             Assert.Equal(1.15f, main.creditMultiplier, 3);
         }
-        finally { game.Run("run_end"); }
-        Until(_ => File.ReadAllText(state).Contains("level=0")); // a loss lowers the level
+        finally { played = game.Run("run_end"); }
+        Until(log => log.Contains("Director goes down: level 1 -> 0"), played); // a loss lowers the level
+        Assert.Contains("level=0", File.ReadAllText(state));
+        Assert.Contains("level 0", game.Run("selrivo_progress"));
     }
 
     /// <summary>Runs frames until the background scoring is done; returns what they printed.</summary>

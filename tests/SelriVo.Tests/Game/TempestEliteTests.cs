@@ -54,6 +54,8 @@ public class TempestEliteTests(Game game)
             CharacterBody titan = Body("TitanBody");
             var tier1 = new[] { "edFire", "edIce", "edLightning", "edEarth" }.Select(n => EliteCatalog.FindEliteDef(n).eliteEquipmentDef.passiveBuffDef);
             Assert.Equal(2, tier1.Count(titan.HasBuff));
+            using (Set("Elites", "Enabled", false))
+                Assert.Equal(0, tier1.Count(titan.HasBuff)); // switched off, the living one loses its extra affixes
 
             EliteDef blighted = EliteCatalog.FindEliteDef("EliteSelriVoBlighted");
             bool placed() => CombatDirector.eliteTiers.Any(t => t.eliteTypes.Contains(blighted));
