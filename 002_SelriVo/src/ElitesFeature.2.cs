@@ -363,6 +363,8 @@ public sealed class ElitesFeature : Feature
         // Tier arrays are filled only after the hooks are in, so no placed elite spawns without
         // its handlers.
         Sync(true);
+        // Living Blighted elites get their two affixes again; OnDisable took them away.
+        if (NetworkServer.active && _blighted) foreach (var body in CharacterBody.readOnlyInstancesList) if (body && body.HasBuff(_blighted)) AddBlightedAffixes(body);
     }
 
     protected override void OnDisable()

@@ -380,6 +380,8 @@ namespace SelriVo
             // Puts the elites back into the tier arrays; the director reads them when it spawns,
             // so the change applies to later spawns.
             Sync(true); // o spawn do diretor lê eliteTypes na rodada
+            // Living Blighted elites get their two affixes again; OnDisable took them away.
+            if (NetworkServer.active && _blighted) foreach (var body in CharacterBody.readOnlyInstancesList) if (body && body.HasBuff(_blighted)) AddBlightedAffixes(body);
         }
 
         protected override void OnDisable()

@@ -56,6 +56,7 @@ public class TempestEliteTests(Game game)
             Assert.Equal(2, tier1.Count(titan.HasBuff));
             using (Set("Elites", "Enabled", false))
                 Assert.Equal(0, tier1.Count(titan.HasBuff)); // switched off, the living one loses its extra affixes
+            Assert.Equal(2, tier1.Count(titan.HasBuff)); // and gets them back when it is on again
 
             EliteDef blighted = EliteCatalog.FindEliteDef("EliteSelriVoBlighted");
             bool placed() => CombatDirector.eliteTiers.Any(t => t.eliteTypes.Contains(blighted));
