@@ -79,7 +79,7 @@ namespace SelriVo.Core.Pipeline
             }
 
             // Keeps stack + count + extra at most int.MaxValue even when cap-exempt.
-            long intCap = (long)int.MaxValue - ((long)ctx.CurrentStack + ctx.Count);
+            long intCap = int.MaxValue - ((long)ctx.CurrentStack + ctx.Count);
             return (int)System.Math.Max(0L, System.Math.Min(extra, intCap));
         }
     }
