@@ -57,9 +57,8 @@ namespace SelriVo.Core.Gold
             CultureInfo cult = CultureInfo.InvariantCulture;
             // Casting to uint before the modulo keeps negative indices in range, because they wrap
             // to large positive values.
-            string tail = "<color=#c792ea>Diretor:</color> " +
-                          string.Format(cult, LinesPt[Line(index)], Args(credit, gold));
-            return tail;
+            return "<color=#c792ea>Diretor:</color> " +
+                   string.Format(cult, LinesPt[Line(index)], Args(credit, gold));
         }
 
         // Troca o separador de milhar invariante (vírgula) por ponto.
