@@ -193,8 +193,8 @@ namespace SelriVo.Core.Stats
         /// </summary>
         public static float Adjust(float current, float previousMax, float newMax)
         {
-            float v = newMax - previousMax;
-            float adjusted = v > 0f ? current + v : current;
+            float delta = newMax - previousMax;
+            float adjusted = delta > 0f ? current + delta : current;
             // The negated comparison sends NaN to newMax. E.g. current 50 with max 100 raised to
             // 150 gives 100; max lowered to 40 gives 40.
             return !(adjusted < newMax) ? newMax : adjusted;
