@@ -235,7 +235,7 @@ namespace SelriVo
                 // The roll is made only for positive damage, and Util.CheckRoll takes the body's
                 // master, so a body without a master still rolls. The chance is fixed at 5%, and
                 // the stack count does not change it.
-                if (ok && damageInfo.damage > 0f && Util.CheckRoll(5f, body.master))
+                if (ok && damageInfo.damage > 0f && Util.CheckRoll(AegisRules.BlockChancePercent, body.master))
                 {
                     damageInfo.rejected = true;
                     // A zero force vector gives no direction to look along, so a random unit
