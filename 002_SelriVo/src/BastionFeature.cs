@@ -49,9 +49,9 @@ namespace SelriVo
 
         public static void Register(ManualLogSource log)
         {
-            var pt = CultureInfo.GetCultureInfo("pt-BR");
+            var pt = CultureInfo.GetCultureInfo(Loc.PtBr);
             string pct = 40f.ToString("0.##", pt) + "%";
-            string sec = 2f.ToString("0.#", pt);
+            string sec = Bastion.RegenDelaySeconds.ToString("0.#", pt);
             _def = ModItem.Register(ItemName, Token, ItemTier.Tier3,
                 new[] { ItemTag.Utility },
                 "bastiao.png",
