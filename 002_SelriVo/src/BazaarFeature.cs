@@ -27,7 +27,7 @@ namespace SelriVo
         /// <summary>
         /// Must equal the length of every per-tier array below.
         /// </summary>
-        private const int TierCount = 7;
+        private const int TierCount = BazaarRules.TierCount;
 
         private readonly ConfigEntry<bool> _lunarMode, _keepMoney;
         private readonly ConfigEntry<int> _chests, _coinWorth, _maxExchanges, _tempChance, _tempAmount;
