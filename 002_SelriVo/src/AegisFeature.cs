@@ -286,10 +286,10 @@ namespace SelriVo
                 float r2 = radius * radius;
                 // Only the Monster, Void and Lunar teams are searched, and the holder's own team
                 // is skipped even if it is one of them.
-                foreach (TeamIndex team2 in EnemyTeams)
+                foreach (TeamIndex enemyTeam in EnemyTeams)
                 {
-                    if (team2 == team) continue;
-                    ReadOnlyCollection<TeamComponent> members = TeamComponent.GetTeamMembers(team2);
+                    if (enemyTeam == team) continue;
+                    ReadOnlyCollection<TeamComponent> members = TeamComponent.GetTeamMembers(enemyTeam);
                     // The member list is walked from the end because a drained member can die and
                     // leave its team while the loop is still running.
                     for (int i = members.Count - 1; i >= 0; i--)
@@ -308,8 +308,8 @@ namespace SelriVo
 
         private static bool IsEnemy(CharacterBody other, TeamIndex team)
         {
-            TeamIndex ot = other.teamComponent ? other.teamComponent.teamIndex : TeamIndex.None;
-            return ot != team && ot != TeamIndex.None;
+            TeamIndex otherTeam = other.teamComponent ? other.teamComponent.teamIndex : TeamIndex.None;
+            return otherTeam != team && otherTeam != TeamIndex.None;
         }
 
         /// <summary>Drena do alvo (ignorando armadura e bloqueio) em nome do dono; devolve o que drenou.</summary>
