@@ -8,8 +8,6 @@ using SelriVo.Core.Bazaar;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
-using WatPurchaseInteraction = On.RoR2.PurchaseInteraction;
-using WatHacking = On.EntityStates.CaptainSupplyDrop.HackingMainState;
 
 namespace SelriVo
 {
@@ -215,13 +213,13 @@ namespace SelriVo
 
             if (on)
             {
-                WatPurchaseInteraction.GetInteractability += OnGetInteractability;
-                WatHacking.PurchaseInteractionIsValidTarget += OnHackTarget;
+                On.RoR2.PurchaseInteraction.GetInteractability += OnGetInteractability;
+                On.EntityStates.CaptainSupplyDrop.HackingMainState.PurchaseInteractionIsValidTarget += OnHackTarget;
             }
             else
             {
-                WatPurchaseInteraction.GetInteractability -= OnGetInteractability;
-                WatHacking.PurchaseInteractionIsValidTarget -= OnHackTarget;
+                On.RoR2.PurchaseInteraction.GetInteractability -= OnGetInteractability;
+                On.EntityStates.CaptainSupplyDrop.HackingMainState.PurchaseInteractionIsValidTarget -= OnHackTarget;
             }
             _hooked = on;
             if (Cfg.VerboseLogging)
@@ -605,7 +603,7 @@ namespace SelriVo
             return counts.TryGetValue(master, out int count) ? count : 0;
         }
 
-        private Interactability OnGetInteractability(WatPurchaseInteraction.orig_GetInteractability orig, PurchaseInteraction self, Interactor activator)
+        private Interactability OnGetInteractability(On.RoR2.PurchaseInteraction.orig_GetInteractability orig, PurchaseInteraction self, Interactor activator)
         {
             Interactability result = orig(self, activator);
             // Only the pod is gated, only when the game already allows the interaction, and a
@@ -633,7 +631,7 @@ namespace SelriVo
         }
 
         // Captain's hacking beacon leaves the pod and the shop chests alone
-        private bool OnHackTarget(WatHacking.orig_PurchaseInteractionIsValidTarget orig, PurchaseInteraction pi)
+        private bool OnHackTarget(On.EntityStates.CaptainSupplyDrop.HackingMainState.orig_PurchaseInteractionIsValidTarget orig, PurchaseInteraction pi)
         {
             // A null target keeps the original verdict. Otherwise the pod and every shop chest are
             // refused as hack targets.
