@@ -60,7 +60,7 @@ internal static class BodyHooks
             {
                 damage = damage,
                 position = hc.body ? hc.body.corePosition : hc.transform.position,
-                damageType = (DamageTypeCombo)flags,
+                damageType = flags,
                 damageColorIndex = DamageColorIndex.Heal,
                 procChainMask = mask
             });
