@@ -127,9 +127,9 @@ internal static class BodyHooks
         var heart = g && Heart is { } h && h.Holds(g);
         var bastion = g && Bastion is { } s && s.Holds(g);
         var cervo = g && Cervo is { } c && c.Holds(g);
-        var health = g && Tempest is { HealthHook: true } ? TempestStacks(self) : 0;
+        var tempestStacks = g && Tempest is { HealthHook: true } ? TempestStacks(self) : 0;
         // When the body holds no relevant item, the original runs alone with no extra reads.
-        if (!heart && !bastion && !cervo && health == 0)
+        if (!heart && !bastion && !cervo && tempestStacks == 0)
         {
             orig(self);
             return;
@@ -147,7 +147,7 @@ internal static class BodyHooks
 
         // Order matters: Tempest scales health, then the items apply, and the cap runs last so it
         // sees the final values.
-        if (health > 0) ApplyTempestHealth(self, health);
+        if (tempestStacks > 0) ApplyTempestHealth(self, tempestStacks);
         if (heart) Heart!.ApplyStats(self);
         if (bastion) Bastion!.ApplyStats(self);
         if (cervo) Cervo!.ApplyStats(self);
@@ -159,7 +159,7 @@ internal static class BodyHooks
 
         try
         {
-            if (heart || health > 0) hc.Networkhealth = StatPool.Adjust(hp, maxH, self.maxHealth);
+            if (heart || tempestStacks > 0) hc.Networkhealth = StatPool.Adjust(hp, maxH, self.maxHealth);
             if (bastion) hc.Networkshield = StatPool.Adjust(sh, maxS, self.maxShield);
         }
         catch (System.Exception e)
