@@ -223,14 +223,14 @@ namespace SelriVo
 
         private void RecountHorde()
         {
-            ItemIndex def = HordeItem.Index;
+            ItemIndex hordeIndex = HordeItem.Index;
             int count = 0;
-            if (def != ItemIndex.None)
+            if (hordeIndex != ItemIndex.None)
             {
                 // Only items of connected players on the player team count; dead players still
                 // count, since requiresAlive is false.
                 count = Util.GetTotalItemCountFromTeam(
-                    new Util.GetTotalItemCountFromTeamArgs(def)
+                    new Util.GetTotalItemCountFromTeamArgs(hordeIndex)
                     {
                         requiresAlive = false, requiredTeam = TeamIndex.Player,
                         requiresConnected = true, onlyPlayerControlledCharacters = false,
@@ -245,14 +245,14 @@ namespace SelriVo
         {
             // Directors are only written on the server; clients never modify spawn budgets.
             if (!NetworkServer.active) return;
-            int n = 0;
+            int applied = 0;
             var instances = CombatDirector.instancesList;
             for (int i = 0; i < instances.Count; i++)
             {
                 var d = instances[i];
-                if (d && ApplyQuantity(d)) n++;
+                if (d && ApplyQuantity(d)) applied++;
             }
-            Log.LogInfo($"[Difficulty] quantidade aplicada a {n} diretor(es): fator x{_mult.Quantity:F2} * horda x{_hordeMult:F2}");
+            Log.LogInfo($"[Difficulty] quantidade aplicada a {applied} diretor(es): fator x{_mult.Quantity:F2} * horda x{_hordeMult:F2}");
         }
 
         // Orcamento de spawn do diretor: o multiplier de cada onda de credito recebe
