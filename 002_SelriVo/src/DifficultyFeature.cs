@@ -124,8 +124,8 @@ namespace SelriVo
             // early instead of evaluating the rejected value.
             if (DifficultyCurve.SanitizeFactor(_factor.Value) != _factor.Value)
             {
-                Log.LogWarning($"Difficulty.Factor={_factor.Value} inválido; usando {1f}.");
-                _factor.Value = 1f;
+                Log.LogWarning($"Difficulty.Factor={_factor.Value} inválido; usando {DifficultyCurve.DefaultFactor}.");
+                _factor.Value = DifficultyCurve.DefaultFactor;
                 return;
             }
 
