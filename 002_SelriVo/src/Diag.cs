@@ -363,7 +363,7 @@ namespace SelriVo
                             + string.Format("RAM gerenciada {0} MB, coletas do GC desde o último frame {1}).",
                                 GC.GetTotalMemory(false) / (1024 * 1024), GC.CollectionCount(0) - _gcCount));
                     }
-                    else if (gap < 3.0 && stalled)
+                    else if (gap < StallSeconds && stalled)
                     {
                         stalled = false; nextDump = StallSeconds;
                         _log.LogInfo("[Vigia] jogo voltou a responder.");
