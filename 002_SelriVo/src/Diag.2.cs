@@ -416,7 +416,7 @@ namespace SelriVo
             private readonly string _name;
             private readonly int _threshold;
             private float _start;
-            private int _n;
+            private int _hits;
             private bool _logged;
 
             public RateWatch(string name, int threshold)
@@ -437,10 +437,10 @@ namespace SelriVo
                 float now = Time.time;
                 // The window is fixed at 1 s of game time, starting at the first hit after the
                 // previous window ended.
-                if (now - _start >= 1f) { _start = now; _n = 0; }
+                if (now - _start >= 1f) { _start = now; _hits = 0; }
                 // For example, a threshold of 20 with scale 3 returns true on the 60th hit inside
                 // one window. After that it returns false until ResetStage.
-                if (++_n < _threshold * Math.Max(1, scale) || _logged) return false;
+                if (++_hits < _threshold * Math.Max(1, scale) || _logged) return false;
                 _logged = true;
                 return true;
             }
@@ -449,7 +449,7 @@ namespace SelriVo
             public void Report(string detail = null)
             {
                 _log?.LogWarning(
-                    $"[Diag] enxurrada de {_name}: {_n} em <1 s" +
+                    $"[Diag] enxurrada de {_name}: {_hits} em <1 s" +
                     $"{(detail != null ? " (" + detail + ")" : "")}; monstros ~{Monsters}. " +
                     $"Origem:\n{new StackTrace(1, false)}");
             }

@@ -437,7 +437,7 @@ namespace SelriVo
             private readonly string _name;
             private readonly int _threshold;
             private float _start;
-            private int _n;
+            private int _hits;
             private bool _logged;
             /// <summary>
             /// Every instance adds itself to Diag.Watches so OnStageBegin can reset it.
@@ -453,11 +453,11 @@ namespace SelriVo
                 float now = Time.time;
                 // A fixed one-second window that restarts at the first hit after it expires. The
                 // count is not a sliding rate.
-                if (now - _start >= 1f) { _start = now; _n = 0; }
+                if (now - _start >= 1f) { _start = now; _hits = 0; }
                 // The threshold is multiplied by scale, which is at least 1. With threshold 50 and
                 // scale 3 it takes 150 hits in one window. After the first true, this returns
                 // false until ResetStage.
-                if (++_n < _threshold * Math.Max(1, scale) || _logged) return false;
+                if (++_hits < _threshold * Math.Max(1, scale) || _logged) return false;
                 _logged = true;
                 return true;
             }
@@ -465,9 +465,9 @@ namespace SelriVo
             public void Report(string detail = null)
             {
                 // StackTrace(1, false) skips Report's own frame, so the trace starts at the
-                // caller. _n is the count in the current window.
+                // caller. _hits is the count in the current window.
                 Diag._log?.LogWarning(string.Format("[Diag] enxurrada de {0}: {1} em <1 s{2}; monstros ~{3}. Origem:\n{4}",
-                    _name, _n, detail != null ? " (" + detail + ")" : "", Diag.Monsters, new StackTrace(1, false)));
+                    _name, _hits, detail != null ? " (" + detail + ")" : "", Diag.Monsters, new StackTrace(1, false)));
             }
         }
     }
