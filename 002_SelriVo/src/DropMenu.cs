@@ -309,10 +309,10 @@ internal sealed class DropMenu : MonoBehaviour
         }
 
         // Same scale as the status table: from 1080p, never below 0.8.
-        float k = Mathf.Max(0.8f, Screen.height / 1080f);
-        var m = GUI.matrix;
-        GUI.matrix = Matrix4x4.Scale(new Vector3(k, k, 1f));
-        float screenW = Screen.width / k, screenH = Screen.height / k;
+        float scale = Mathf.Max(0.8f, Screen.height / 1080f);
+        var old = GUI.matrix;
+        GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
+        float screenW = Screen.width / scale, screenH = Screen.height / scale;
 
         const float width = 720f, rowH = 32f, head = 76f;
         int rows = Math.Max(1, Math.Min(VisibleRows, _items.Count));
@@ -344,6 +344,6 @@ internal sealed class DropMenu : MonoBehaviour
         GUI.Label(new Rect(r.x + 24f, r.yMax - 60f, width - 48f, 48f),
             Loc.T($"↑/↓ choose · ←/→ amount · Enter drops · {_key.Value} closes",
                   $"↑/↓ escolhe · ←/→ quantidade · Enter solta · {_key.Value} fecha"), _small);
-        GUI.matrix = m;
+        GUI.matrix = old;
     }
 }
