@@ -110,11 +110,11 @@ namespace SelriVo
                 // Only hostile teams qualify, so elites on the player team are never marked.
                 if (team != TeamIndex.Monster && team != TeamIndex.Lunar && team != TeamIndex.Void) return;
 
-                CharacterMaster m = body.master;
+                CharacterMaster master = body.master;
                 // TeamStacks scans the whole team, so it runs only after the cheaper filters pass.
-                if (!m || TeamStacks() <= 0) return;
+                if (!master || TeamStacks() <= 0) return;
 
-                _target = m;
+                _target = master;
                 _targetSince = Time.time;
                 body.AddBuff(RoR2Content.Buffs.DeathMark);
                 // Zero makes the first pulse fire on the next fixed update. With 3 banner sends,
@@ -127,7 +127,7 @@ namespace SelriVo
                 // count at that moment, so it can differ if stacks change meanwhile.
                 uint gold = body.TryGetComponent(out DeathRewards r) ? ContractGoldCapped(r.goldReward, TeamStacks(), _maxGoldValue) : 0;
                 Loc.Broadcast(NewToken, Util.GetBestBodyName(body.gameObject), gold.ToString());
-                Log.LogInfo($"[ImpContract] alvo: {m.name} (ouro extra {gold})");
+                Log.LogInfo($"[ImpContract] alvo: {master.name} (ouro extra {gold})");
             }
             catch (System.Exception e) { Fail(e); }
         }
