@@ -130,10 +130,10 @@ namespace SelriVo
         {
             // Each step uses Unity's bool conversion, so a destroyed outer, locator, model or
             // locator component all count as a missing muzzle.
-            ModelLocator loc = (bool)self.outer ? self.outer.GetComponent<ModelLocator>() : null;
-            Transform model = (bool)loc ? loc.modelTransform : null;
-            ChildLocator child = (bool)model ? model.GetComponent<ChildLocator>() : null;
-            return !(bool)child || !(bool)child.FindChild("Muzzle");
+            ModelLocator loc = self.outer ? self.outer.GetComponent<ModelLocator>() : null;
+            Transform model = loc ? loc.modelTransform : null;
+            ChildLocator child = model ? model.GetComponent<ChildLocator>() : null;
+            return !child || !child.FindChild("Muzzle");
         }
 
         private void OnMimicBreakOpen(On.EntityStates.Mimic.Chest.BreakOpen.orig_OnEnter orig, EntityStates.Mimic.Chest.BreakOpen self)
@@ -144,10 +144,10 @@ namespace SelriVo
             try { orig(self); }
             catch (NullReferenceException) when (missingMuzzle)
             {
-                CharacterBody body = (bool)self.outer ? self.outer.GetComponent<CharacterBody>() : null;
+                CharacterBody body = self.outer ? self.outer.GetComponent<CharacterBody>() : null;
                 // Only BreakOpen raises fakeActorCounter when its entry fails; Burrow only counts
                 // the error.
-                if ((bool)body) body.fakeActorCounter++;
+                if (body) body.fakeActorCounter++;
                 _mimic++;
             }
         }
@@ -169,7 +169,7 @@ namespace SelriVo
             {
                 // A field holding null or a destroyed Transform converts to false, so both get
                 // replaced. The fix is skipped when there is no outer.
-                if ((bool)self.outer && !(Transform)ClayBossCenter.GetValue(self))
+                if (self.outer && !(Transform)ClayBossCenter.GetValue(self))
                 {
                     ClayBossCenter.SetValue(self, self.outer.transform);
                     _clayBoss++;
@@ -193,7 +193,7 @@ namespace SelriVo
             {
                 // Any exception from the getter goes to Fail and orig still runs; only a missing
                 // model skips it.
-                if (!(bool)_cachedModel(self)) { _defective++; return; }
+                if (!_cachedModel(self)) { _defective++; return; }
             }
             catch (Exception e) { Fail(e); }
             orig(self);
@@ -258,8 +258,8 @@ namespace SelriVo
                 CharacterBody body = self.body;
                 // The attacker is looked up only once the meteor is ready and the impact time has
                 // passed. Run.instance is checked before its time is read.
-                if (NetworkServer.active && (bool)body && body.runicLensMeteorReady &&
-                    (bool)Run.instance && Run.instance.time >= body.runicLensImpactTime)
+                if (NetworkServer.active && body && body.runicLensMeteorReady &&
+                    Run.instance && Run.instance.time >= body.runicLensImpactTime)
                 {
                     // runicLensDamageInfo is not a Unity object, so ?. is enough there. The
                     // attacker test below uses Unity's bool conversion, which also treats a
@@ -321,7 +321,7 @@ namespace SelriVo
         private void OnParryOrb(On.EntityStates.Enforcer.ProtectAndServeDeactivate.orig_FireDamageOrbServer orig, EntityStates.Enforcer.ProtectAndServeDeactivate self, DamageInfo damageInfo)
         {
             // damageInfo is tested for null first because the attacker is read from it.
-            if (damageInfo == null || !(bool)damageInfo.attacker) { _parry++; return; }
+            if (damageInfo == null || !damageInfo.attacker) { _parry++; return; }
             orig(self, damageInfo);
         }
 
@@ -333,7 +333,7 @@ namespace SelriVo
                 CharacterBody body = self.body;
                 // Only server-side updates are skipped; clients still run orig for bodies without
                 // an inventory.
-                if (NetworkServer.active && (bool)body && !body.inventory)
+                if (NetworkServer.active && body && !body.inventory)
                 {
                     _transmitterUpdates++;
                     return;
@@ -390,7 +390,7 @@ namespace SelriVo
         private static bool NoMaster(BarrageOnBossBehaviour self)
         {
             CharacterBody body = self.body;
-            return !(bool)body || !(bool)body.master;
+            return !body || !body.master;
         }
 
         // An equipment fire request on a body without an inventory is cleared before the
@@ -402,7 +402,7 @@ namespace SelriVo
                 CharacterBody body = self.characterBody;
                 // Clearing the request stops it from staying set on every later FixedUpdate of a
                 // body that has no inventory.
-                if ((bool)body && body.requestEquipmentFire && !body.inventory)
+                if (body && body.requestEquipmentFire && !body.inventory)
                 {
                     body.requestEquipmentFire = false;
                     _equipment++;
