@@ -448,7 +448,7 @@ namespace SelriVo
         /// Seeded from the run seed, so for the same seed the missile delays, blink spots and
         /// Blighted picks repeat in the same call order.
         /// </summary>
-        private Xoroshiro128Plus Rng() => _rng ??= new Xoroshiro128Plus((ulong)(Run.instance ? Run.instance.seed ^ 0x454C495445530000UL : 0));
+        private Xoroshiro128Plus Rng() => _rng ??= new Xoroshiro128Plus(Run.instance ? Run.instance.seed ^ 0x454C495445530000UL : 0);
         private static float Now => Run.instance ? Run.instance.fixedTime : 0f;
 
         private void OnBuffGained(On.RoR2.CharacterBody.orig_OnBuffFirstStackGained orig, CharacterBody self, BuffDef buffDef)
