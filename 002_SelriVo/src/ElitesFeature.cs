@@ -159,15 +159,15 @@ namespace SelriVo
                         "Receive <style=cIsDamage>2</style> random elite affixes."),
                     ("Aspecto Arruinado", "Torne-se um aspecto da praga.",
                         "Receba <style=cIsDamage>2</style> afixos de elite aleatórios."));
-                var t2 = Elite("Blighted", eqBlighted, colorBlighted, "Blighted {0}", "{0} Arruinado",
+                var blightedDef = Elite("Blighted", eqBlighted, colorBlighted, "Blighted {0}", "{0} Arruinado",
                     "RoR2/DLC2/Items/DelayedDamage/texRampWarpedEcho.png", log);
                 // Elite returns null when EliteAPI refuses; Blighted then gets neither
                 // coefficients nor a placement.
-                if (t2)
+                if (blightedDef)
                 {
-                    t2.healthBoostCoefficient = BlightedHealth;
-                    t2.damageBoostCoefficient = BlightedDamage;
-                    Place("Blighted", t2,
+                    blightedDef.healthBoostCoefficient = BlightedHealth;
+                    blightedDef.damageBoostCoefficient = BlightedDamage;
+                    Place("Blighted", blightedDef,
                         EliteAPI.GetEliteTierEnumerable(VanillaEliteTier.Tier2));
                 }
                 // Base de afixos do Arruinado: edFire, edIce, edLightning, edEarth. As versões Honor
@@ -203,34 +203,34 @@ namespace SelriVo
         /// Its own catch keeps an Echo failure from reaching Register's catch, so the elites
         /// already set up there are kept.
         /// </summary>
-        private static void RegisterEcho(EliteDef t2, ManualLogSource log)
+        private static void RegisterEcho(EliteDef poison, ManualLogSource log)
         {
             try
             {
-                var eqEcho = Load<EliteDef>("RoR2/Junk/edEcho.asset");
-                if (!eqEcho)
+                var echo = Load<EliteDef>("RoR2/Junk/edEcho.asset");
+                if (!echo)
                 {
                     log.LogWarning("Elites: edEcho indisponível; sem Eco.");
                     return;
                 }
                 // Copied from the def passed in, which Register supplies as Poison.
-                eqEcho.healthBoostCoefficient = t2.healthBoostCoefficient;
-                eqEcho.damageBoostCoefficient = t2.damageBoostCoefficient;
-                eqEcho.modifierToken = "SELRIVO_ELITE_ECHO";
+                echo.healthBoostCoefficient = poison.healthBoostCoefficient;
+                echo.damageBoostCoefficient = poison.damageBoostCoefficient;
+                echo.modifierToken = "SELRIVO_ELITE_ECHO";
                 Loc.Add("SELRIVO_ELITE_ECHO", "Echo {0}", "{0} Eco");
                 var rampEcho = Load<Texture2D>("RoR2/Base/Common/ColorRamps/texRampShadowClone.png");
-                if (rampEcho) EliteRamp.AddRamp(eqEcho, rampEcho);
-                if (eqEcho.eliteEquipmentDef)
+                if (rampEcho) EliteRamp.AddRamp(echo, rampEcho);
+                if (echo.eliteEquipmentDef)
                 {
-                    Describe(eqEcho.eliteEquipmentDef, "Echo", null, null,
+                    Describe(echo.eliteEquipmentDef, "Echo", null, null,
                         ("Echo Aspect", "Summon echoes of yourself.",
                             "Summons <style=cIsUtility>2 echoes</style> with <style=cIsHealth>10%</style> health that fire homing projectiles and vanish when you die."),
                         ("Aspecto Eco", "Invoque ecos de si mesmo.",
                             "Invoca <style=cIsUtility>2 ecos</style> com <style=cIsHealth>10%</style> da vida, que atiram projéteis caçadores e somem quando você morre."));
                 }
                 // Projétil: se o prefab vier sem ghost, usa o EchoHunterGhost.
-                var eqProjectile = Load<GameObject>("RoR2/Junk/EchoHunterProjectile.prefab");
-                var ctrl = eqProjectile ? eqProjectile.GetComponent<ProjectileController>() : null;
+                var projectile = Load<GameObject>("RoR2/Junk/EchoHunterProjectile.prefab");
+                var ctrl = projectile ? projectile.GetComponent<ProjectileController>() : null;
                 // Only patched when both the direct prefab and its address are unusable; a valid
                 // address is left alone.
                 if (ctrl && !ctrl.ghostPrefab)
@@ -242,10 +242,10 @@ namespace SelriVo
                         log.LogInfo($"Elites: projétil do Eco sem ghost; usando EchoHunterGhost ({(ctrl.ghostPrefab ? "ok" : "falhou")}).");
                     }
                 }
-                if (eqProjectile && !ContentAddition.AddProjectile(eqProjectile))
+                if (projectile && !ContentAddition.AddProjectile(projectile))
                     log.LogWarning("Elites: ContentAddition recusou o projétil do Eco.");
                 // Echo is placed only in Tier2, under the key "Echo" bound in the constructor.
-                Place("Echo", eqEcho, EliteAPI.GetEliteTierEnumerable(VanillaEliteTier.Tier2));
+                Place("Echo", echo, EliteAPI.GetEliteTierEnumerable(VanillaEliteTier.Tier2));
             }
             catch (Exception e)
             {
