@@ -35,11 +35,11 @@ internal static class ModOptions
         {
             // The GUID and name are repeated in every call and must stay the same, or the options
             // are split across different mod entries.
-            ModSettingsManager.SetModDescription("Multiplicador e compartilhamento de itens, dificuldade ajustável com progressão entre runs, artefatos do Dízimo e Taxade (com os itens Capitalismo), corte de partículas e ferramentas de medição. Cada seção tem um Enabled que explica o que ela faz. Só o host precisa configurar; alterações valem na hora ou a partir do próximo estágio.", "com.velbetia.selrivo", "SelriVo");
+            ModSettingsManager.SetModDescription("Multiplicador e compartilhamento de itens, dificuldade ajustável com progressão entre runs, artefatos do Dízimo e Taxade (com os itens Capitalismo), corte de partículas e ferramentas de medição. Cada seção tem um Enabled que explica o que ela faz. Só o host precisa configurar; alterações valem na hora ou a partir do próximo estágio.", ModInfo.Guid, ModInfo.Name);
             var icon = TitheArtifact.LoadIcon("mod_icon.png", default);
             if (icon != null)
             {
-                ModSettingsManager.SetModIcon(icon, "com.velbetia.selrivo", "SelriVo");
+                ModSettingsManager.SetModIcon(icon, ModInfo.Guid, ModInfo.Name);
             }
 
             var count = 0;
@@ -48,7 +48,7 @@ internal static class ModOptions
                 var option = Create(entry);
                 if (option != null)
                 {
-                    ModSettingsManager.AddOption(option, "com.velbetia.selrivo", "SelriVo");
+                    ModSettingsManager.AddOption(option, ModInfo.Guid, ModInfo.Name);
                     count++;
                 }
             }

@@ -35,9 +35,9 @@ internal static class ModOptions
             // The GUID and name must be identical in every ModSettingsManager call, or the entries
             // end up under another mod page.
             RiskOfOptions.ModSettingsManager.SetModDescriptionToken(DescToken,
-                "com.velbetia.selrivo", "SelriVo");
+                ModInfo.Guid, ModInfo.Name);
             var icon = TitheArtifact.LoadIcon("mod_icon.png");
-            if (icon) RiskOfOptions.ModSettingsManager.SetModIcon(icon, "com.velbetia.selrivo", "SelriVo");
+            if (icon) RiskOfOptions.ModSettingsManager.SetModIcon(icon, ModInfo.Guid, ModInfo.Name);
 
             int added = 0;
             foreach (ConfigEntryBase entry in cfg.Entries)
@@ -69,7 +69,7 @@ internal static class ModOptions
         // The display name is the raw key in every language.
         R2API.LanguageAPI.Add(token + "_NAME", def.Key);
         Loc.Add(token + "_DESC", entry.Description.Description, cfg.DescriptionPt(entry));
-        ModSettingsManager.AddOption(option, "com.velbetia.selrivo", "SelriVo", token + "_NAME", token + "_DESC");
+        ModSettingsManager.AddOption(option, ModInfo.Guid, ModInfo.Name, token + "_NAME", token + "_DESC");
     }
 
     // null = tipo sem controle na UI: fica só no .cfg.
