@@ -80,19 +80,19 @@ internal static class MainThreadSampler
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetThreadContext(nint thread, nint context);
 
-    [DllImport("mono-2.0-bdwgc")]
+    [DllImport(Mono)]
     private static extern nint mono_get_root_domain();
 
-    [DllImport("mono-2.0-bdwgc")]
+    [DllImport(Mono)]
     private static extern nint mono_jit_info_table_find(nint domain, nint address);
 
-    [DllImport("mono-2.0-bdwgc")]
+    [DllImport(Mono)]
     private static extern nint mono_jit_info_get_method(nint jitInfo);
 
-    [DllImport("mono-2.0-bdwgc")]
+    [DllImport(Mono)]
     private static extern nint mono_method_full_name(nint method, int signature);
 
-    [DllImport("mono-2.0-bdwgc")]
+    [DllImport(Mono)]
     private static extern void mono_free(nint p);
 
     /// <summary>
