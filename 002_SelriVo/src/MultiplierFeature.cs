@@ -44,9 +44,9 @@ namespace SelriVo
             "Multiplicador de itens: cada item que um jogador pega rende várias cópias (veja Value). " +
             "Itens iniciais, de monstros, scrap e temporários não multiplicam. Só o host precisa ligar.", true)
         {
-            _value = cfg.Bind("Multiplier", "Value", 10,
-                $"How many copies in total each collected item yields (1 = normal, 2 = double, 10 = ten copies). Below 1 falls back to {10}.",
-                $"Quantas cópias no total cada item coletado rende (1 = normal, 2 = dobra, 10 = dez cópias). Menor que 1 volta para {10}.");
+            _value = cfg.Bind("Multiplier", "Value", MultiplierRules.DefaultMultiplier,
+                $"How many copies in total each collected item yields (1 = normal, 2 = double, 10 = ten copies). Below 1 falls back to {MultiplierRules.DefaultMultiplier}.",
+                $"Quantas cópias no total cada item coletado rende (1 = normal, 2 = dobra, 10 = dez cópias). Menor que 1 volta para {MultiplierRules.DefaultMultiplier}.");
             _includeLunar = cfg.Bind("Multiplier", "IncludeLunar", true,
                 "Also multiplies lunar (blue) items. Off: lunar items come as 1 copy.",
                 "Também multiplica itens lunares (azuis). Desligado: lunares vêm em 1 cópia.");
@@ -72,8 +72,8 @@ namespace SelriVo
             // first Refresh so this also works in the constructor.
             if (_value.Value < 1)
             {
-                Log.LogWarning($"Multiplier.Value={_value.Value} inválido (mínimo 1); usando {10}.");
-                _value.Value = 10;
+                Log.LogWarning($"Multiplier.Value={_value.Value} inválido (mínimo 1); usando {MultiplierRules.DefaultMultiplier}.");
+                _value.Value = MultiplierRules.DefaultMultiplier;
                 return;
             }
             _rules = new MultiplierRules(_value.Value, _includeLunar.Value, _includeVoid.Value, _stackCap.Value);
