@@ -138,8 +138,8 @@ namespace SelriVo
                     {
                         if (_loggedSkips.Add(item.itemIndex))
                             Log.LogInfo(ItemClassifier.IsUnique(item.itemIndex)
-                                ? $"[Multiplier] {((UnityEngine.Object)item).name} NÃO multiplicado: item do mod que não multiplica"
-                                : $"[Multiplier] {((UnityEngine.Object)item).name} NÃO multiplicado: tipo {kind}, tier {item.tier} (sem regra de multiplicação)");
+                                ? $"[Multiplier] {item.name} NÃO multiplicado: item do mod que não multiplica"
+                                : $"[Multiplier] {item.name} NÃO multiplicado: tipo {kind}, tier {item.tier} (sem regra de multiplicação)");
                     }
                 }
             }
@@ -162,7 +162,7 @@ namespace SelriVo
                     {
                         baseToken = $"<color=#e5c07b>{player}</color>: {Language.GetString(item.nameToken)} já está no teto ({_rules.StackCap}); o item sumiu.",
                     });
-                    Log.LogInfo($"[Multiplier] {((UnityEngine.Object)item).name}: {player} no teto ({stackBefore}/{_rules.StackCap}); pickup descartado.");
+                    Log.LogInfo($"[Multiplier] {item.name}: {player} no teto ({stackBefore}/{_rules.StackCap}); pickup descartado.");
                 }
                 catch (Exception ex)
                 {
@@ -195,7 +195,7 @@ namespace SelriVo
 
                 // Logs the first 10 grants, then every 25th (25, 50, 75, …).
                 if (++_logged <= 10 || _logged % 25 == 0)
-                    Log.LogInfo($"[Multiplier] {((UnityEngine.Object)item).name} ({kind}): +{bonus} (stack {stackBefore} -> {stackBefore + 1 + bonus}) (#{_logged})");
+                    Log.LogInfo($"[Multiplier] {item.name} ({kind}): +{bonus} (stack {stackBefore} -> {stackBefore + 1 + bonus}) (#{_logged})");
             }
             catch (Exception ex)
             {
