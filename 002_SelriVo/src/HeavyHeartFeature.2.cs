@@ -45,9 +45,9 @@ public sealed class HeavyHeartFeature : Feature, IHolderSet
             new Color32(0x5A, 0x8C, 0xDC, 0xFF),
             "Coração Pesado",
             "Mais vida. <style=cDeath>Cada golpe pesa mais.</style>",
-            $"Aumenta a <style=cIsHealing>vida máxima em {Pct(0.5f)}</style> " +
+            $"Aumenta a <style=cIsHealing>vida máxima em {Pct(HeavyHeart.HealthPerStack)}</style> " +
             $"<style=cStack>(multiplica de novo a cada acúmulo)</style>. " +
-            $"<style=cDeath>Aumenta o dano recebido de inimigos em {Pct(0.3f)}</style> " +
+            $"<style=cDeath>Aumenta o dano recebido de inimigos em {Pct(HeavyHeart.DamageTakenPerStack)}</style> " +
             $"<style=cStack>(multiplica de novo a cada acúmulo)</style>.",
             "Quanto mais o coração cresce, mais fundo cada ferida chega.",
             log,

@@ -54,11 +54,11 @@ namespace SelriVo
                 "coracao_pesado.png", new Color32(90, 140, 220, 255),
                 ("Heavy Heart",
                     "More health. <style=cDeath>Every hit weighs more.</style>",
-                    "Increases <style=cIsHealing>maximum health by " + P(0.5f, en) + "</style> <style=cStack>(multiplies again with each stack)</style>. <style=cDeath>Increases damage taken from enemies by " + P(0.3f, en) + "</style> <style=cStack>(multiplies again with each stack)</style>.",
+                    "Increases <style=cIsHealing>maximum health by " + P(SelriVo.Core.Stats.HeavyHeart.HealthPerStack, en) + "</style> <style=cStack>(multiplies again with each stack)</style>. <style=cDeath>Increases damage taken from enemies by " + P(SelriVo.Core.Stats.HeavyHeart.DamageTakenPerStack, en) + "</style> <style=cStack>(multiplies again with each stack)</style>.",
                     "The more the heart grows, the deeper every wound reaches."),
                 ("Coração Pesado",
                     "Mais vida. <style=cDeath>Cada golpe pesa mais.</style>",
-                    "Aumenta a <style=cIsHealing>vida máxima em " + P(0.5f, pt) + "</style> <style=cStack>(multiplica de novo a cada acúmulo)</style>. <style=cDeath>Aumenta o dano recebido de inimigos em " + P(0.3f, pt) + "</style> <style=cStack>(multiplica de novo a cada acúmulo)</style>.",
+                    "Aumenta a <style=cIsHealing>vida máxima em " + P(SelriVo.Core.Stats.HeavyHeart.HealthPerStack, pt) + "</style> <style=cStack>(multiplica de novo a cada acúmulo)</style>. <style=cDeath>Aumenta o dano recebido de inimigos em " + P(SelriVo.Core.Stats.HeavyHeart.DamageTakenPerStack, pt) + "</style> <style=cStack>(multiplica de novo a cada acúmulo)</style>.",
                     "Quanto mais o coração cresce, mais fundo cada ferida chega."),
                 log,
                 "RoR2/Base/Pearl/PickupPearl.prefab");
