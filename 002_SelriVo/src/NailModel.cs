@@ -40,10 +40,9 @@ namespace SelriVo
             // sit under the others.
             ProcModel.AddLathe(Profile, V, Sides, Matrix4x4.TRS(new Vector3(0f, -0.42f, -0.05f), Quaternion.Euler(0f, -25f, 85f), new Vector3(1f, 0.8f, 1f)), verts, uv, tris);
 
-            GameObject go = ProcModel.Build(name, verts, uv, tris,
+            return ProcModel.Build(name, verts, uv, tris,
                 ProcModel.Bands("SelriVoRust", (rust, spots)),
                 0.15f, emission, log);
-            return go;
         }
     }
 }
