@@ -61,7 +61,7 @@ public sealed class GrimoireFeature : Feature
                 return;
             }
             _def = def.EquipmentDef;
-            log.LogInfo("Grimório: equipamento 'SelriVoStolasGrimoire' registrado.");
+            log.LogInfo($"Grimório: equipamento '{EquipName}' registrado.");
         }
         catch (Exception e)
         {
