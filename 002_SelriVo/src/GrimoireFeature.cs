@@ -175,7 +175,7 @@ public sealed class GrimoireFeature : Feature
         Vector3 target = ally
             ? (safe.HasValue && (safe.Value - from).sqrMagnitude <= MaxNodeDistance * MaxNodeDistance ? safe.Value : BehindAlly(ally))
             : (safe ?? (from + Vector3.up * 2f));
-        string anyName = ally ? (ally.master ? Util.GetBestMasterName(ally.master) : Util.GetBestBodyName(ally.gameObject)) : "teleporter";
+        string destinationName = ally ? (ally.master ? Util.GetBestMasterName(ally.master) : Util.GetBestBodyName(ally.gameObject)) : "teleporter";
 
         // The effect prefab is loaded once and cached statically; if loading fails, the teleport
         // still happens without the effect.
@@ -219,12 +219,12 @@ public sealed class GrimoireFeature : Feature
         // Rounded with no decimals in the English culture, e.g. 412.6 becomes "413".
         string amount = credit.ToString("F0", Loc.EnCulture);
         if (ally)
-            Loc.Broadcast(token, me, anyName, amount);
+            Loc.Broadcast(token, me, destinationName, amount);
         else
             Loc.Broadcast(token, me, amount);
         // The logged distance is from the anchor (ally feet or teleporter) to the landing point,
         // not the distance travelled.
-        Log.LogInfo($"[Grimoire] {me} teleportado até {anyName} (chegou a {Vector3.Distance(target, from):F1} m do destino); +{credit:F0} crédito em {charged} diretor(es) (cheio {full:F0}, monstros vivos {monsters})");
+        Log.LogInfo($"[Grimoire] {me} teleportado até {destinationName} (chegou a {Vector3.Distance(target, from):F1} m do destino); +{credit:F0} crédito em {charged} diretor(es) (cheio {full:F0}, monstros vivos {monsters})");
         return true;
     }
 }
