@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace SelriVo
 {
-    [BepInPlugin("com.velbetia.selrivo", "SelriVo", "0.10.4")]
+    [BepInPlugin(ModInfo.Guid, ModInfo.Name, ModInfo.Version)]
     [BepInDependency("com.bepis.r2api", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.bepis.r2api.items", BepInDependency.DependencyFlags.HardDependency)]
@@ -63,14 +63,14 @@ namespace SelriVo
             // is kept.
             var version = string.IsNullOrEmpty(build) ? Application.version : Application.version + "#" + build;
             GameVersion = version;
-            Logger.LogInfo("com.velbetia.selrivo v0.10.4 carregado; jogo " + version);
+            Logger.LogInfo(ModInfo.Guid + " v" + ModInfo.Version + " carregado; jogo " + version);
             if (string.IsNullOrEmpty(build))
             {
                 Logger.LogWarning("Build do jogo indisponível; versão não verificada. O plugin segue carregado.");
             }
-            else if (version != "1.5.0#1224")
+            else if (version != ModInfo.ExpectedGameVersion)
             {
-                Logger.LogWarning("Versão do jogo divergente: esperada 1.5.0#1224, atual " + version + ". O plugin segue carregado.");
+                Logger.LogWarning("Versão do jogo divergente: esperada " + ModInfo.ExpectedGameVersion + ", atual " + version + ". O plugin segue carregado.");
             }
 
             Step("UI", () =>
@@ -217,8 +217,8 @@ namespace SelriVo
                 var assembly = typeof(Plugin).Assembly;
                 // The file's write time serves as the build time of the DLL.
                 var built = File.GetLastWriteTimeUtc(assembly.Location);
-                Logger.LogInfo(string.Format("[Identidade] SelriVo v{0} | build da DLL {1:yyyy-MM-dd HH:mm:ss}Z | {2} | jogo {3}",
-                    "0.10.4", built, assembly.Location, GameVersion));
+                Logger.LogInfo(string.Format("[Identidade] " + ModInfo.Name + " v{0} | build da DLL {1:yyyy-MM-dd HH:mm:ss}Z | {2} | jogo {3}",
+                    ModInfo.Version, built, assembly.Location, GameVersion));
 
                 // Sorted so the sections come out in stable alphabetical order; entries inside a
                 // section keep the order of Config.Keys.
