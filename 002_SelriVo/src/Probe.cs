@@ -212,7 +212,7 @@ namespace SelriVo
             {
                 DateTime.UtcNow.ToString("o", ci),
                 Plugin.GameVersion,
-                "0.10.4",
+                ModInfo.Version,
                 s.Phase.Replace(',', ';'),
                 s.Duration.ToString("F1", ci),
                 s.Count.ToString(ci),
