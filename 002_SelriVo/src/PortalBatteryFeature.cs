@@ -21,7 +21,7 @@ public sealed class PortalBatteryFeature : Feature
     public const string Token = "SELRIVO_ITEM_PORTALBATTERY";
 
     /// <summary>Índice resolvido a partir do ItemDef do item, na primeira leitura depois que ele existe.</summary>
-    private static ItemIndex _index = (ItemIndex)(-1);
+    private static ItemIndex _index = ItemIndex.None;
     private static ItemDef? _def;
 
     private static ItemIndex Index
@@ -30,7 +30,7 @@ public sealed class PortalBatteryFeature : Feature
         {
             // The index stays at the sentinel until the item definition exists and has been
             // assigned an index. After that it is cached once, and later reads skip the lookup.
-            if (_index == (ItemIndex)(-1) && _def != null) _index = _def.itemIndex;
+            if (_index == ItemIndex.None && _def != null) _index = _def.itemIndex;
             return _index;
         }
     }
@@ -181,7 +181,7 @@ public sealed class PortalBatteryFeature : Feature
         {
             var index = Index;
             // Holders are only tracked on the server, and only once the item index has resolved.
-            if (index == (ItemIndex)(-1) || !NetworkServer.active || !body) return;
+            if (index == ItemIndex.None || !NetworkServer.active || !body) return;
             var inv = body.inventory;
             if (inv && inv.GetItemCountEffective(index) > 0)
             {
@@ -220,7 +220,7 @@ public sealed class PortalBatteryFeature : Feature
         try
         {
             var index = Index;
-            if (!NetworkServer.active || index == (ItemIndex)(-1)) return;
+            if (!NetworkServer.active || index == ItemIndex.None) return;
             // Cópias do time todo (vivos, itens permanentes).
             var count = Util.GetItemCountForTeam(TeamIndex.Player, index, requireAlive: true, requirePermanent: true);
             // With no living holders the rate is left untouched. The multiplier is only applied
