@@ -16,11 +16,11 @@ namespace SelriVo
     /// </summary>
     public sealed class ParticlesFeature : Feature
     {
-        private readonly ConfigEntry<string> _list;
+        private readonly ConfigEntry<string> _exemptList;
         private readonly ConfigEntry<int> _max;
         private readonly ConfigEntry<string> _raisedList;
         private readonly ConfigEntry<int> _raisedMax;
-        private readonly ConfigEntry<bool> _count;
+        private readonly ConfigEntry<bool> _countSpawns;
 
         private int[] _cap;                 // índice do efeito -> máximo por segundo (0 = sem teto)
         private BudgetWindow[] _sentWin;    // contadores por efeito para os spawns enviados (host)
@@ -38,7 +38,7 @@ namespace SelriVo
             "Teto de partículas: limita quantas vezes por segundo cada tipo de efeito aparece (todos, menos os da lista Exempt). " +
             "Vale para o que você mostra e para o que você envia aos outros (host e clientes com o mod). Não muda dano.", true)
         {
-            _list = cfg.Bind("Particles", "Exempt", "BladeComboSwingEffect",
+            _exemptList = cfg.Bind("Particles", "Exempt", "BladeComboSwingEffect",
                 "Effects that are NEVER limited, comma-separated (default: Mercenary's swings). All the others follow MaxPerSecond (or RaisedMaxPerSecond, if they are in Raised). To find the names, turn on CountSpawns and use the selrivo_effects command.",
                 "Efeitos que NUNCA são limitados, separados por vírgula (padrão: golpes do Mercenary). Todos os outros seguem MaxPerSecond " +
                 "(ou RaisedMaxPerSecond, se estiverem em Raised). Para descobrir os nomes, ligue CountSpawns e use o " +
@@ -53,19 +53,19 @@ namespace SelriVo
             _raisedMax = cfg.Bind("Particles", "RaisedMaxPerSecond", 60,
                 "Maximum per second for each effect in the Raised list. 0 = no cap for them.",
                 "Máximo por segundo para cada efeito da lista Raised. 0 = sem teto para eles.");
-            _count = cfg.Bind("Particles", "CountSpawns", false,
+            _countSpawns = cfg.Bind("Particles", "CountSpawns", false,
                 "Counts how many times each effect appears, to find which weigh the most (selrivo_effects command; the list also goes to the console/log at each new phase). Small cost; turn it off after choosing.",
                 "Conta quantas vezes cada efeito aparece, para descobrir quais mais pesam (comando selrivo_effects; " +
                 "a lista também sai no console/log a cada fase nova). Custo pequeno; desligue depois de escolher.");
             // Only Exempt, MaxPerSecond and CountSpawns trigger SyncHook. The Raised settings just
             // force a re-resolve, because whether the hook is needed depends only on counting and
             // MaxPerSecond.
-            _list.SettingChanged += (_, __) => { _resolved = false; SyncHook(); };
+            _exemptList.SettingChanged += (_, __) => { _resolved = false; SyncHook(); };
             _raisedList.SettingChanged += (_, __) => _resolved = false;
             _raisedMax.SettingChanged += (_, __) => _resolved = false;
-            _count.SettingChanged += (_, __) =>
+            _countSpawns.SettingChanged += (_, __) =>
             {
-                _countOn = _count.Value;
+                _countOn = _countSpawns.Value;
                 _counts = null;
                 SyncHook();
             };
@@ -77,7 +77,7 @@ namespace SelriVo
                 _resolved = false;
                 SyncHook();
             };
-            _countOn = _count.Value;
+            _countOn = _countSpawns.Value;
             _maxPerSecond = _max.Value;
         }
 
@@ -172,7 +172,7 @@ namespace SelriVo
             // Raised is applied before Exempt, so a name in both lists ends up uncapped. A
             // negative RaisedMaxPerSecond is clamped to 0, meaning no cap.
             int raised = Apply(cap, _raisedList.Value, Math.Max(0, _raisedMax.Value));
-            int exempt = Apply(cap, _list.Value, 0);
+            int exempt = Apply(cap, _exemptList.Value, 0);
             // The windows are reallocated only when the effect count changes, so re-resolving
             // keeps the running counters.
             if (_sentWin == null || _sentWin.Length != n)
@@ -210,12 +210,12 @@ namespace SelriVo
         {
             try
             {
-                int stage_n = Run.instance ? Run.instance.stageClearCount : 0;
+                int stagesCleared = Run.instance ? Run.instance.stageClearCount : 0;
                 // Reports effects dropped since the previous stage start, then restarts the tally.
                 if (_cut > 0) Log.LogInfo($"[Particles] teto de {_maxPerSecond}/s: {_cut} efeito(s) não mostrados/enviados na fase anterior.");
                 _cut = 0;
                 if (!_countOn || _counts == null) return;
-                UnityEngine.Debug.Log($"[Particles] efeitos mais frequentes após {stage_n} fase(s):\n{DumpCounts(20)}");
+                UnityEngine.Debug.Log($"[Particles] efeitos mais frequentes após {stagesCleared} fase(s):\n{DumpCounts(20)}");
             }
             catch (Exception ex) { Fail(ex); }
         }
