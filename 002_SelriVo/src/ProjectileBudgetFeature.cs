@@ -140,12 +140,12 @@ namespace SelriVo
         private bool Listed(GameObject prefab)
         {
             var id = prefab.GetInstanceID();
-            if (!_listed.TryGetValue(id, out var yes))
+            if (!_listed.TryGetValue(id, out var listed))
             {
-                yes = _names.Contains(prefab.name);
-                _listed[id] = yes;
+                listed = _names.Contains(prefab.name);
+                _listed[id] = listed;
             }
-            return yes;
+            return listed;
         }
 
         private static bool IsPlayerSide(GameObject owner)
