@@ -8,7 +8,7 @@ namespace SelriVo
 {
     /// <summary>
     /// Procedural models built at runtime from revolved profiles (a lathe
-    /// around the local Z axis), never shipped as assets.
+    /// around the local Y axis), never shipped as assets.
     /// </summary>
     internal static class ProcModel
     {
@@ -18,7 +18,7 @@ namespace SelriVo
 
         /// <summary>
         /// Append the triangles of a radial cross-section profile revolved
-        /// around the forward (Z) axis, in the transform's local space.
+        /// around the up (Y) axis, in the transform's local space.
         /// </summary>
         public static void AddLathe(Vector2[] profile, float[] v, int sides,
             Matrix4x4 transform, List<Vector3> verts, List<Vector2> uvs, List<int> tris)
@@ -49,11 +49,11 @@ namespace SelriVo
                     // Vertices are interleaved per column: r is the a point of column i and r + 1
                     // is its b point. r + 2 and r + 3 are the same pair in the next column.
                     int r = seam + i * 2;
-                    int aL = r, aR = r + 1, bL = r + 2, bR = r + 3;
+                    int aHere = r, bHere = r + 1, aNext = r + 2, bNext = r + 3;
                     // The axis rim (radius 0) is a point — only the rings
                     // with actual area get triangles, so no degenerates.
-                    if (a.x > 0f) { tris.Add(aL); tris.Add(aR); tris.Add(bL); }
-                    if (b.x > 0f) { tris.Add(aR); tris.Add(bR); tris.Add(bL); }
+                    if (a.x > 0f) { tris.Add(aHere); tris.Add(bHere); tris.Add(aNext); }
+                    if (b.x > 0f) { tris.Add(bHere); tris.Add(bNext); tris.Add(aNext); }
                 }
             }
         }
