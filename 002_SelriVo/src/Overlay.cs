@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace SelriVo;
 
-// Overlay de teste: banner e marcadores na tela. Cada marcador projeta a posição no mundo na tela;
+// Overlay: banner e marcadores na tela. Cada marcador projeta a posição no mundo na tela;
 // se estiver atrás da câmera, espelha a projeção e prende na borda, para apontar pro lado certo.
 internal sealed class Overlay : MonoBehaviour
 {
