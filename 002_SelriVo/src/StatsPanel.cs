@@ -202,10 +202,10 @@ internal sealed class StatsPanel : MonoBehaviour
         e.Speed = move.ToString("0.#", Loc.IsPt ? Loc.PtCulture : Loc.EnCulture);
         e.Damage = N(body.damage);
         e.Regen = $"{N(body.regen)}/s";
-        e.Armor = ((float)body.armor).ToString("0");
-        e.Level = ((float)body.level).ToString("0");
+        e.Armor = body.armor.ToString("0");
+        e.Level = body.level.ToString("0");
         // Example: 1.5 → "1.5x", 1.0 → "1x".
-        e.AttackSpeed = ((float)body.attackSpeed).ToString("0.##", Loc.IsPt ? Loc.PtCulture : Loc.EnCulture) + "x";
+        e.AttackSpeed = body.attackSpeed.ToString("0.##", Loc.IsPt ? Loc.PtCulture : Loc.EnCulture) + "x";
         return e;
     }
 
