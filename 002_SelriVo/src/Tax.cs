@@ -244,9 +244,9 @@ namespace SelriVo
 
         private static bool _loggedFailure;
 
-        private static readonly Def White = new Def { Name = "SelriVoTaxReliefWhite", Token = "SELRIVO_ITEM_TAXRELIEF_WHITE", PtName = "Capitalismo", Tier = ItemTier.Tier1, Percent = 20, GoldPercent = 10, Fallback = new Color32(235, 235, 235, 255) };
-        private static readonly Def Green = new Def { Name = "SelriVoTaxReliefGreen", Token = "SELRIVO_ITEM_TAXRELIEF_GREEN", PtName = "Capitalismo", Tier = ItemTier.Tier2, Percent = 30, GoldPercent = 20, Fallback = new Color32(80, 190, 90, 255) };
-        private static readonly Def Red = new Def { Name = "SelriVoTaxReliefRed", Token = "SELRIVO_ITEM_TAXRELIEF_RED", PtName = "Capitalismo", Tier = ItemTier.Tier3, Percent = 50, GoldPercent = 30, Fallback = new Color32(200, 50, 50, 255) };
+        private static readonly Def White = new Def { Name = "SelriVoTaxReliefWhite", Token = "SELRIVO_ITEM_TAXRELIEF_WHITE", PtName = "Capitalismo", Tier = ItemTier.Tier1, Percent = TaxRelief.WhitePercent, GoldPercent = TaxRelief.WhiteGoldPercent, Fallback = new Color32(235, 235, 235, 255) };
+        private static readonly Def Green = new Def { Name = "SelriVoTaxReliefGreen", Token = "SELRIVO_ITEM_TAXRELIEF_GREEN", PtName = "Capitalismo", Tier = ItemTier.Tier2, Percent = TaxRelief.GreenPercent, GoldPercent = TaxRelief.GreenGoldPercent, Fallback = new Color32(80, 190, 90, 255) };
+        private static readonly Def Red = new Def { Name = "SelriVoTaxReliefRed", Token = "SELRIVO_ITEM_TAXRELIEF_RED", PtName = "Capitalismo", Tier = ItemTier.Tier3, Percent = TaxRelief.RedPercent, GoldPercent = TaxRelief.RedGoldPercent, Fallback = new Color32(200, 50, 50, 255) };
         private static readonly Def[] All = new[] { White, Green, Red };
 
         public static void Register(ManualLogSource log)

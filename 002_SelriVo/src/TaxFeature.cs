@@ -223,8 +223,8 @@ public static partial class TaxReliefItems
         Token = "SELRIVO_ITEM_TAXRELIEF_WHITE",
         PtName = "Capitalismo",
         Tier = ItemTier.Tier1,
-        Percent = 20,
-        GoldPercent = 10,
+        Percent = TaxRelief.WhitePercent,
+        GoldPercent = TaxRelief.WhiteGoldPercent,
         Fallback = new Color32(235, 235, 235, 255)
     };
 
@@ -234,8 +234,8 @@ public static partial class TaxReliefItems
         Token = "SELRIVO_ITEM_TAXRELIEF_GREEN",
         PtName = "Capitalismo",
         Tier = ItemTier.Tier2,
-        Percent = 30,
-        GoldPercent = 20,
+        Percent = TaxRelief.GreenPercent,
+        GoldPercent = TaxRelief.GreenGoldPercent,
         Fallback = new Color32(80, 190, 90, 255)
     };
 
@@ -245,8 +245,8 @@ public static partial class TaxReliefItems
         Token = "SELRIVO_ITEM_TAXRELIEF_RED",
         PtName = "Capitalismo",
         Tier = ItemTier.Tier3,
-        Percent = 50,
-        GoldPercent = 30,
+        Percent = TaxRelief.RedPercent,
+        GoldPercent = TaxRelief.RedGoldPercent,
         Fallback = new Color32(200, 50, 50, 255)
     };
 
