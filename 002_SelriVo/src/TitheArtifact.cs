@@ -44,7 +44,7 @@ namespace SelriVo
                     _def = null;
                     return;
                 }
-                log.LogInfo("Tithe: artefato 'SelriVoTithe' registrado.");
+                log.LogInfo($"Tithe: artefato '{Name}' registrado.");
             }
             catch (System.Exception e)
             {

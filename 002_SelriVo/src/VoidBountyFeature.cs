@@ -79,7 +79,7 @@ namespace SelriVo
                     return;
                 }
 
-                log.LogInfo("VoidBounty: artefato 'SelriVoVoidBounty' registrado.");
+                log.LogInfo($"VoidBounty: artefato '{ArtifactName}' registrado.");
             }
             catch (Exception e)
             {
