@@ -307,7 +307,7 @@ namespace SelriVo
             RestoreAll();
             _snapshotted = false;
             _active = false;
-            _s = null;
+            _settings = null;
             _reduction = 0f;
             _reductionStage = -1;
             HealthHook = false;
@@ -426,7 +426,7 @@ namespace SelriVo
             // Only a warning is logged here. Capacity keeps CapacityMax as the ceiling.
             if (s.CapacityMax < s.CapacityBase)
                 Log.LogWarning($"Tempest.CapacityMax={s.CapacityMax} menor que CapacityBase={s.CapacityBase}; o teto vale.");
-            _s = s;
+            _settings = s;
 
             // bloqueios por card
             _blockedCards.Clear();
@@ -461,7 +461,7 @@ namespace SelriVo
         /// <summary>Congela a redução (e o Multiplicador lido) uma vez por estágio.</summary>
         float StageReduction(Run run)
         {
-            if (!_active || _s == null) return 0f;
+            if (!_active || _settings == null) return 0f;
             // The reduction and the Multiplier value are recomputed only when stageClearCount
             // changes. A Multiplier change during a stage therefore takes effect on the next
             // stage.
@@ -469,7 +469,7 @@ namespace SelriVo
             {
                 _reductionStage = run.stageClearCount;
                 _reductionMultiplier = MultiplierFeature.ActiveValue;
-                _reduction = TempestRules.Reduction(_reductionStage, _s.Steps, _reductionMultiplier, _s.MultiplierExponent);
+                _reduction = TempestRules.Reduction(_reductionStage, _settings.Steps, _reductionMultiplier, _settings.MultiplierExponent);
             }
             return _reduction;
         }
@@ -477,7 +477,7 @@ namespace SelriVo
         bool FinalLockedNow()
         {
             Run run = Run.instance;
-            return _active && _s != null && run && TempestRules.FinalLocked(run.stageClearCount, _s.FinalStage);
+            return _active && _settings != null && run && TempestRules.FinalLocked(run.stageClearCount, _settings.FinalStage);
         }
 
         void OnSceneChanged(Scene from, Scene to)
@@ -534,7 +534,7 @@ namespace SelriVo
             {
                 if (!NetworkServer.active || !body) return;
                 EnsureSnapshot();
-                if (!_active || _s.Protection <= 0f || !IsEnemy(body)) return;
+                if (!_active || _settings.Protection <= 0f || !IsEnemy(body)) return;
 
                 CharacterMaster master = body.master;
                 // The master's id is used so that a revived body, which is a new body under the
@@ -549,13 +549,13 @@ namespace SelriVo
                 // new body is protected again.
                 if (_protectedIds.TryGetValue(key, out int seen) && seen >= consumed) return;   // já protegido nesta vida
                 _protectedIds[key] = consumed;
-                body.AddTimedBuff(DLC2Content.Buffs.HiddenRejectAllDamage, _s.Protection);
-                body.AddTimedBuff(RoR2Content.Buffs.Immune, _s.Protection);
+                body.AddTimedBuff(DLC2Content.Buffs.HiddenRejectAllDamage, _settings.Protection);
+                body.AddTimedBuff(RoR2Content.Buffs.Immune, _settings.Protection);
                 _sProtected++;
                 // Uses the same sampling rule as Sample, but counts on the protection total of the
                 // stage.
                 if (_debugOn && (_sProtected <= 10 || _sProtected % 100 == 0))
-                    Log.LogInfo($"[Tempest:debug] proteção #{_sProtected}: {body.name} invulnerável por {_s.Protection:0.#} s");
+                    Log.LogInfo($"[Tempest:debug] proteção #{_sProtected}: {body.name} invulnerável por {_settings.Protection:0.#} s");
             }
             catch (Exception e) { Fail(e); }
         }
@@ -600,15 +600,15 @@ namespace SelriVo
                 // The Multiplier factor applies only from stage 2 on. This matches the reduction,
                 // which stays 0 on stage 1.
                 float factor = stage > 0
-                    ? TempestRules.MultiplierFactor(MultiplierFeature.ActiveValue, _s.MultiplierExponent) : 1f;
-                int hp = TempestRules.BoostStacks(_s.Health.Evaluate(t, stage) * factor);
-                int dmg = TempestRules.BoostStacks(_s.Damage.Evaluate(t, stage) * factor);
+                    ? TempestRules.MultiplierFactor(MultiplierFeature.ActiveValue, _settings.MultiplierExponent) : 1f;
+                int hp = TempestRules.BoostStacks(_settings.Health.Evaluate(t, stage) * factor);
+                int dmg = TempestRules.BoostStacks(_settings.Damage.Evaluate(t, stage) * factor);
                 // Minions with an owner master, masters that kill themselves on a timer, and the
                 // void infestor get no extra lives. Bosses and elites are decided in ExtraLives.
                 int lives = master.minionOwnership && master.minionOwnership.ownerMaster
                     || master.GetComponent<MasterSuicideOnTimer>()
                     || master.masterIndex == _infestorIndex
-                    ? 0 : TempestRules.ExtraLives(IsBoss(master), IsElite(inv), _s.LivesNormal, _s.LivesElite);
+                    ? 0 : TempestRules.ExtraLives(IsBoss(master), IsElite(inv), _settings.LivesNormal, _settings.LivesElite);
                 // Extra max health uses the same frozen stage reduction. A 40% reduction gives 40
                 // Vigor stacks, which the debug line reads as +40% health.
                 int extraMax = TempestRules.HealthStacks(StageReduction(run));   // mesma % de HP máximo a mais (Vigor)
@@ -799,25 +799,25 @@ namespace SelriVo
                 }
             }
 
-            _gate = TempestRules.Gate(_gate, _capacity, _alive, _s.Headroom, _s.RampSeconds, dt);
+            _gate = TempestRules.Gate(_gate, _capacity, _alive, _settings.Headroom, _settings.RampSeconds, dt);
             if (_gate <= 0f) _sGateClosed += dt;
             // Once the teleporter is charged, pressure is zero and, below, extra credit is zero
             // too.
             _lastPressure = charged ? 0f : TempestRules.Pressure(timeInStage - _chargeSeconds,
-                _s.PressureStart, _s.PressurePerMinute, _s.PressureMax);
-            _lastSpawn = _s.Spawn.Evaluate(minutes, stageCount);
-            _lastHealth = _s.Health.Evaluate(minutes, stageCount);
-            _lastDamage = _s.Damage.Evaluate(minutes, stageCount);
-            _lastElite = _s.Elite.Evaluate(minutes, stageCount);
+                _settings.PressureStart, _settings.PressurePerMinute, _settings.PressureMax);
+            _lastSpawn = _settings.Spawn.Evaluate(minutes, stageCount);
+            _lastHealth = _settings.Health.Evaluate(minutes, stageCount);
+            _lastDamage = _settings.Damage.Evaluate(minutes, stageCount);
+            _lastElite = _settings.Elite.Evaluate(minutes, stageCount);
             _lastCharged = charged;
             // Credit is a per-second rate multiplied by the real elapsed dt, which is 1 second or
             // a little more.
             float extra = charged ? 0f
-                : TempestRules.Credit(_s.CreditPerSecond, run.compensatedDifficultyCoefficient,
+                : TempestRules.Credit(_settings.CreditPerSecond, run.compensatedDifficultyCoefficient,
                     _players, _lastSpawn + _lastPressure, _gate, perf) * dt;
             // The swarm phase is skipped whenever the governor is below full level or the
             // teleporter is charged.
-            bool swarm = !charged && perf >= 1f && TempestRules.IsSwarm(timeInStage, _s.SwarmSeconds, _s.HeavySeconds);
+            bool swarm = !charged && perf >= 1f && TempestRules.IsSwarm(timeInStage, _settings.SwarmSeconds, _settings.HeavySeconds);
             if (swarm != _lastSwarm) { _lastSwarm = swarm; _sSwitches++; }
             float eliteBias = TempestRules.EliteBias(_lastElite);
 
@@ -845,7 +845,7 @@ namespace SelriVo
                     // The swarm phase lets cheap spawns through and sets the wave size. The heavy
                     // phase puts back the director's own values.
                     d.skipSpawnIfTooCheap = !swarm && s.Skip;
-                    d.maximumNumberToSpawnBeforeSkipping = swarm ? _s.SwarmWaveSize : s.MaxSpawns;
+                    d.maximumNumberToSpawnBeforeSkipping = swarm ? _settings.SwarmWaveSize : s.MaxSpawns;
                     if (Cfg.VerboseLogging || _debugOn) Log.LogInfo($"[Tempest:debug] {d.name}: fase {(swarm ? "enxame" : "pesada")}");
                 }
             }
@@ -924,7 +924,7 @@ namespace SelriVo
         int _players, _capacity, _origLimit, _reductionMultiplier = 1, _reductionStage = -1;
         bool _capSaved;
         float _reduction;
-        Settings _s;
+        Settings _settings;
         readonly OverloadGovernor _governor = new();
         readonly Dictionary<int, int> _protectedIds = new();
         readonly HashSet<string> _blockedCards = new();
@@ -963,7 +963,7 @@ namespace SelriVo
                 if (!_lockLogged)
                 {
                     _lockLogged = true;
-                    Log.LogInfo($"[Tempest] Teleportador Primordial preso no próximo loop até o estágio {_s.FinalStage}");
+                    Log.LogInfo($"[Tempest] Teleportador Primordial preso no próximo loop até o estágio {_settings.FinalStage}");
                 }
             }
             catch (Exception e) { Fail(e); }
@@ -982,7 +982,7 @@ namespace SelriVo
                     if (!_noticeSent)
                     {
                         _noticeSent = true;
-                        Loc.Broadcast(FinalLockedToken, _s.FinalStage.ToString());
+                        Loc.Broadcast(FinalLockedToken, _settings.FinalStage.ToString());
                     }
                 }
             }
@@ -1027,7 +1027,7 @@ namespace SelriVo
                 if (_blockMs && self.shouldAttemptToSpawnMSPortal && FinalLockedNow())
                 {
                     self.shouldAttemptToSpawnMSPortal = false;
-                    Log.LogInfo($"[Tempest] Portal Celeste bloqueado até o estágio {_s.FinalStage}");
+                    Log.LogInfo($"[Tempest] Portal Celeste bloqueado até o estágio {_settings.FinalStage}");
                 }
             }
             catch (Exception e) { Fail(e); }
@@ -1043,7 +1043,7 @@ namespace SelriVo
                 if (self && self.WillSpawn && PortalBlocked(self))
                 {
                     self.WillSpawn = false;
-                    Log.LogInfo($"[Tempest] portal {self.PortalSpawnCard.name} bloqueado até o estágio {_s.FinalStage}");
+                    Log.LogInfo($"[Tempest] portal {self.PortalSpawnCard.name} bloqueado até o estágio {_settings.FinalStage}");
                 }
             }
             catch (Exception e) { Fail(e); }
@@ -1077,7 +1077,7 @@ namespace SelriVo
                     // match is redirected.
                     if (!exit.destinationScene || exit.destinationScene.cachedName != "voidraid") continue;
                     exit.useRunNextStageScene = true;
-                    Log.LogInfo($"[Tempest] portal do Vazio Profundo redirecionado para {Run.instance.nextStageScene.cachedName} até o estágio {_s.FinalStage}");
+                    Log.LogInfo($"[Tempest] portal do Vazio Profundo redirecionado para {Run.instance.nextStageScene.cachedName} até o estágio {_settings.FinalStage}");
                     return;
                 }
                 Log.LogWarning("[Tempest] portal do Vazio Profundo não encontrado no Void Locus; o caminho para o Voidling continua aberto.");
@@ -1112,7 +1112,7 @@ namespace SelriVo
         {
             TempestFeature f = Current;
             // The summary is written only on the host during an active Tempest run.
-            if (f == null || !f._active || f._s == null || !NetworkServer.active) return false;
+            if (f == null || !f._active || f._settings == null || !NetworkServer.active) return false;
             // The shown state follows a priority order: a charged teleporter first, then a
             // degraded governor, then a closed or ramping gate.
             string state = f._lastCharged ? (pt ? "parado (teleportador)" : "stopped (teleporter)")
