@@ -101,13 +101,13 @@ namespace SelriVo
             _livesElite = I("ExtraLivesElite", 2, 0, 5,
                 "Dio's Best Friend given to each elite enemy (bosses never get it, even elite ones). Applies from the next run.",
                 "Dio's Best Friend dado a cada inimigo elite (chefes nunca recebem, mesmo elites). Vale a partir da próxima run.");
-            _capBase = I("CapacityBase", 60, 40, 200,
+            _capBase = I("CapacityBase", 60, TempestRules.MinCapacity, 200,
                 "Maximum monsters alive at once with 1 player (game: 40). The director's extra credit stops before reaching it. Applies from the next run.",
                 "Máximo de monstros vivos ao mesmo tempo com 1 jogador (jogo: 40). O crédito extra do diretor para antes de chegar nele. Vale a partir da próxima run.");
             _capPerPlayer = I("CapacityPerExtraPlayer", 10, 0, 50,
                 "Extra monster cap per player beyond the first, counted at the start of the run. Applies from the next run.",
                 "Teto extra de monstros por jogador além do primeiro, contado no início da run. Vale a partir da próxima run.");
-            _capMax = I("CapacityMax", 120, 40, 300,
+            _capMax = I("CapacityMax", 120, TempestRules.MinCapacity, 300,
                 "Absolute cap of monsters alive. Applies from the next run.", "Teto absoluto de monstros vivos. Vale a partir da próxima run.");
             _headroom = I("CapacityHeadroom", 5, 1, 20,
                 "How many free slots below the cap make the extra credit stop. Applies from the next run.",
