@@ -340,17 +340,17 @@ public static partial class TaxReliefItems
 
         // Any tier other than Tier1 or Tier2 maps to the Tier3 list. All three Defs use one of
         // these tiers.
-        List<PickupIndex> tier = relief.Tier == ItemTier.Tier1 ? run.availableTier1DropList
+        List<PickupIndex> dropList = relief.Tier == ItemTier.Tier1 ? run.availableTier1DropList
                  : relief.Tier == ItemTier.Tier2 ? run.availableTier2DropList
                  : run.availableTier3DropList;
         Candidates.Clear();
-        for (int i = 0; i < tier.Count; i++)
+        for (int i = 0; i < dropList.Count; i++)
         {
-            PickupDef candidate = PickupCatalog.GetPickupDef(tier[i]);
+            PickupDef candidate = PickupCatalog.GetPickupDef(dropList[i]);
             // Every Capitalism item is excluded, so the swap can never yield another one.
             if (candidate == null || IsReliefItem(candidate.itemIndex))
                 continue;
-            Candidates.Add(tier[i]);
+            Candidates.Add(dropList[i]);
         }
         // With no candidates, the chest keeps its original item.
         if (Candidates.Count == 0)
