@@ -166,7 +166,7 @@ namespace SelriVo
             RectTransform hudRoot = (RectTransform)_rt.parent;
             // These are sentinels that any counted icon replaces.
             float xMin = float.MaxValue, xMax = float.MinValue, yMax = float.MinValue;
-            float skill = 0f, all = 0f;
+            float skill = 0f, equipment = 0f;
             foreach (SkillIcon si in _hud.skillIcons)
             {
                 Grow(hudRoot, si, true, ref xMin, ref xMax, ref yMax, ref skill);
@@ -175,7 +175,7 @@ namespace SelriVo
             {
                 foreach (EquipmentIcon eq in _hud.equipmentIcons)
                 {
-                    Grow(hudRoot, eq, false, ref xMin, ref xMax, ref yMax, ref all);
+                    Grow(hudRoot, eq, false, ref xMin, ref xMax, ref yMax, ref equipment);
                 }
             }
             // With no active skill icon, the bar is left where it is rather than dividing by zero.
