@@ -81,9 +81,9 @@ namespace SelriVo
                     }
                     // The 2x2 size doesn't matter; LoadImage resizes the texture to the image.
                     // DontUnloadUnusedAsset keeps unused-asset unloads from freeing it.
-                    var probe = new Texture2D(2, 2, TextureFormat.RGBA32, false) { hideFlags = HideFlags.DontUnloadUnusedAsset };
-                    if (ImageConversion.LoadImage(probe, data, true))
-                        return Sprite.Create(probe, new Rect(0, 0, probe.width, probe.height), new Vector2(0.5f, 0.5f));
+                    var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { hideFlags = HideFlags.DontUnloadUnusedAsset };
+                    if (ImageConversion.LoadImage(tex, data, true))
+                        return Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
                 }
             }
             catch (System.Exception) { }
