@@ -172,7 +172,7 @@ namespace SelriVo
         internal static string BuildStatus(Plugin plugin)
         {
             var sb = new System.Text.StringBuilder();
-            sb.Append("SelriVo v").Append("0.10.4").Append(" | jogo ").Append(Plugin.GameVersion).Append('\n');
+            sb.Append("SelriVo v").Append(ModInfo.Version).Append(" | jogo ").Append(Plugin.GameVersion).Append('\n');
             IReadOnlyList<Feature> features = plugin.Features;
             if (features.Count == 0) sb.Append("(nenhuma feature)\n");
             foreach (Feature f in features)

@@ -369,10 +369,10 @@ internal sealed class StatsPanel : MonoBehaviour
         }
 
         // escala a partir de 1080p com piso 0.8; as coordenadas da tela dividem pela escala
-        float k = Mathf.Max(0.8f, Screen.height / 1080f);
-        var m = GUI.matrix;
-        GUI.matrix = Matrix4x4.Scale(new Vector3(k, k, 1f));
-        float screenW = Screen.width / k, screenH = Screen.height / k;
+        float scale = Mathf.Max(0.8f, Screen.height / 1080f);
+        var old = GUI.matrix;
+        GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
+        float screenW = Screen.width / scale, screenH = Screen.height / scale;
 
         const float width = 1240f, rowH = 142f, head = 76f;
         float tempestH = _tempest.Length > 0 ? 74f : 0f;
@@ -419,6 +419,6 @@ internal sealed class StatsPanel : MonoBehaviour
         // Anchored to the bottom 36 px, inside the 40 px reserved in height.
         GUI.Label(new Rect(r.x + 24f, r.yMax - 36f, width - 48f, 28f), _hint, _small);
         // Restores the matrix so later GUI drawing is not scaled.
-        GUI.matrix = m;
+        GUI.matrix = old;
     }
 }
