@@ -58,7 +58,7 @@ namespace SelriVo
         {
             get
             {
-                if (_index == ItemIndex.None && (bool)_def)
+                if (_index == ItemIndex.None && _def)
                 {
                     _index = _def.itemIndex;
                 }
@@ -71,7 +71,7 @@ namespace SelriVo
         {
             get
             {
-                if (_voidIndex == ItemIndex.None && (bool)_voidDef)
+                if (_voidIndex == ItemIndex.None && _voidDef)
                 {
                     _voidIndex = _voidDef.itemIndex;
                 }
@@ -146,7 +146,7 @@ namespace SelriVo
 
             // O modelo procedural (NailModel) só substitui o pickupModelPrefab
             // quando consegue ser construído.
-            if ((bool)_def)
+            if (_def)
             {
                 // If Build returns null, the prefab that Register set stays in place.
                 _def.pickupModelPrefab =
@@ -154,7 +154,7 @@ namespace SelriVo
                     ?? _def.pickupModelPrefab;
             }
 
-            if ((bool)_voidDef)
+            if (_voidDef)
             {
                 _voidDef.pickupModelPrefab =
                     NailModel.Build(VoidName, new Color32(45, 15, 70, 255), new Color32(140, 60, 200, 255), new Color(0.5f, 0.15f, 0.8f), log)
@@ -172,7 +172,7 @@ namespace SelriVo
                 // This blocks until the asset loads. The buff only borrows the icon, and if the
                 // asset is missing the buff has no icon.
                 BuffDef fracture = Addressables.LoadAssetAsync<BuffDef>("RoR2/DLC1/BleedOnHitVoid/bdFracture.asset").WaitForCompletion();
-                if ((bool)fracture)
+                if (fracture)
                 {
                     buff.iconSprite = fracture.iconSprite;
                 }
@@ -386,7 +386,7 @@ namespace SelriVo
                 Generation = generation,
             };
 
-            if ((bool)_shard && victim.body)
+            if (_shard && victim.body)
             {
                 victim.body.AddTimedBuff(_shard, 3f);
             }
