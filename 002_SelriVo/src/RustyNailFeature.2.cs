@@ -227,21 +227,21 @@ public sealed class RustyNailFeature : Feature
 
             // The roll is scaled by the hit's proc coefficient, e.g. 10 nails give 2 + 10 × 0,1 =
             // 3 %, and a 0.5 coefficient halves that to 1,5 %; the master's luck applies.
-            if (nails > 0 && Util.CheckRoll(RustyNailRules.ChancePercent(nails, 0.1f) * info.procCoefficient, owner))
+            if (nails > 0 && Util.CheckRoll(RustyNailRules.ChancePercent(nails, RustyNailRules.ChancePerStack) * info.procCoefficient, owner))
             {
-                Hit(hc, attacker.gameObject, attacker.damage * RustyNailRules.NailCoefficient(nails, 0.001f), info.crit, DamageColorIndex.Item);
+                Hit(hc, attacker.gameObject, attacker.damage * RustyNailRules.NailCoefficient(nails, RustyNailRules.NailPerStack), info.crit, DamageColorIndex.Item);
                 // The victim may already be dead from the nail hit, so bleed is applied only to a
                 // living target.
                 if (hc.alive)   // sangramento de 3 s, escalado pelo coeficiente de proc
-                    DotController.InflictDot(hc.gameObject, attacker.gameObject, info.inflictedHurtbox, default(ProcChainMask), DotController.DotIndex.Bleed, 3f * info.procCoefficient);
+                    DotController.InflictDot(hc.gameObject, attacker.gameObject, info.inflictedHurtbox, default(ProcChainMask), DotController.DotIndex.Bleed, RustyNailRules.BleedDuration * info.procCoefficient);
                 Tracer(_nailTracer, from, to);
                 if (Cfg.VerboseLogging)
-                    Log.LogDebug($"RustyNail: prego em {report.victimBody.GetDisplayName()} ({nails} cópias, {attacker.damage * RustyNailRules.NailCoefficient(nails, 0.001f):0.#} de dano + sangramento)");
+                    Log.LogDebug($"RustyNail: prego em {report.victimBody.GetDisplayName()} ({nails} cópias, {attacker.damage * RustyNailRules.NailCoefficient(nails, RustyNailRules.NailPerStack):0.#} de dano + sangramento)");
             }
 
-            if (spikes > 0 && Util.CheckRoll(RustyNailRules.ChancePercent(spikes, 0.5f) * info.procCoefficient, owner))
+            if (spikes > 0 && Util.CheckRoll(RustyNailRules.ChancePercent(spikes, RustyNailRules.VoidChancePerStack) * info.procCoefficient, owner))
             {
-                Hit(hc, attacker.gameObject, attacker.damage * RustyNailRules.NailCoefficient(spikes, 0.005f), info.crit, DamageColorIndex.Sniper);
+                Hit(hc, attacker.gameObject, attacker.damage * RustyNailRules.NailCoefficient(spikes, RustyNailRules.VoidNailPerStack), info.crit, DamageColorIndex.Sniper);
                 // Marks at generation 0 with the attacker's current damage, so a later detonation
                 // uses the damage value held at the time of marking.
                 TryMark(hc, attacker.gameObject, report.attackerTeamIndex, attacker.damage, spikes, 0);
@@ -257,10 +257,10 @@ public sealed class RustyNailFeature : Feature
     {
         if (!victim || !victim.alive) return;                 // sem body / morto: nada a marcar
         // A hard cap of 200 pending marks bounds chain growth in big fights.
-        if (_marks.Count >= 200 || _marks.ContainsKey(victim)) return;   // teto de 200 marcas; já marcado não renova
-        _marks[victim] = new Mark { Due = Time.time + 3f, Attacker = attacker, Team = team, BaseDamage = baseDamage, Stacks = stacks, Generation = generation };
+        if (_marks.Count >= RustyNailRules.MaxActiveMarks || _marks.ContainsKey(victim)) return;   // teto de 200 marcas; já marcado não renova
+        _marks[victim] = new Mark { Due = Time.time + RustyNailRules.MarkDuration, Attacker = attacker, Team = team, BaseDamage = baseDamage, Stacks = stacks, Generation = generation };
         // The buff only shows the mark; detonation timing comes from Mark.Due, not from the buff.
-        if (_shard && victim.body) victim.body.AddTimedBuff(_shard, 3f);   // não empilha
+        if (_shard && victim.body) victim.body.AddTimedBuff(_shard, RustyNailRules.MarkDuration);   // não empilha
     }
 
     // --- detonação -------------------------------------------------------------
@@ -297,7 +297,7 @@ public sealed class RustyNailFeature : Feature
         var attacker = mark.Attacker ? mark.Attacker : null;
 
         // 1) dano central: 2,5x o base, sem crit, cor sniper
-        Hit(hc, attacker, mark.BaseDamage * 2.5f, false, DamageColorIndex.Sniper);
+        Hit(hc, attacker, mark.BaseDamage * RustyNailRules.DetonationCoefficient, false, DamageColorIndex.Sniper);
         Effect(_detonateFx, new EffectData { origin = pos, rotation = Quaternion.identity });
         if (Cfg.VerboseLogging)
             Log.LogDebug($"RustyNail: detonação em {hc.body.GetDisplayName()} (geração {mark.Generation})");
@@ -328,7 +328,7 @@ public sealed class RustyNailFeature : Feature
                 if (canSpread) TryMark(target, attacker, mark.Team, mark.BaseDamage, mark.Stacks, mark.Generation + 1);
             }
         }
-        Effect(_burstFx, new EffectData { origin = pos, scale = 12f, rotation = Quaternion.identity });
+        Effect(_burstFx, new EffectData { origin = pos, scale = RustyNailRules.BurstRadius, rotation = Quaternion.identity });
     }
 
     // --- efeitos ----------------------------------------------------------------

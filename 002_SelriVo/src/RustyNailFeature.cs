@@ -322,15 +322,15 @@ namespace SelriVo
                 Vector3 to = report.victimBody.corePosition;
 
                 // Prego branco: dano direto + sangramento.
-                if (nails > 0 && Util.CheckRoll(RustyNailRules.ChancePercent(nails, 0.1f) * info.procCoefficient, cm))
+                if (nails > 0 && Util.CheckRoll(RustyNailRules.ChancePercent(nails, RustyNailRules.ChancePerStack) * info.procCoefficient, cm))
                 {
-                    float nailDmg = attacker.damage * RustyNailRules.NailCoefficient(nails, 0.001f);
+                    float nailDmg = attacker.damage * RustyNailRules.NailCoefficient(nails, RustyNailRules.NailPerStack);
                     Hit(victim, attacker.gameObject, nailDmg, info.crit, DamageColorIndex.Poison);
                     // If the nail killed the victim, no bleed is inflicted.
                     if (victim.alive)
                     {
                         // sangramento de 3 s, escalado pelo proc do golpe.
-                        DotController.InflictDot(victim.gameObject, attacker.gameObject, info.inflictedHurtbox, default, DotController.DotIndex.Bleed, 3f * info.procCoefficient);
+                        DotController.InflictDot(victim.gameObject, attacker.gameObject, info.inflictedHurtbox, default, DotController.DotIndex.Bleed, RustyNailRules.BleedDuration * info.procCoefficient);
                     }
                     Tracer(_nailTracer, from, to);
                     if (Cfg.VerboseLogging)
@@ -340,9 +340,9 @@ namespace SelriVo
                 }
 
                 // Espinho do Vazio: dano + marca que detona.
-                if (spikes > 0 && Util.CheckRoll(RustyNailRules.ChancePercent(spikes, 0.5f) * info.procCoefficient, cm))
+                if (spikes > 0 && Util.CheckRoll(RustyNailRules.ChancePercent(spikes, RustyNailRules.VoidChancePerStack) * info.procCoefficient, cm))
                 {
-                    float spikeDmg = attacker.damage * RustyNailRules.NailCoefficient(spikes, 0.005f);
+                    float spikeDmg = attacker.damage * RustyNailRules.NailCoefficient(spikes, RustyNailRules.VoidNailPerStack);
                     Hit(victim, attacker.gameObject, spikeDmg, info.crit, DamageColorIndex.Void);
                     // The mark stores the attacker's raw damage, not spikeDmg. With 10 damage, the
                     // detonation deals 25.
@@ -368,7 +368,7 @@ namespace SelriVo
             // cascatear entre espinhos; sem esse teto uma parede de inimigos
             // poderia marcar-detonar sem fim (tracers/burst são limitados a 16
             // por frame, mas o *dano* da cadeia escalaria sem teto).
-            if (_marks.Count >= 200) return;
+            if (_marks.Count >= RustyNailRules.MaxActiveMarks) return;
             // A victim that is already marked keeps its first timer and data. Hitting it again
             // does not reset the three seconds.
             if (_marks.ContainsKey(victim)) return;
@@ -378,7 +378,7 @@ namespace SelriVo
             // blows up.
             _marks[victim] = new Mark
             {
-                Due = Time.time + 3f,
+                Due = Time.time + RustyNailRules.MarkDuration,
                 Attacker = attacker,
                 Team = team,
                 BaseDamage = baseDamage,
@@ -388,7 +388,7 @@ namespace SelriVo
 
             if (_shard && victim.body)
             {
-                victim.body.AddTimedBuff(_shard, 3f);
+                victim.body.AddTimedBuff(_shard, RustyNailRules.MarkDuration);
             }
         }
 
@@ -439,7 +439,7 @@ namespace SelriVo
             GameObject attacker = mark.Attacker ? mark.Attacker : null;
 
             // Detonação da vítima marcada: dano próprio, sem cadeia.
-            Hit(hc, attacker, mark.BaseDamage * 2.5f, false, DamageColorIndex.Void);
+            Hit(hc, attacker, mark.BaseDamage * RustyNailRules.DetonationCoefficient, false, DamageColorIndex.Void);
             Effect(_detonateFx, new EffectData { origin = center, rotation = Quaternion.identity });
             if (Cfg.VerboseLogging)
             {
@@ -480,7 +480,7 @@ namespace SelriVo
                 }
             }
             // Scale 12 matches the burst radius.
-            Effect(_burstFx, new EffectData { origin = center, scale = 12f, rotation = Quaternion.identity });
+            Effect(_burstFx, new EffectData { origin = center, scale = RustyNailRules.BurstRadius, rotation = Quaternion.identity });
         }
 
         private static void Hit(HealthComponent target, GameObject attacker, float damage, bool crit, DamageColorIndex color)
