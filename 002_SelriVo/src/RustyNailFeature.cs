@@ -102,26 +102,26 @@ namespace SelriVo
             // RustyNailRules.ChancePercent, which gets the same per-stack values (0.1 and 0.5).
             string ChanceEn(float perStack)
             {
-                return "Your attacks have a <style=cIsDamage>" + N(2f, en) + "% chance</style> <style=cStack>(+" + N(perStack, en) + "% per stack)</style> to fire ";
+                return "Your attacks have a <style=cIsDamage>" + N(RustyNailRules.ChanceBase, en) + "% chance</style> <style=cStack>(+" + N(perStack, en) + "% per stack)</style> to fire ";
             }
 
             string ChancePt(float perStack)
             {
-                return "Seus ataques têm <style=cIsDamage>" + N(2f, pt) + "% de chance</style> <style=cStack>(+" + N(perStack, pt) + "% por acúmulo)</style> de disparar ";
+                return "Seus ataques têm <style=cIsDamage>" + N(RustyNailRules.ChanceBase, pt) + "% de chance</style> <style=cStack>(+" + N(perStack, pt) + "% por acúmulo)</style> de disparar ";
             }
 
-            // The numbers in these texts are written by hand. They must match the arguments given
-            // to RustyNailRules and the 3 s, 2.5x and 12 m constants further down.
+            // The numbers in these texts come from the same RustyNailRules constants that the code
+            // further down uses.
             _def = ModItem.Register(ItemName, Token, ItemTier.Tier1, new[] { ItemTag.Damage },
                 "prego.png",
                 new Color32(150, 80, 40, 255),
                 en: ("Pile of Rusty Nails", "Chance to fire a nail that causes bleeding.",
-                     ChanceEn(0.1f)
-                     + "a nail that deals <style=cIsDamage>" + P(0.1f, en) + " base damage</style> <style=cStack>(+" + P(0.001f, en) + " per stack)</style> and inflicts <style=cIsDamage>bleed</style>.",
+                     ChanceEn(RustyNailRules.ChancePerStack)
+                     + "a nail that deals <style=cIsDamage>" + P(RustyNailRules.NailBase, en) + " base damage</style> <style=cStack>(+" + P(RustyNailRules.NailPerStack, en) + " per stack)</style> and inflicts <style=cIsDamage>bleed</style>.",
                      "No one knows where they came from. No one wants to know where they've been."),
                 pt: ("Pilha de Pregos Enferrujados", "Chance de disparar um prego que causa sangramento.",
-                     ChancePt(0.1f)
-                     + "um prego que causa <style=cIsDamage>" + P(0.1f, pt) + " de dano base</style> <style=cStack>(+" + P(0.001f, pt) + " por acúmulo)</style> e aplica <style=cIsDamage>sangramento</style>.",
+                     ChancePt(RustyNailRules.ChancePerStack)
+                     + "um prego que causa <style=cIsDamage>" + P(RustyNailRules.NailBase, pt) + " de dano base</style> <style=cStack>(+" + P(RustyNailRules.NailPerStack, pt) + " por acúmulo)</style> e aplica <style=cIsDamage>sangramento</style>.",
                      "Ninguém sabe de onde vieram. Ninguém quer saber onde eles estiveram."),
                 log,
                 "RoR2/Base/BleedOnHit/PickupTriTip.prefab");
@@ -131,12 +131,12 @@ namespace SelriVo
                 "prego_void.png",
                 new Color32(150, 60, 200, 255),
                 en: ("Pile of Void Spikes", "Spikes that mark and detonate enemies. <style=cIsVoid>Corrupts all Piles of Rusty Nails.</style>",
-                     ChanceEn(0.5f)
-                     + "a Void spike that deals <style=cIsDamage>" + P(0.1f, en) + " base damage</style> <style=cStack>(+" + P(0.005f, en) + " per stack)</style> and marks the target with <style=cIsVoid>Void Shard</style> for " + N(3f, en) + " s. When it ends, the target suffers a detonation of <style=cIsDamage>" + P(2.5f, en) + " base damage</style> and fires spikes in all directions (" + N(12f, en) + " m radius), dealing <style=cIsDamage>" + P(1.5f, en) + "</style> <style=cStack>(+" + P(0.5f, en) + " per stack)</style> and marking those hit. <style=cIsVoid>Corrupts all Piles of Rusty Nails.</style>",
+                     ChanceEn(RustyNailRules.VoidChancePerStack)
+                     + "a Void spike that deals <style=cIsDamage>" + P(RustyNailRules.NailBase, en) + " base damage</style> <style=cStack>(+" + P(RustyNailRules.VoidNailPerStack, en) + " per stack)</style> and marks the target with <style=cIsVoid>Void Shard</style> for " + N(RustyNailRules.MarkDuration, en) + " s. When it ends, the target suffers a detonation of <style=cIsDamage>" + P(RustyNailRules.DetonationCoefficient, en) + " base damage</style> and fires spikes in all directions (" + N(RustyNailRules.BurstRadius, en) + " m radius), dealing <style=cIsDamage>" + P(RustyNailRules.BurstBase, en) + "</style> <style=cStack>(+" + P(RustyNailRules.BurstPerStack, en) + " per stack)</style> and marking those hit. <style=cIsVoid>Corrupts all Piles of Rusty Nails.</style>",
                      "The nails didn't rust. Something ate them from the inside and left only the shape, hungry."),
                 pt: ("Pilha de Espinhos do Vazio", "Espinhos que marcam e detonam inimigos. <style=cIsVoid>Corrompe todas as Pilhas de Pregos Enferrujados.</style>",
-                     ChancePt(0.5f)
-                     + "um espinho do Vazio que causa <style=cIsDamage>" + P(0.1f, pt) + " de dano base</style> <style=cStack>(+" + P(0.005f, pt) + " por acúmulo)</style> e marca o alvo com <style=cIsVoid>Estilhaço do Vazio</style> por " + N(3f, pt) + " s. Ao fim, o alvo sofre uma detonação de <style=cIsDamage>" + P(2.5f, pt) + " de dano base</style> e dispara espinhos em todas as direções (raio de " + N(12f, pt) + " m), causando <style=cIsDamage>" + P(1.5f, pt) + "</style> <style=cStack>(+" + P(0.5f, pt) + " por acúmulo)</style> e marcando os atingidos. <style=cIsVoid>Corrompe todas as Pilhas de Pregos Enferrujados.</style>",
+                     ChancePt(RustyNailRules.VoidChancePerStack)
+                     + "um espinho do Vazio que causa <style=cIsDamage>" + P(RustyNailRules.NailBase, pt) + " de dano base</style> <style=cStack>(+" + P(RustyNailRules.VoidNailPerStack, pt) + " por acúmulo)</style> e marca o alvo com <style=cIsVoid>Estilhaço do Vazio</style> por " + N(RustyNailRules.MarkDuration, pt) + " s. Ao fim, o alvo sofre uma detonação de <style=cIsDamage>" + P(RustyNailRules.DetonationCoefficient, pt) + " de dano base</style> e dispara espinhos em todas as direções (raio de " + N(RustyNailRules.BurstRadius, pt) + " m), causando <style=cIsDamage>" + P(RustyNailRules.BurstBase, pt) + "</style> <style=cStack>(+" + P(RustyNailRules.BurstPerStack, pt) + " por acúmulo)</style> e marcando os atingidos. <style=cIsVoid>Corrompe todas as Pilhas de Pregos Enferrujados.</style>",
                      "Os pregos não enferrujaram. Algo os comeu por dentro e deixou só a forma, faminta."),
                 log,
                 "RoR2/DLC1/BleedOnHitVoid/PickupTriTipVoid.prefab");
@@ -452,9 +452,8 @@ namespace SelriVo
             // This is decided once per detonation, so every victim of one burst gets the same
             // answer. With MaxChain 0, the burst still deals damage but never marks.
             bool spread = RustyNailRules.CanSpread(mark.Generation, _maxChainValue);
-            // 144 is 12 m squared, compared against sqrMagnitude. If the radius changes, change
-            // this, the burst scale below and both item texts together.
-            float r2 = 144f;
+            // 144 is 12 m squared, compared against sqrMagnitude.
+            float r2 = RustyNailRules.BurstRadius * RustyNailRules.BurstRadius;
             for (int teamIdx = 0; teamIdx < EnemyTeams.Length; teamIdx++)
             {
                 TeamIndex team = EnemyTeams[teamIdx];
