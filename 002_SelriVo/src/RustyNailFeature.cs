@@ -10,7 +10,6 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace SelriVo
 {
@@ -207,8 +206,7 @@ namespace SelriVo
         {
             try
             {
-                AsyncOperationHandle<GameObject> h = Addressables.LoadAssetAsync<GameObject>(key);
-                return h.WaitForCompletion();
+                return Addressables.LoadAssetAsync<GameObject>(key).WaitForCompletion();
             }
             catch (Exception ex)
             {
