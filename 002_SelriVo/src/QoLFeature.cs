@@ -209,14 +209,14 @@ namespace SelriVo
             try
             {
                 if (!_drones.Value || !NetworkServer.active) return;
-                CharacterBody body = ((EntityStates.EntityState)self).outer ? ((EntityStates.EntityState)self).outer.GetComponent<CharacterBody>() : null;
+                CharacterBody body = self.outer ? self.outer.GetComponent<CharacterBody>() : null;
                 // Only AI bodies on the player team count, such as drones and turrets. Player
                 // bodies are skipped.
                 if (!body || !body.teamComponent || body.teamComponent.teamIndex != TeamIndex.Player || body.isPlayerControlled) return;
                 Vector3 p = body.corePosition;
                 // Within the death duration and still on the map, the drone is left to land
                 // normally.
-                if (FixedAge((EntityStates.EntityState)self) <= self.deathDuration && !IsOutOfBounds(p)) return; // still falling and on the map
+                if (FixedAge(self) <= self.deathDuration && !IsOutOfBounds(p)) return; // still falling and on the map
                 if (!NearestGround(p, out Vector3 ground)) return;
                 // Read before the impact, so only a repair object spawned by this call counts as a
                 // save.
