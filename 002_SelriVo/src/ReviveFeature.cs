@@ -371,7 +371,7 @@ public sealed class ReviveFeature : Feature
             {
                 // Never below 1 so the revived body never starts dead; for example 300 full health
                 // gives 150.
-                hc.Networkhealth = Mathf.Max(1f, hc.fullHealth * 0.5f);
+                hc.Networkhealth = Mathf.Max(1f, hc.fullHealth * RevivedHealthFraction);
             }
         }
         catch (Exception e)
