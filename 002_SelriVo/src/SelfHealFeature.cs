@@ -67,7 +67,7 @@ namespace SelriVo
         /// Turns a fraction into percent text. For example, 0.20 gives "20%", 0.005 gives "0.5%",
         /// and 0.0001 gives "0.01%".
         /// </summary>
-        internal static string gr(float f, CultureInfo c) => (f * 100f).ToString("0.##", c) + "%";
+        internal static string Percent(float f, CultureInfo c) => (f * 100f).ToString("0.##", c) + "%";
 
         public static void Register(ManualLogSource log)
         {
@@ -76,16 +76,16 @@ namespace SelriVo
 
             string DescEn(float flat, float perStack) =>
                 $"Regenerates <style=cIsHealing>{flat.ToString("0.#", en)} health</style> per second "
-                + $"<style=cStack>(+{gr(0.20f, en)} per level)</style> plus "
-                + $"<style=cIsHealing>{gr(perStack, en)} of max health</style> per second "
+                + $"<style=cStack>(+{Percent(0.20f, en)} per level)</style> plus "
+                + $"<style=cIsHealing>{Percent(perStack, en)} of max health</style> per second "
                 + "<style=cStack>per extra stack</style>, "
                 + "<style=cIsUtility>always, moving or standing still</style>. Also heals <style=cIsUtility>your drones, turrets and other minions</style>, wherever they are. "
                 + "<style=cDeath>Does not heal other players.</style>";
 
             string DescPt(float flat, float perStack) =>
                 $"Regenera <style=cIsHealing>{flat.ToString("0.#", pt)} de vida</style> por segundo "
-                + $"<style=cStack>(+{gr(0.20f, pt)} por nível)</style> e mais "
-                + $"<style=cIsHealing>{gr(perStack, pt)} da vida máxima</style> por segundo "
+                + $"<style=cStack>(+{Percent(0.20f, pt)} por nível)</style> e mais "
+                + $"<style=cIsHealing>{Percent(perStack, pt)} da vida máxima</style> por segundo "
                 + "<style=cStack>por acúmulo extra</style>, "
                 + "<style=cIsUtility>sempre, andando ou parado</style>. Cura também <style=cIsUtility>seus drones, torretas e outros ajudantes</style>, onde estiverem. "
                 + "<style=cDeath>Não cura outros jogadores.</style>";
