@@ -305,8 +305,8 @@ namespace SelriVo
             // slots are in use.
             for (int m = 0; m < group.memberCount; m++)
             {
-                CharacterMaster mm = members[m] ? members[m].GetComponent<CharacterMaster>() : null;
-                healed |= Heal(mm ? mm.GetBody() : null, selfish, voidStacks);
+                CharacterMaster minion = members[m] ? members[m].GetComponent<CharacterMaster>() : null;
+                healed |= Heal(minion ? minion.GetBody() : null, selfish, voidStacks);
             }
             return healed;
         }
