@@ -76,7 +76,7 @@ namespace SelriVo
 
             string DescEn(float flat, float perStack) =>
                 $"Regenerates <style=cIsHealing>{flat.ToString("0.#", en)} health</style> per second "
-                + $"<style=cStack>(+{Percent(0.20f, en)} per level)</style> plus "
+                + $"<style=cStack>(+{Percent(SelfHeal.LevelScaling, en)} per level)</style> plus "
                 + $"<style=cIsHealing>{Percent(perStack, en)} of max health</style> per second "
                 + "<style=cStack>per extra stack</style>, "
                 + "<style=cIsUtility>always, moving or standing still</style>. Also heals <style=cIsUtility>your drones, turrets and other minions</style>, wherever they are. "
@@ -84,7 +84,7 @@ namespace SelriVo
 
             string DescPt(float flat, float perStack) =>
                 $"Regenera <style=cIsHealing>{flat.ToString("0.#", pt)} de vida</style> por segundo "
-                + $"<style=cStack>(+{Percent(0.20f, pt)} por nível)</style> e mais "
+                + $"<style=cStack>(+{Percent(SelfHeal.LevelScaling, pt)} por nível)</style> e mais "
                 + $"<style=cIsHealing>{Percent(perStack, pt)} da vida máxima</style> por segundo "
                 + "<style=cStack>por acúmulo extra</style>, "
                 + "<style=cIsUtility>sempre, andando ou parado</style>. Cura também <style=cIsUtility>seus drones, torretas e outros ajudantes</style>, onde estiverem. "
@@ -92,16 +92,16 @@ namespace SelriVo
 
             // The description builders take these flat values, so the tooltip numbers follow the
             // constants. The actual healing comes from SelfHeal.AmountPerTick.
-            const float greenFlat = 5f;
-            const float voidFlat = 15f;
+            const float greenFlat = SelfHeal.SelfishFlat;
+            const float voidFlat = SelfHeal.VoidFlat;
 
             _def = ModItem.Register(
                 ItemName, Token, ItemTier.Tier2,
                 new[] { ItemTag.Healing },
                 "fungo_egoista.png",
                 new Color32(120, 200, 90, 255),
-                ("Selfish Fungus", $"Regenerates {greenFlat.ToString("0.#", en)} health/s, always, for you and your drones and turrets. Only you.", DescEn(greenFlat, 0.0001f), "Sharing is for the weak."),
-                ("Fungo Egoísta", $"Regenera {greenFlat.ToString("0.#", pt)} de vida/s, sempre, em você e nos seus drones e torretas. Só vocês.", DescPt(greenFlat, 0.0001f), "Dividir é para os fracos."),
+                ("Selfish Fungus", $"Regenerates {greenFlat.ToString("0.#", en)} health/s, always, for you and your drones and turrets. Only you.", DescEn(greenFlat, SelfHeal.SelfishPerStack), "Sharing is for the weak."),
+                ("Fungo Egoísta", $"Regenera {greenFlat.ToString("0.#", pt)} de vida/s, sempre, em você e nos seus drones e torretas. Só vocês.", DescPt(greenFlat, SelfHeal.SelfishPerStack), "Dividir é para os fracos."),
                 log, "RoR2/Base/Mushroom/PickupMushroom.prefab");
 
             // Void: corrompe e é corrompido pelo Fungo Egoísta original.
@@ -110,8 +110,8 @@ namespace SelriVo
                 new[] { ItemTag.Healing },
                 "fungo_egoista_vazio.png",
                 new Color32(170, 70, 200, 255),
-                ("Selfish Void Fungus", $"Regenerates {voidFlat.ToString("0.#", en)} health/s, always, for you and your drones and turrets. <style=cIsVoid>Corrupts all Selfish Fungi.</style>", DescEn(voidFlat, 0.005f) + " <style=cIsVoid>Corrupts all Selfish Fungi.</style>", "Everything that is yours stays yours. Except now it belongs to the Void too."),
-                ("Fungo Egoísta do Vazio", $"Regenera {voidFlat.ToString("0.#", pt)} de vida/s, sempre, em você e nos seus drones e torretas. <style=cIsVoid>Corrompe todos os Fungos Egoístas.</style>", DescPt(voidFlat, 0.005f) + " <style=cIsVoid>Corrompe todos os Fungos Egoístas.</style>", "Tudo o que é seu continua seu. Só que agora é do Vazio também."),
+                ("Selfish Void Fungus", $"Regenerates {voidFlat.ToString("0.#", en)} health/s, always, for you and your drones and turrets. <style=cIsVoid>Corrupts all Selfish Fungi.</style>", DescEn(voidFlat, SelfHeal.VoidPerStack) + " <style=cIsVoid>Corrupts all Selfish Fungi.</style>", "Everything that is yours stays yours. Except now it belongs to the Void too."),
+                ("Fungo Egoísta do Vazio", $"Regenera {voidFlat.ToString("0.#", pt)} de vida/s, sempre, em você e nos seus drones e torretas. <style=cIsVoid>Corrompe todos os Fungos Egoístas.</style>", DescPt(voidFlat, SelfHeal.VoidPerStack) + " <style=cIsVoid>Corrompe todos os Fungos Egoístas.</style>", "Tudo o que é seu continua seu. Só que agora é do Vazio também."),
                 log, "RoR2/DLC1/MushroomVoid/PickupMushroomVoid.prefab");
 
             // Runs after both items are registered, because it needs both definitions.
