@@ -175,31 +175,31 @@ namespace SelriVo
                     // players stay in the list, and their alive and connected flags go to the
                     // pipeline.
                     if (!m || m == self || !m.inventory) continue;
-                    CharacterBody mb = m.GetBody();
+                    CharacterBody recipientBody = m.GetBody();
                     _others.Add(m);
                     _recipients.Add(new Recipient(
                         m.inventory.GetItemCountPermanent(def.itemIndex),
-                        mb && mb.healthComponent && mb.healthComponent.alive,
+                        recipientBody && recipientBody.healthComponent && recipientBody.healthComponent.alive,
                         pcmc.isConnected));
                 }
                 // Solo run: nobody to share with.
                 if (_others.Count == 0) return;
 
                 PickupContext ctx = new PickupContext(kind, 1, 0, true, true, false);
-                int[] g = SharingPipeline.Resolve(ctx, rules, true, false, _recipients);
+                int[] copies = SharingPipeline.Resolve(ctx, rules, true, false, _recipients);
 
                 _granting = true;
                 try
                 {
-                    for (int i = 0; i < g.Length; i++)
+                    for (int i = 0; i < copies.Length; i++)
                     {
-                        if (g[i] <= 0) continue;
+                        if (copies[i] <= 0) continue;
                         Inventory inv = _others[i].inventory;
                         // Rental wins over temporary. A temporary item gives decay times the
                         // count, for example decay 1.5 with 3 copies gives 4.5.
-                        if (rent) inv.GiveItemRented(def.itemIndex, g[i]);
-                        else if (decay > 0f) inv.GiveItemTemp(def.itemIndex, decay * g[i]);
-                        else inv.GiveItemPermanent(def.itemIndex, g[i]);
+                        if (rent) inv.GiveItemRented(def.itemIndex, copies[i]);
+                        else if (decay > 0f) inv.GiveItemTemp(def.itemIndex, decay * copies[i]);
+                        else inv.GiveItemPermanent(def.itemIndex, copies[i]);
                     }
                 }
                 finally
@@ -210,7 +210,7 @@ namespace SelriVo
                 }
                 // Only the first recipient's count is logged. Other recipients may have received a
                 // different number.
-                Log.LogInfo($"[Sharing] {def.name} ({kind}): {_others.Count} jogador(es) de {self.name}, +{(g.Length > 0 ? g[0] : 0)} cada");
+                Log.LogInfo($"[Sharing] {def.name} ({kind}): {_others.Count} jogador(es) de {self.name}, +{(copies.Length > 0 ? copies[0] : 0)} cada");
             }
             catch (Exception e)
             {
