@@ -450,7 +450,7 @@ namespace SelriVo
             // This is decided once per detonation, so every victim of one burst gets the same
             // answer. With MaxChain 0, the burst still deals damage but never marks.
             bool spread = RustyNailRules.CanSpread(mark.Generation, _maxChainValue);
-            // 144 is 12 m squared, compared against sqrMagnitude.
+            // The burst radius squared, compared against sqrMagnitude.
             float r2 = RustyNailRules.BurstRadius * RustyNailRules.BurstRadius;
             for (int teamIdx = 0; teamIdx < EnemyTeams.Length; teamIdx++)
             {
